@@ -1,0 +1,10 @@
+using System;
+
+namespace Zalnenia.Exceptions
+{
+    public class AddressBookProvisioningNeededException : Exception
+    {
+        public AddressBookProvisioningNeededException()
+        {}
+    }
+}
