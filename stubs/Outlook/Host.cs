@@ -1,0 +1,1 @@
+namespace NetOffice.Host { static class Program { static void Main(string[] args) { } } }
