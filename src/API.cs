@@ -24,7 +24,7 @@ namespace Zalnenia
         /// When non-null, this replaces the instance URL for every request, including the
         /// same-origin check that decides whether credentials are attached.
         /// </summary>
-        static protected string OVERRIDE_URL = null;
+        static protected string OVERRIDE_URL = Environment.GetEnvironmentVariable("ZALNENIA_API_URL");
         public API()
         {
             // A fresh GUID per instance, sent with log uploads so that lines from one run can be

@@ -10,7 +10,7 @@ using Zalnenia.Exceptions;
 using NetOffice.OutlookApi.Enums;
 using Zalnenia.Services;
 using System.Collections;
-using Zalnenia.Utilities;
+using static Zalnenia.Utilities;
 
 namespace Zalnenia.Controllers
 {
@@ -59,6 +59,7 @@ namespace Zalnenia.Controllers
             m_syncing = false;
             m_zalneniaApi = new API();
             m_zalneniaApi.Url = StateContainer.Instance.ApiUrl;
+            Log.Api = m_zalneniaApi;
 
             m_ribbon.OnButtonClicked += OnRibbonOrButtonButtonClicked;
             m_menu.OnButtonClicked += OnRibbonOrButtonButtonClicked;

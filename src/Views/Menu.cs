@@ -5,7 +5,7 @@ namespace Zalnenia.Views
     using NetOffice.OutlookApi;
     using NetOffice.OfficeApi.Enums;
     using NetOffice.OfficeApi;
-    using Utilities;
+    using static Zalnenia.Utilities;
     using Zalnenia;
 
     public class Menu

@@ -2,7 +2,7 @@ namespace Zalnenia.Views
 {
     using System.Windows.Forms;
     using NetOffice.OfficeApi;
-    using Utilities;
+    using static Zalnenia.Utilities;
     using System.Reflection;
     using System.IO;
     using System;

@@ -1,1 +1,391 @@
-namespace NetOffice.Host { static class Program { static void Main(string[] args) { } } }
+// Stand-in for Outlook the program (stubs/Outlook): loads a mailbox JSON file, loads the add-in
+// from its DLL as Outlook does from the add-in's registration, and calls it as Outlook does
+// (IDTExtensibility2, the ribbon XML and its callbacks, the menu bar's command bar buttons).
+// Host is that sequence without a window, for tests; HostWindow (HostWindow.cs) is the window.
+//
+//   mono Outlook.exe <mailbox.json> [path/to/Zalnenia.dll]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Xml.Linq;
+using Extensibility;
+using NetOffice.OfficeApi;
+using NetOffice.OutlookApi;
+
+namespace OutlookStandIn
+{
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1 || args.Length > 2 || args[0] == "-h" || args[0] == "--help")
+            {
+                Console.Error.WriteLine("usage: Outlook.exe <mailbox.json> [path/to/Zalnenia.dll]");
+                Console.Error.WriteLine("  The stand-in Outlook: loads the mailbox file (Save on an item writes it back)");
+                Console.Error.WriteLine("  and the add-in (default: Zalnenia.dll beside Outlook.exe).");
+                return 2;
+            }
+            var addinPath = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zalnenia.dll");
+            Host host;
+            try
+            {
+                host = Host.Load(args[0], addinPath);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Outlook (stand-in): cannot start: " + e.Message);
+                return 1;
+            }
+
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.Run(new HostWindow(host));
+            // Leftover add-in threads (timers, sockets) must not keep the process alive.
+            Environment.Exit(0);
+            return 0;
+        }
+    }
+
+    /// <summary>A button of the add-in's ribbon XML.</summary>
+    public class RibbonButton
+    {
+        public string Id { get; internal set; }
+        public string Label { get; internal set; }
+        public string GroupId { get; internal set; }
+        public string GroupLabel { get; internal set; }
+        public string TabLabel { get; internal set; }
+        /// <summary>Callback names as written in the XML (null when absent).</summary>
+        public string OnAction { get; internal set; }
+        public string GetVisible { get; internal set; }
+        public string GetEnabled { get; internal set; }
+        public string GetLabel { get; internal set; }
+        /// <summary>The static visible / enabled attributes (default true).</summary>
+        public bool StaticVisible { get; internal set; }
+        public bool StaticEnabled { get; internal set; }
+    }
+
+    /// <summary>The IRibbonControl the host hands to the callbacks.</summary>
+    public class RibbonControl : IRibbonControl
+    {
+        public RibbonControl(string id, string tag = null) { Id = id; Tag = tag; }
+        public string Id { get; private set; }
+        public object Context { get { return null; } }
+        public string Tag { get; private set; }
+    }
+
+    /// <summary>
+    /// Outlook's side of the add-in's life, without a window: Connect, StartupComplete (or Start for
+    /// both), the ribbon (states by button id, click), the menu (click by caption), Shutdown.
+    /// Call it on the thread that runs the message loop the add-in needs (see UiThread); the ribbon
+    /// callbacks and menu clicks run on the calling thread.
+    /// </summary>
+    public class Host
+    {
+        public const string RibbonId = "Microsoft.Outlook.Explorer";
+
+        readonly RibbonUIObject m_ribbonUI;
+        readonly List<RibbonButton> m_buttons = new List<RibbonButton>();
+        Array m_custom = new object[0];
+
+        public Host(NetOffice.OutlookApi.Application application, object addin)
+        {
+            if (application == null) throw new ArgumentNullException("application");
+            if (addin == null) throw new ArgumentNullException("addin");
+            Application = application;
+            Addin = addin;
+            m_ribbonUI = new RibbonUIObject(this);
+        }
+
+        /// <summary>Loads the mailbox and creates the add-in from its DLL (Connect is not yet called).</summary>
+        public static Host Load(string mailboxPath, string addinDllPath)
+        {
+            return new Host(NetOffice.OutlookApi.Application.Load(mailboxPath), CreateAddin(addinDllPath));
+        }
+
+        /// <summary>
+        /// Creates the add-in object as Outlook does from its registration: the public class of the DLL
+        /// that implements Extensibility.IDTExtensibility2 (the one named Addin or Connect if several).
+        /// </summary>
+        public static object CreateAddin(string addinDllPath)
+        {
+            var full = Path.GetFullPath(addinDllPath);
+            if (!File.Exists(full)) throw new FileNotFoundException("No add-in at " + full, full);
+            // The add-in refers to this assembly (the object model); give it this very one.
+            var self = typeof(Host).Assembly;
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+                new AssemblyName(e.Name).Name == self.GetName().Name ? self : null;
+            var assembly = Assembly.LoadFrom(full);
+            Type[] types;
+            try { types = assembly.GetExportedTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null && t.IsPublic).ToArray(); }
+            var candidates = types.Where(t => t.IsClass && !t.IsAbstract && typeof(IDTExtensibility2).IsAssignableFrom(t)
+                                              && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            if (candidates.Count == 0)
+                throw new InvalidOperationException(full + " has no public class implementing Extensibility.IDTExtensibility2");
+            var chosen = candidates.FirstOrDefault(t => t.Name == "Addin" || t.Name == "Connect") ?? candidates[0];
+            return Activator.CreateInstance(chosen);
+        }
+
+        public NetOffice.OutlookApi.Application Application { get; private set; }
+        public object Addin { get; private set; }
+        public IDTExtensibility2 Extensibility { get { return (IDTExtensibility2)Addin; } }
+        public bool Connected { get; private set; }
+        public bool ShutDown { get; private set; }
+
+        /// <summary>The ribbon XML the add-in gave (null before Connect or when it gives none).</summary>
+        public string RibbonXml { get; private set; }
+        public IList<RibbonButton> RibbonButtons { get { return m_buttons.AsReadOnly(); } }
+        /// <summary>The IRibbonUI handed to the XML's onLoad callback.</summary>
+        public IRibbonUI RibbonUI { get { return m_ribbonUI; } }
+
+        /// <summary>Raised when the add-in calls IRibbonUI.Invalidate / InvalidateControl, on its thread.</summary>
+        public event EventHandler RibbonInvalidated;
+        /// <summary>How many times the add-in invalidated the ribbon.</summary>
+        public int RibbonInvalidations { get { return m_ribbonUI.Count; } }
+
+        /// <summary>The menu bar the add-in adds its menu to (Explorer.CommandBars.ActiveMenuBar).</summary>
+        public CommandBar MenuBar { get { return ((_Application)Application).ActiveExplorer().CommandBars.ActiveMenuBar; } }
+
+        /// <summary>Outlook starting: OnConnection(app, ext_cm_Startup, null, ref custom), then loads the ribbon (GetCustomUI, onLoad).</summary>
+        public void Connect()
+        {
+            if (Connected) return;
+            Extensibility.OnConnection(Application, ext_ConnectMode.ext_cm_Startup, null, ref m_custom);
+            Connected = true;
+            LoadRibbon();
+        }
+
+        /// <summary>OnStartupComplete(ref custom).</summary>
+        public void StartupComplete()
+        {
+            Extensibility.OnStartupComplete(ref m_custom);
+        }
+
+        /// <summary>Connect and StartupComplete.</summary>
+        public void Start()
+        {
+            Connect();
+            StartupComplete();
+        }
+
+        /// <summary>Outlook closing: OnBeginShutdown, then OnDisconnection(ext_dm_HostShutdown). Once only.</summary>
+        public void Shutdown()
+        {
+            if (ShutDown || !Connected) return;
+            ShutDown = true;
+            try { Extensibility.OnBeginShutdown(ref m_custom); }
+            finally { Extensibility.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref m_custom); }
+        }
+
+        void LoadRibbon()
+        {
+            m_buttons.Clear();
+            var ext = Addin as IRibbonExtensibility;
+            string xml;
+            if (ext != null) xml = ext.GetCustomUI(RibbonId);
+            else
+            {
+                var m = Addin.GetType().GetMethod("GetCustomUI", new[] { typeof(string) });
+                if (m == null) return;
+                xml = (string)Invoke(m, new object[] { RibbonId });
+            }
+            RibbonXml = xml;
+            if (string.IsNullOrWhiteSpace(xml)) return;
+
+            var doc = XDocument.Parse(xml);
+            foreach (var button in doc.Descendants().Where(e => e.Name.LocalName == "button"))
+            {
+                var group = button.Ancestors().FirstOrDefault(e => e.Name.LocalName == "group");
+                var tab = button.Ancestors().FirstOrDefault(e => e.Name.LocalName == "tab");
+                m_buttons.Add(new RibbonButton
+                {
+                    Id = Attr(button, "id") ?? Attr(button, "idMso") ?? Attr(button, "idQ"),
+                    Label = Attr(button, "label") ?? "",
+                    GroupId = group == null ? null : (Attr(group, "id") ?? Attr(group, "idMso")),
+                    GroupLabel = group == null ? null : (Attr(group, "label") ?? Attr(group, "id")),
+                    TabLabel = tab == null ? null : (Attr(tab, "label") ?? (Attr(tab, "idMso") == "TabAddIns" ? "Add-Ins" : Attr(tab, "idMso") ?? Attr(tab, "id"))),
+                    OnAction = Attr(button, "onAction"),
+                    GetVisible = Attr(button, "getVisible"),
+                    GetEnabled = Attr(button, "getEnabled"),
+                    GetLabel = Attr(button, "getLabel"),
+                    StaticVisible = !string.Equals(Attr(button, "visible"), "false", StringComparison.OrdinalIgnoreCase),
+                    StaticEnabled = !string.Equals(Attr(button, "enabled"), "false", StringComparison.OrdinalIgnoreCase),
+                });
+            }
+            var onLoad = Attr(doc.Root, "onLoad");
+            if (onLoad != null) Callback(onLoad, m_ribbonUI);
+        }
+
+        static string Attr(XElement e, string name)
+        {
+            var a = e.Attribute(name);
+            return a == null ? null : a.Value;
+        }
+
+        public RibbonButton GetRibbonButton(string id)
+        {
+            var b = m_buttons.FirstOrDefault(x => x.Id == id);
+            if (b == null) throw new ArgumentException("The ribbon has no button \"" + id + "\" (it has: " + string.Join(", ", m_buttons.Select(x => x.Id)) + ")");
+            return b;
+        }
+
+        /// <summary>Asks the add-in now (getVisible callback, else the static attribute).</summary>
+        public bool IsRibbonButtonVisible(string id)
+        {
+            var b = GetRibbonButton(id);
+            return b.GetVisible != null ? Convert.ToBoolean(Callback(b.GetVisible, new RibbonControl(b.Id))) : b.StaticVisible;
+        }
+
+        /// <summary>Asks the add-in now (getEnabled callback, else the static attribute).</summary>
+        public bool IsRibbonButtonEnabled(string id)
+        {
+            var b = GetRibbonButton(id);
+            return b.GetEnabled != null ? Convert.ToBoolean(Callback(b.GetEnabled, new RibbonControl(b.Id))) : b.StaticEnabled;
+        }
+
+        public string GetRibbonButtonLabel(string id)
+        {
+            var b = GetRibbonButton(id);
+            return b.GetLabel != null ? Convert.ToString(Callback(b.GetLabel, new RibbonControl(b.Id))) : b.Label;
+        }
+
+        /// <summary>The ids of the buttons a person sees now (visible).</summary>
+        public IList<string> VisibleRibbonButtons()
+        {
+            return m_buttons.Where(b => IsRibbonButtonVisible(b.Id)).Select(b => b.Id).ToList();
+        }
+
+        /// <summary>Clicks a ribbon button: calls its onAction. Throws if it is hidden or disabled, as nobody could click it.</summary>
+        public void ClickRibbonButton(string id)
+        {
+            var b = GetRibbonButton(id);
+            if (!IsRibbonButtonVisible(id)) throw new InvalidOperationException("The ribbon button " + id + " is not visible.");
+            if (!IsRibbonButtonEnabled(id)) throw new InvalidOperationException("The ribbon button " + id + " is disabled.");
+            if (b.OnAction != null) Callback(b.OnAction, new RibbonControl(b.Id));
+        }
+
+        /// <summary>The buttons of the menu bar's popups (and any top-level buttons), in order.</summary>
+        public IList<CommandBarButton> MenuItems()
+        {
+            var result = new List<CommandBarButton>();
+            foreach (var control in MenuBar.Controls)
+            {
+                var popup = control as CommandBarPopup;
+                if (popup != null) result.AddRange(popup.Controls.OfType<CommandBarButton>());
+                else if (control is CommandBarButton) result.Add((CommandBarButton)control);
+            }
+            return result;
+        }
+
+        /// <summary>The menu bar's popups' captions (the add-in's menu is one of them).</summary>
+        public IList<string> MenuCaptions()
+        {
+            return MenuBar.Controls.OfType<CommandBarPopup>().Select(p => p.Caption).ToList();
+        }
+
+        /// <summary>The menu item with this caption, or null.</summary>
+        public CommandBarButton FindMenuItem(string caption)
+        {
+            return MenuItems().FirstOrDefault(b => b.Caption == caption);
+        }
+
+        /// <summary>Clicks a menu item by caption: raises its ClickEvent. Throws if there is none, or it is hidden or disabled.</summary>
+        public void ClickMenuItem(string caption)
+        {
+            var b = FindMenuItem(caption);
+            if (b == null) throw new ArgumentException("The menu has no item \"" + caption + "\" (it has: " + string.Join(", ", MenuItems().Select(x => x.Caption)) + ")");
+            var popup = b.Parent as CommandBarPopup;
+            if (!b.Visible || (popup != null && !popup.Visible)) throw new InvalidOperationException("The menu item " + caption + " is not visible.");
+            if (!b.Enabled) throw new InvalidOperationException("The menu item " + caption + " is disabled.");
+            b.Execute();
+        }
+
+        /// <summary>Calls a ribbon callback by name on the add-in object, as Office does through IDispatch.</summary>
+        public object Callback(string name, object argument)
+        {
+            var methods = Addin.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .Where(m => m.Name == name && m.GetParameters().Length == 1).ToList();
+            var method = methods.FirstOrDefault(m => m.GetParameters()[0].ParameterType.IsInstanceOfType(argument));
+            if (method == null) throw new MissingMethodException(Addin.GetType().FullName, name);
+            return Invoke(method, new[] { argument });
+        }
+
+        object Invoke(MethodInfo method, object[] args)
+        {
+            try { return method.Invoke(Addin, args); }
+            catch (TargetInvocationException e)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        class RibbonUIObject : IRibbonUI
+        {
+            readonly Host m_host;
+            int m_count;
+            public RibbonUIObject(Host host) { m_host = host; }
+            public int Count { get { return m_count; } }
+
+            public void Invalidate()
+            {
+                Interlocked.Increment(ref m_count);
+                var handler = m_host.RibbonInvalidated;
+                if (handler != null) handler(m_host, EventArgs.Empty);
+            }
+
+            public void InvalidateControl(string ControlID) { Invalidate(); }
+            public void InvalidateControlMso(string ControlID) { Invalidate(); }
+            public void ActivateTab(string ControlID) { }
+        }
+    }
+
+    /// <summary>
+    /// A thread that runs a Windows Forms message loop, for tests that drive the add-in through Host
+    /// as Outlook's UI thread would: Invoke waits for the work, BeginInvoke does not (use it for a
+    /// click that opens a modal dialog). Dispose ends the loop.
+    /// </summary>
+    public sealed class UiThread : IDisposable
+    {
+        readonly Thread m_thread;
+        System.Windows.Forms.Control m_marshal;
+        System.Windows.Forms.ApplicationContext m_context;
+        readonly ManualResetEventSlim m_ready = new ManualResetEventSlim();
+
+        public UiThread()
+        {
+            m_thread = new Thread(() =>
+            {
+                m_marshal = new System.Windows.Forms.Control();
+                m_marshal.CreateControl();
+                var handle = m_marshal.Handle;
+                m_context = new System.Windows.Forms.ApplicationContext();
+                m_ready.Set();
+                System.Windows.Forms.Application.Run(m_context);
+            });
+            m_thread.Name = "Outlook stand-in UI";
+            m_thread.IsBackground = true;
+            m_thread.SetApartmentState(ApartmentState.STA);
+            m_thread.Start();
+            m_ready.Wait();
+        }
+
+        public Thread Thread { get { return m_thread; } }
+
+        public void Invoke(Action action) { m_marshal.Invoke(action); }
+
+        public T Invoke<T>(Func<T> func) { return (T)m_marshal.Invoke(func); }
+
+        public void BeginInvoke(Action action) { m_marshal.BeginInvoke(action); }
+
+        public void Dispose()
+        {
+            try { m_marshal.BeginInvoke(new Action(() => { m_context.ExitThread(); })); }
+            catch (InvalidOperationException) { }
+            m_thread.Join(5000);
+        }
+    }
+}

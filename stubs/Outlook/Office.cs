@@ -1,0 +1,315 @@
+// Stand-in for Microsoft Office's shared object model as NetOffice wraps it (NetOffice.OfficeApi:
+// command bars and the ribbon interfaces), for the COM add-in interface Extensibility.IDTExtensibility2,
+// and for NetOffice's COMObject base. Part of the stand-in Outlook (stubs/Outlook); plain and in memory.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace NetOffice
+{
+    /// <summary>Base of every stand-in object; Dispose releases nothing (there is no COM proxy).</summary>
+    public class COMObject : IDisposable
+    {
+        public bool IsDisposed { get; private set; }
+        public virtual void Dispose() { IsDisposed = true; }
+    }
+}
+
+namespace Extensibility
+{
+    public enum ext_ConnectMode
+    {
+        ext_cm_AfterStartup = 0,
+        ext_cm_Startup = 1,
+        ext_cm_External = 2,
+        ext_cm_CommandLine = 3,
+        ext_cm_Solution = 4,
+        ext_cm_UISetup = 5,
+    }
+
+    public enum ext_DisconnectMode
+    {
+        ext_dm_HostShutdown = 0,
+        ext_dm_UserClosed = 1,
+        ext_dm_UISetupComplete = 2,
+        ext_dm_SolutionClosed = 3,
+    }
+
+    public interface IDTExtensibility2
+    {
+        void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
+        void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
+        void OnAddInsUpdate(ref Array custom);
+        void OnStartupComplete(ref Array custom);
+        void OnBeginShutdown(ref Array custom);
+    }
+}
+
+namespace NetOffice.OfficeApi.Enums
+{
+    public enum MsoControlType
+    {
+        msoControlCustom = 0,
+        msoControlButton = 1,
+        msoControlEdit = 2,
+        msoControlDropdown = 3,
+        msoControlComboBox = 4,
+        msoControlButtonDropdown = 5,
+        msoControlSplitDropdown = 6,
+        msoControlOCXDropdown = 7,
+        msoControlGenericDropdown = 8,
+        msoControlGraphicDropdown = 9,
+        msoControlPopup = 10,
+    }
+
+    public enum MsoButtonStyle
+    {
+        msoButtonAutomatic = 0,
+        msoButtonIcon = 1,
+        msoButtonCaption = 2,
+        msoButtonIconAndCaption = 3,
+        msoButtonIconAndWrapCaption = 7,
+        msoButtonIconAndCaptionBelow = 11,
+        msoButtonWrapCaption = 14,
+        msoButtonIconAndWrapCaptionBelow = 15,
+    }
+}
+
+namespace NetOffice.OfficeApi
+{
+    using NetOffice.OfficeApi.Enums;
+
+    public interface IRibbonExtensibility
+    {
+        string GetCustomUI(string RibbonID);
+    }
+
+    public interface IRibbonUI
+    {
+        void Invalidate();
+        void InvalidateControl(string ControlID);
+        void InvalidateControlMso(string ControlID);
+        void ActivateTab(string ControlID);
+    }
+
+    public interface IRibbonControl
+    {
+        string Id { get; }
+        object Context { get; }
+        string Tag { get; }
+    }
+
+    public delegate void CommandBarButton_ClickEventHandler(CommandBarButton Ctrl, ref bool CancelDefault);
+
+    /// <summary>The command bars of an Explorer. Only the menu bar exists here.</summary>
+    public class CommandBars : COMObject, IEnumerable<CommandBar>
+    {
+        readonly CommandBar m_menuBar = new CommandBar("Menu Bar");
+
+        public CommandBar ActiveMenuBar { get { return m_menuBar; } }
+        public int Count { get { return 1; } }
+
+        public CommandBar this[object index]
+        {
+            get
+            {
+                if (index is int && (int)index == 1) return m_menuBar;
+                if (index is string && string.Equals((string)index, m_menuBar.Name, StringComparison.OrdinalIgnoreCase)) return m_menuBar;
+                throw new ArgumentException("no command bar " + index);
+            }
+        }
+
+        public IEnumerator<CommandBar> GetEnumerator() { yield return m_menuBar; }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    /// <summary>
+    /// A command bar. <see cref="Changed"/> is raised (on the thread that made the change) whenever
+    /// a control anywhere below it is added, deleted or changes a property, so a host can repaint.
+    /// </summary>
+    public class CommandBar : COMObject
+    {
+        internal readonly object SyncRoot = new object();
+        int m_nextId = 1;
+
+        public CommandBar(string name)
+        {
+            Name = name;
+            Controls = new CommandBarControls(this, this);
+        }
+
+        public string Name { get; private set; }
+        public bool Visible { get { return true; } }
+        public CommandBarControls Controls { get; private set; }
+
+        /// <summary>Raised after any change below this bar, from the thread that made it.</summary>
+        public event EventHandler Changed;
+
+        internal int NextId() { lock (SyncRoot) return m_nextId++; }
+
+        internal void RaiseChanged()
+        {
+            var handler = Changed;
+            if (handler != null) handler(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The first control (searching the whole tree, depth first) that matches every given
+        /// criterion: type, numeric id and tag; a null criterion matches anything. Null if none.
+        /// </summary>
+        public CommandBarControl FindControl(object Type = null, object Id = null, object Tag = null, object Visible = null, object Recursive = null)
+        {
+            foreach (var control in Controls.AllDescendants())
+            {
+                if (Type != null && control.Type != (MsoControlType)Convert.ToInt32(Type)) continue;
+                if (Id != null && control.Id != Convert.ToInt32(Id)) continue;
+                if (Tag != null && !string.Equals(control.Tag, Convert.ToString(Tag), StringComparison.Ordinal)) continue;
+                if (Visible != null && Convert.ToBoolean(Visible) && !control.Visible) continue;
+                return control;
+            }
+            return null;
+        }
+    }
+
+    public class CommandBarControls : COMObject, IEnumerable<CommandBarControl>
+    {
+        readonly CommandBar m_bar;
+        readonly object m_parent;
+        readonly List<CommandBarControl> m_list = new List<CommandBarControl>();
+
+        internal CommandBarControls(CommandBar bar, object parent)
+        {
+            m_bar = bar;
+            m_parent = parent;
+        }
+
+        public int Count { get { lock (m_bar.SyncRoot) return m_list.Count; } }
+
+        /// <summary>1-based, as in Office.</summary>
+        public CommandBarControl this[int index] { get { lock (m_bar.SyncRoot) return m_list[index - 1]; } }
+
+        /// <summary>Adds a CommandBarPopup (msoControlPopup) or a CommandBarButton (any other type).</summary>
+        public CommandBarControl Add(MsoControlType Type = MsoControlType.msoControlButton, object Id = null, object Parameter = null, object Before = null, object Temporary = null)
+        {
+            CommandBarControl control;
+            if (Type == MsoControlType.msoControlPopup)
+                control = new CommandBarPopup(m_bar, this, m_parent);
+            else
+                control = new CommandBarButton(m_bar, this, m_parent, Type);
+            if (Parameter != null) control.Parameter = Convert.ToString(Parameter);
+            lock (m_bar.SyncRoot)
+            {
+                int before = Before == null ? 0 : Convert.ToInt32(Before);
+                if (before >= 1 && before <= m_list.Count) m_list.Insert(before - 1, control);
+                else m_list.Add(control);
+            }
+            m_bar.RaiseChanged();
+            return control;
+        }
+
+        internal void Remove(CommandBarControl control)
+        {
+            lock (m_bar.SyncRoot) m_list.Remove(control);
+        }
+
+        /// <summary>A snapshot of the controls, safe to walk while another thread changes them.</summary>
+        public IEnumerator<CommandBarControl> GetEnumerator()
+        {
+            List<CommandBarControl> copy;
+            lock (m_bar.SyncRoot) copy = new List<CommandBarControl>(m_list);
+            return copy.GetEnumerator();
+        }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+        internal IEnumerable<CommandBarControl> AllDescendants()
+        {
+            foreach (var control in this)
+            {
+                yield return control;
+                var popup = control as CommandBarPopup;
+                if (popup != null)
+                    foreach (var inner in popup.Controls.AllDescendants()) yield return inner;
+            }
+        }
+    }
+
+    public class CommandBarControl : COMObject
+    {
+        readonly CommandBar m_bar;
+        readonly CommandBarControls m_owner;
+        string m_caption = "", m_tag = "", m_tooltip = "", m_parameter = "";
+        bool m_visible = true, m_enabled = true, m_beginGroup;
+
+        internal CommandBarControl(CommandBar bar, CommandBarControls owner, object parent, MsoControlType type)
+        {
+            m_bar = bar;
+            m_owner = owner;
+            Parent = parent;
+            Type = type;
+            Id = bar.NextId();
+        }
+
+        public int Id { get; private set; }
+        public MsoControlType Type { get; private set; }
+        public object Parent { get; private set; }
+        public bool IsDeleted { get; private set; }
+
+        public string Caption { get { return m_caption; } set { Set(ref m_caption, value ?? ""); } }
+        public string Tag { get { return m_tag; } set { Set(ref m_tag, value ?? ""); } }
+        public string TooltipText { get { return m_tooltip; } set { Set(ref m_tooltip, value ?? ""); } }
+        public string Parameter { get { return m_parameter; } set { Set(ref m_parameter, value ?? ""); } }
+        public bool Visible { get { return m_visible; } set { Set(ref m_visible, value); } }
+        public bool Enabled { get { return m_enabled; } set { Set(ref m_enabled, value); } }
+        public bool BeginGroup { get { return m_beginGroup; } set { Set(ref m_beginGroup, value); } }
+
+        protected void Set<T>(ref T field, T value)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value)) return;
+            field = value;
+            m_bar.RaiseChanged();
+        }
+
+        /// <summary>Removes the control (and, for a popup, everything in it) from its bar.</summary>
+        public void Delete(object Temporary = null)
+        {
+            if (IsDeleted) return;
+            IsDeleted = true;
+            m_owner.Remove(this);
+            m_bar.RaiseChanged();
+        }
+    }
+
+    public class CommandBarPopup : CommandBarControl
+    {
+        internal CommandBarPopup(CommandBar bar, CommandBarControls owner, object parent)
+            : base(bar, owner, parent, MsoControlType.msoControlPopup)
+        {
+            Controls = new CommandBarControls(bar, this);
+        }
+
+        public CommandBarControls Controls { get; private set; }
+    }
+
+    public class CommandBarButton : CommandBarControl
+    {
+        MsoButtonStyle m_style = MsoButtonStyle.msoButtonAutomatic;
+
+        internal CommandBarButton(CommandBar bar, CommandBarControls owner, object parent, MsoControlType type)
+            : base(bar, owner, parent, type)
+        {
+        }
+
+        public MsoButtonStyle Style { get { return m_style; } set { Set(ref m_style, value); } }
+        public int FaceId { get; set; }
+
+        public event CommandBarButton_ClickEventHandler ClickEvent;
+
+        /// <summary>What a click does: raises ClickEvent on the calling thread.</summary>
+        public void Execute()
+        {
+            var handler = ClickEvent;
+            bool cancelDefault = false;
+            if (handler != null) handler(this, ref cancelDefault);
+        }
+    }
+}

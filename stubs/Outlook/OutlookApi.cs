@@ -1,0 +1,972 @@
+// Stand-in for Outlook's object model as NetOffice wraps it (NetOffice.OutlookApi and its Enums):
+// part of the stand-in Outlook (stubs/Outlook). Plain objects over a mailbox loaded from a JSON file
+// (OutlookStandIn.Mailbox); only the members the Zalnenia add-in calls and the host needs.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using NetOffice.OutlookApi.Enums;
+using OutlookStandIn;
+
+namespace NetOffice.OutlookApi.Enums
+{
+    public enum OlDefaultFolders
+    {
+        olFolderDeletedItems = 3,
+        olFolderOutbox = 4,
+        olFolderSentMail = 5,
+        olFolderInbox = 6,
+        olFolderCalendar = 9,
+        olFolderContacts = 10,
+        olFolderJournal = 11,
+        olFolderNotes = 12,
+        olFolderTasks = 13,
+        olFolderDrafts = 16,
+    }
+
+    public enum OlItemType
+    {
+        olMailItem = 0,
+        olAppointmentItem = 1,
+        olContactItem = 2,
+        olTaskItem = 3,
+        olJournalItem = 4,
+        olNoteItem = 5,
+        olPostItem = 6,
+        olDistributionListItem = 7,
+    }
+
+    public enum OlMeetingStatus
+    {
+        olNonMeeting = 0,
+        olMeeting = 1,
+        olMeetingReceived = 3,
+        olMeetingCanceled = 5,
+        olMeetingReceivedAndCanceled = 7,
+    }
+
+    public enum OlBusyStatus
+    {
+        olFree = 0,
+        olTentative = 1,
+        olBusy = 2,
+        olOutOfOffice = 3,
+        olWorkingElsewhere = 4,
+    }
+
+    public enum OlMailRecipientType
+    {
+        olOriginator = 0,
+        olTo = 1,
+        olCC = 2,
+        olBCC = 3,
+    }
+}
+
+namespace NetOffice.OutlookApi
+{
+    using NetOffice.OfficeApi;
+
+    public class _Application : COMObject
+    {
+        readonly _NameSpace m_session;
+        readonly Explorer m_explorer;
+
+        internal _Application(Mailbox mailbox)
+        {
+            if (mailbox == null) throw new ArgumentNullException("mailbox");
+            Mailbox = mailbox;
+            m_session = new NameSpace(this, mailbox);
+            m_explorer = new Explorer(this);
+        }
+
+        /// <summary>The loaded mailbox file behind this Outlook (stand-in only).</summary>
+        public Mailbox Mailbox { get; private set; }
+        public string Name { get { return "Outlook"; } }
+        public string Version { get { return Mailbox.Version; } }
+        public _NameSpace Session { get { return m_session; } }
+
+        /// <summary>Only "MAPI" exists, as in Outlook.</summary>
+        public _NameSpace GetNamespace(string Type)
+        {
+            if (!string.Equals(Type, "MAPI", StringComparison.OrdinalIgnoreCase))
+                throw new System.Runtime.InteropServices.COMException("Unknown namespace " + Type, unchecked((int)0x80070057));
+            return m_session;
+        }
+
+        public Explorer ActiveExplorer() { return m_explorer; }
+    }
+
+    /// <summary>Outlook. Make one from a mailbox file with <see cref="Load"/>.</summary>
+    public class Application : _Application
+    {
+        public Application(Mailbox mailbox) : base(mailbox) { }
+
+        /// <summary>Loads the mailbox JSON file at path; Save on items writes back to it.</summary>
+        public static Application Load(string path) { return new Application(Mailbox.Load(path)); }
+    }
+
+    public class Explorer : COMObject
+    {
+        readonly CommandBars m_commandBars = new CommandBars();
+
+        internal Explorer(_Application application) { Application = application; }
+
+        public _Application Application { get; private set; }
+        public CommandBars CommandBars { get { return m_commandBars; } }
+        public string Caption { get { return "Outlook (stand-in) - " + Application.Session.CurrentProfileName; } }
+        public MAPIFolder CurrentFolder { get { return Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar); } }
+    }
+
+    public class _NameSpace : COMObject
+    {
+        internal readonly Mailbox MailboxObject;
+
+        internal _NameSpace(_Application application, Mailbox mailbox)
+        {
+            Application = application;
+            MailboxObject = mailbox;
+        }
+
+        public _Application Application { get; private set; }
+        public string Type { get { return "MAPI"; } }
+        public string CurrentProfileName { get { return MailboxObject.ProfileName; } }
+
+        public Recipient CurrentUser
+        {
+            get
+            {
+                var me = MailboxObject.Data.CurrentUser ?? new PersonData { Name = MailboxObject.ProfileName };
+                return new Recipient(this, me.Name, me.Address);
+            }
+        }
+
+        public void Logon(object Profile = null, object Password = null, object ShowDialog = null, object NewSession = null) { }
+        public void Logoff() { }
+
+        /// <summary>The stores' root folders.</summary>
+        public _Folders Folders { get { return new _Folders(this, MailboxObject.StoreRoots, this); } }
+
+        public Stores Stores { get { return new Stores(this); } }
+
+        public Store DefaultStore { get { return new Store(this, MailboxObject.DefaultStoreRoot); } }
+
+        public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType)
+        {
+            return Store.DefaultFolderOf(this, MailboxObject.DefaultStoreRoot, FolderType);
+        }
+
+        /// <summary>Any folder of the file (shared ones too); an unknown id throws COMException.</summary>
+        public MAPIFolder GetFolderFromID(string EntryIDFolder, object EntryIDStore = null)
+        {
+            var node = MailboxObject.FindFolder(EntryIDFolder);
+            if (node == null) throw OutlookErrors.NotFound("The operation failed. An object could not be found. (EntryID " + EntryIDFolder + ")");
+            return new MAPIFolder(this, node);
+        }
+
+        /// <summary>An appointment or contact by its EntryID; an unknown id throws COMException.</summary>
+        public object GetItemFromID(string EntryIDItem, object EntryIDStore = null)
+        {
+            foreach (var folder in MailboxObject.AllFolders(true))
+            {
+                var a = (folder.Data.Appointments ?? new List<AppointmentData>()).FirstOrDefault(x => x.EntryId == EntryIDItem);
+                if (a != null) return new AppointmentItem(this, folder, a, null, DateTime.MinValue);
+                var c = (folder.Data.Contacts ?? new List<ContactData>()).FirstOrDefault(x => x.EntryId == EntryIDItem);
+                if (c != null) return new ContactItem(this, folder, c);
+            }
+            throw OutlookErrors.NotFound("The operation failed. An object could not be found. (EntryID " + EntryIDItem + ")");
+        }
+
+        public Recipient CreateRecipient(string RecipientName)
+        {
+            return new Recipient(this, RecipientName, null);
+        }
+
+        /// <summary>
+        /// The default calendar or contacts folder of a person of the file's "shared" section, found by
+        /// the recipient's name or address; anyone else (or a folder they do not share) throws COMException.
+        /// </summary>
+        public MAPIFolder GetSharedDefaultFolder(Recipient Recipient, OlDefaultFolders FolderType)
+        {
+            FolderNode root = null;
+            var shared = Recipient == null ? null
+                : (MailboxObject.FindShared(Recipient.Name, out root) ?? MailboxObject.FindShared(Recipient.Address, out root));
+            if (shared == null)
+                throw OutlookErrors.NotFound("Outlook does not recognize one or more names. (" + (Recipient == null ? "" : Recipient.Name) + ")");
+            var node = Mailbox.DefaultFolder(root, Store.TypeOf(FolderType));
+            if (node == null)
+                throw OutlookErrors.NotFound("Cannot open the shared folder " + FolderType + " of " + shared.Name + ".");
+            return new MAPIFolder(this, node);
+        }
+    }
+
+    public class NameSpace : _NameSpace
+    {
+        internal NameSpace(_Application application, Mailbox mailbox) : base(application, mailbox) { }
+    }
+
+    public class Stores : COMObject, IEnumerable<Store>
+    {
+        readonly _NameSpace m_session;
+        internal Stores(_NameSpace session) { m_session = session; }
+
+        public int Count { get { return m_session.MailboxObject.StoreRoots.Count; } }
+        public Store this[object Index]
+        {
+            get
+            {
+                var roots = m_session.MailboxObject.StoreRoots;
+                if (Index is int) return new Store(m_session, roots[(int)Index - 1]);
+                var root = roots.FirstOrDefault(r => Mailbox.Same(r.Name, Convert.ToString(Index)));
+                if (root == null) throw OutlookErrors.NotFound("No store " + Index);
+                return new Store(m_session, root);
+            }
+        }
+
+        public IEnumerator<Store> GetEnumerator()
+        {
+            return m_session.MailboxObject.StoreRoots.Select(r => new Store(m_session, r)).ToList().GetEnumerator();
+        }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class _Store : COMObject
+    {
+        internal readonly _NameSpace SessionObject;
+        internal readonly FolderNode Root;
+
+        internal _Store(_NameSpace session, FolderNode root)
+        {
+            SessionObject = session;
+            Root = root;
+        }
+
+        public _NameSpace Session { get { return SessionObject; } }
+        public string DisplayName { get { return Root.Name; } }
+        public string StoreID { get { return Root.Data.EntryId; } }
+        public string FilePath { get { return SessionObject.MailboxObject.Path; } }
+        public MAPIFolder GetRootFolder() { return new MAPIFolder(SessionObject, Root); }
+
+        public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType) { return DefaultFolderOf(SessionObject, Root, FolderType); }
+
+        internal static MAPIFolder DefaultFolderOf(_NameSpace session, FolderNode root, OlDefaultFolders type)
+        {
+            var node = Mailbox.DefaultFolder(root, TypeOf(type));
+            if (node == null) throw OutlookErrors.NotFound("The store " + root.Name + " has no default folder " + type + ".");
+            return new MAPIFolder(session, node);
+        }
+
+        internal static string TypeOf(OlDefaultFolders type)
+        {
+            switch (type)
+            {
+                case OlDefaultFolders.olFolderCalendar: return "calendar";
+                case OlDefaultFolders.olFolderContacts: return "contacts";
+                case OlDefaultFolders.olFolderTasks: return "tasks";
+                case OlDefaultFolders.olFolderNotes: return "notes";
+                case OlDefaultFolders.olFolderJournal: return "journal";
+                default: return "mail";
+            }
+        }
+    }
+
+    public class Store : _Store
+    {
+        internal Store(_NameSpace session, FolderNode root) : base(session, root) { }
+    }
+
+    public class MAPIFolder : COMObject
+    {
+        readonly _NameSpace m_session;
+        internal readonly FolderNode Node;
+
+        internal MAPIFolder(_NameSpace session, FolderNode node)
+        {
+            m_session = session;
+            Node = node;
+        }
+
+        public _Application Application { get { return m_session.Application; } }
+        public _NameSpace Session { get { return m_session; } }
+        public string EntryID { get { return Node.Data.EntryId; } }
+        public string StoreID { get { return Node.Root.Data.EntryId; } }
+        public string Name { get { return Node.Name; } }
+        public string Description { get { return ""; } }
+        /// <summary>\\Store\Folder\Subfolder</summary>
+        public string FolderPath { get { return Node.Path; } }
+        public Store Store { get { return new Store(m_session, Node.Root); } }
+
+        /// <summary>The parent folder; for a store's root folder the NameSpace, as in Outlook.</summary>
+        public object Parent
+        {
+            get
+            {
+                if (Node.Parent == null) return m_session;
+                return new MAPIFolder(m_session, Node.Parent);
+            }
+        }
+
+        public OlItemType DefaultItemType
+        {
+            get
+            {
+                switch (Node.Type)
+                {
+                    case "calendar": return OlItemType.olAppointmentItem;
+                    case "contacts": return OlItemType.olContactItem;
+                    case "tasks": return OlItemType.olTaskItem;
+                    case "notes": return OlItemType.olNoteItem;
+                    case "journal": return OlItemType.olJournalItem;
+                    default: return OlItemType.olMailItem;
+                }
+            }
+        }
+
+        public _Folders Folders { get { return new _Folders(m_session, Node.Children, this); } }
+        public _Items Items { get { return new _Items(m_session, Node, this); } }
+
+        public override string ToString() { return FolderPath; }
+    }
+
+    public class _Folders : COMObject, IEnumerable<MAPIFolder>
+    {
+        readonly _NameSpace m_session;
+        readonly List<FolderNode> m_nodes;
+
+        internal _Folders(_NameSpace session, IEnumerable<FolderNode> nodes, object parent)
+        {
+            m_session = session;
+            m_nodes = nodes.ToList();
+            Parent = parent;
+        }
+
+        public object Parent { get; private set; }
+        public int Count { get { return m_nodes.Count; } }
+
+        /// <summary>1-based index or a folder name.</summary>
+        public MAPIFolder this[object Index]
+        {
+            get
+            {
+                if (Index is int) return new MAPIFolder(m_session, m_nodes[(int)Index - 1]);
+                var node = m_nodes.FirstOrDefault(n => Mailbox.Same(n.Name, Convert.ToString(Index)));
+                if (node == null) throw OutlookErrors.NotFound("The folder " + Index + " was not found.");
+                return new MAPIFolder(m_session, node);
+            }
+        }
+
+        public IEnumerator<MAPIFolder> GetEnumerator()
+        {
+            return m_nodes.Select(n => new MAPIFolder(m_session, n)).ToList().GetEnumerator();
+        }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    /// <summary>
+    /// A folder's items. Sort and IncludeRecurrences shape the view that Find/FindNext, GetFirst/GetNext
+    /// and enumeration walk; with IncludeRecurrences a recurring appointment is one item per occurrence.
+    /// </summary>
+    public class _Items : COMObject, IEnumerable
+    {
+        readonly _NameSpace m_session;
+        readonly FolderNode m_folder;
+        readonly Func<object, bool> m_restriction;
+        string m_sort;
+        bool m_descending;
+        List<object> m_found;
+        int m_foundPos;
+        List<object> m_walk;
+        int m_walkPos;
+
+        internal _Items(_NameSpace session, FolderNode folder, object parent, Func<object, bool> restriction = null)
+        {
+            m_session = session;
+            m_folder = folder;
+            m_restriction = restriction;
+            Parent = parent;
+        }
+
+        public object Parent { get; private set; }
+        public _NameSpace Session { get { return m_session; } }
+        public bool IncludeRecurrences { get; set; }
+
+        public int Count { get { return View().Count; } }
+
+        /// <summary>1-based, in the current view.</summary>
+        public object this[object Index] { get { return View()[Convert.ToInt32(Index) - 1]; } }
+
+        /// <summary>Property like "[Start]" or "[FullName]".</summary>
+        public void Sort(string Property, object Descending = null)
+        {
+            // Check the property now, as Outlook does.
+            if (string.IsNullOrWhiteSpace(Property)) throw OutlookErrors.BadFilter("Sort needs a property.");
+            m_sort = Property;
+            m_descending = Descending != null && Convert.ToBoolean(Descending);
+        }
+
+        public object Find(string Filter)
+        {
+            var test = Restriction.Parse(Filter);
+            m_found = View().Where(test).ToList();
+            m_foundPos = 0;
+            return FindNext();
+        }
+
+        public object FindNext()
+        {
+            if (m_found == null || m_foundPos >= m_found.Count) return null;
+            return m_found[m_foundPos++];
+        }
+
+        public _Items Restrict(string Filter)
+        {
+            var test = Restriction.Parse(Filter);
+            var outer = m_restriction;
+            var items = new _Items(m_session, m_folder, Parent, outer == null ? test : (o => outer(o) && test(o)));
+            items.IncludeRecurrences = IncludeRecurrences;
+            items.m_sort = m_sort;
+            items.m_descending = m_descending;
+            return items;
+        }
+
+        public object GetFirst()
+        {
+            m_walk = View();
+            m_walkPos = 0;
+            return GetNext();
+        }
+
+        public object GetNext()
+        {
+            if (m_walk == null || m_walkPos >= m_walk.Count) return null;
+            return m_walk[m_walkPos++];
+        }
+
+        public IEnumerator GetEnumerator() { return View().GetEnumerator(); }
+
+        List<object> View()
+        {
+            var list = new List<object>();
+            lock (m_folder.Mailbox.SyncRoot)
+            {
+                foreach (var a in m_folder.Data.Appointments ?? new List<AppointmentData>())
+                {
+                    if (IncludeRecurrences && a.Recurrence != null)
+                    {
+                        foreach (var occurrence in Recurrences.Occurrences(a))
+                            list.Add(new AppointmentItem(m_session, m_folder, a, occurrence.Key, occurrence.Value));
+                    }
+                    else list.Add(new AppointmentItem(m_session, m_folder, a, null, DateTime.MinValue));
+                }
+                foreach (var c in m_folder.Data.Contacts ?? new List<ContactData>())
+                    list.Add(new ContactItem(m_session, m_folder, c));
+            }
+            if (m_restriction != null) list = list.Where(m_restriction).ToList();
+            if (m_sort != null)
+            {
+                var order = Restriction.SortOrder(m_sort);
+                // a stable sort: OrderBy keeps the file order among equals
+                list = (m_descending ? list.OrderByDescending(x => x, Comparer<object>.Create(order)) : list.OrderBy(x => x, Comparer<object>.Create(order))).ToList();
+            }
+            return list;
+        }
+    }
+
+    public class TimeZone : COMObject
+    {
+        internal TimeZone(string name) { Name = name; }
+        public string Name { get; private set; }
+        public string ID { get { return Name; } }
+        public override string ToString() { return Name; }
+    }
+
+    public class _AppointmentItem : COMObject
+    {
+        internal readonly _NameSpace SessionObject;
+        internal readonly FolderNode Folder;
+        internal readonly AppointmentData Data;
+        readonly int? m_occurrence;
+        readonly DateTime m_occurrenceStart;
+        string m_subject, m_body, m_location;
+
+        internal _AppointmentItem(_NameSpace session, FolderNode folder, AppointmentData data, int? occurrence, DateTime occurrenceStart)
+        {
+            SessionObject = session;
+            Folder = folder;
+            Data = data;
+            m_occurrence = occurrence;
+            m_occurrenceStart = occurrenceStart;
+        }
+
+        OccurrenceData Override
+        {
+            get
+            {
+                OccurrenceData o = null;
+                if (m_occurrence != null && Data.Recurrence != null && Data.Recurrence.Exceptions != null)
+                    Data.Recurrence.Exceptions.TryGetValue(m_occurrence.Value.ToString(), out o);
+                return o;
+            }
+        }
+
+        public _Application Application { get { return SessionObject.Application; } }
+        public _NameSpace Session { get { return SessionObject; } }
+        public object Parent { get { return new MAPIFolder(SessionObject, Folder); } }
+
+        public string EntryID { get { return Data.EntryId; } }
+
+        public string Subject
+        {
+            get { var e = Override; return m_subject ?? (e != null && e.Subject != null ? e.Subject : Data.Subject) ?? ""; }
+            set { m_subject = value ?? ""; }
+        }
+
+        public string Body
+        {
+            get { var e = Override; return m_body ?? (e != null && e.Body != null ? e.Body : Data.Body) ?? ""; }
+            set { m_body = value ?? ""; }
+        }
+
+        public string Location
+        {
+            get { var e = Override; return m_location ?? (e != null && e.Location != null ? e.Location : Data.Location) ?? ""; }
+            set { m_location = value ?? ""; }
+        }
+
+        internal DateTime SeriesStart { get { return Mailbox.ParseDate(Data.Start, DateTime.Today); } }
+
+        public DateTime Start { get { return m_occurrence != null ? m_occurrenceStart : SeriesStart; } }
+
+        public DateTime End
+        {
+            get
+            {
+                var seriesStart = SeriesStart;
+                var duration = Mailbox.ParseDate(Data.End, seriesStart.AddMinutes(30)) - seriesStart;
+                return Start + duration;
+            }
+        }
+
+        public int Duration { get { return (int)(End - Start).TotalMinutes; } }
+        public DateTime StartUTC { get { return Start.ToUniversalTime(); } }
+        public DateTime EndUTC { get { return End.ToUniversalTime(); } }
+
+        public TimeZone StartTimeZone
+        {
+            get { return new TimeZone(string.IsNullOrEmpty(Data.StartTimeZone) ? TimeZoneInfo.Local.DisplayName : Data.StartTimeZone); }
+        }
+
+        public TimeZone EndTimeZone { get { return StartTimeZone; } }
+
+        public DateTime CreationTime { get { return Mailbox.ParseDate(Data.CreationTime, Mailbox.DefaultCreationTime); } }
+
+        public DateTime LastModificationTime
+        {
+            get
+            {
+                var e = Override;
+                if (e != null && !string.IsNullOrEmpty(e.LastModificationTime)) return Mailbox.ParseDate(e.LastModificationTime, CreationTime);
+                return Mailbox.ParseDate(Data.LastModificationTime, CreationTime);
+            }
+        }
+
+        public OlMeetingStatus MeetingStatus { get { return ParseEnum(Data.MeetingStatus, OlMeetingStatus.olNonMeeting); } }
+        public OlBusyStatus BusyStatus { get { return ParseEnum(Data.BusyStatus, OlBusyStatus.olBusy); } }
+        public string Categories { get { return Data.Categories ?? ""; } }
+        public bool IsRecurring { get { return Data.Recurrence != null; } }
+        public bool AllDayEvent { get { return false; } }
+        public string Organizer { get { return Data.Organizer == null ? "" : (Data.Organizer.Name ?? Data.Organizer.Address ?? ""); } }
+
+        /// <summary>The recipients' names joined with "; ".</summary>
+        public string RequiredAttendees
+        {
+            get { return string.Join("; ", (Data.Recipients ?? new List<PersonData>()).Select(r => r.Name ?? r.Address ?? "")); }
+        }
+
+        public string OptionalAttendees { get { return ""; } }
+
+        public Recipients Recipients
+        {
+            get { return new Recipients((Data.Recipients ?? new List<PersonData>()).Select(r => new Recipient(SessionObject, r.Name, r.Address)).ToList()); }
+        }
+
+        public Links Links
+        {
+            get { return new Links((Data.Links ?? new List<string>()).Select(id => new Link(SessionObject, id)).ToList()); }
+        }
+
+        /// <summary>The organizer's address entry, or null when the file names none.</summary>
+        public AddressEntry GetOrganizer()
+        {
+            if (Data.Organizer == null) return null;
+            return AddressEntry.Resolve(SessionObject, Data.Organizer.Name, Data.Organizer.Address);
+        }
+
+        /// <summary>
+        /// Keeps what was set and writes the whole mailbox file; LastModificationTime becomes now.
+        /// On an occurrence the change is kept for that occurrence only (an exception of the series).
+        /// </summary>
+        public void Save()
+        {
+            var mailbox = Folder.Mailbox;
+            lock (mailbox.SyncRoot)
+            {
+                var now = Mailbox.FormatDate(DateTime.Now);
+                if (m_occurrence != null)
+                {
+                    if (Data.Recurrence.Exceptions == null) Data.Recurrence.Exceptions = new SortedDictionary<string, OccurrenceData>(StringComparer.Ordinal);
+                    var e = Override;
+                    if (e == null) Data.Recurrence.Exceptions[m_occurrence.Value.ToString()] = e = new OccurrenceData();
+                    if (m_subject != null) e.Subject = m_subject;
+                    if (m_body != null) e.Body = m_body;
+                    if (m_location != null) e.Location = m_location;
+                    e.LastModificationTime = now;
+                }
+                else
+                {
+                    if (m_subject != null) Data.Subject = m_subject;
+                    if (m_body != null) Data.Body = m_body;
+                    if (m_location != null) Data.Location = m_location;
+                    Data.LastModificationTime = now;
+                }
+                m_subject = m_body = m_location = null;
+                mailbox.Save();
+            }
+        }
+
+        internal static T ParseEnum<T>(string text, T fallback) where T : struct
+        {
+            if (string.IsNullOrWhiteSpace(text)) return fallback;
+            T value;
+            var t = text.Trim();
+            if (Enum.TryParse(t, true, out value) || Enum.TryParse("ol" + t, true, out value)) return value;
+            return fallback;
+        }
+
+        public override string ToString() { return Subject + " @ " + Start; }
+    }
+
+    public class AppointmentItem : _AppointmentItem
+    {
+        internal AppointmentItem(_NameSpace session, FolderNode folder, AppointmentData data, int? occurrence, DateTime occurrenceStart)
+            : base(session, folder, data, occurrence, occurrenceStart) { }
+    }
+
+    public class _ContactItem : COMObject
+    {
+        internal readonly _NameSpace SessionObject;
+        internal readonly FolderNode Folder;
+        internal readonly ContactData Data;
+
+        internal _ContactItem(_NameSpace session, FolderNode folder, ContactData data)
+        {
+            SessionObject = session;
+            Folder = folder;
+            Data = data;
+        }
+
+        public _Application Application { get { return SessionObject.Application; } }
+        public _NameSpace Session { get { return SessionObject; } }
+        public object Parent { get { return new MAPIFolder(SessionObject, Folder); } }
+
+        public string EntryID { get { return Data.EntryId; } }
+
+        public string FullName
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(Data.FullName)) return Data.FullName;
+                return string.Join(" ", new[] { Data.FirstName, Data.LastName }.Where(s => !string.IsNullOrEmpty(s)));
+            }
+        }
+
+        public string FirstName { get { return Data.FirstName ?? ""; } }
+        public string LastName { get { return Data.LastName ?? ""; } }
+        public string CompanyName { get { return Data.CompanyName ?? ""; } }
+        public string Body { get { return Data.Body ?? ""; } }
+        public string Email1Address { get { return Data.Email1Address ?? ""; } }
+        public string Email1AddressType { get { return AddressType(Data.Email1Address, Data.Email1AddressType); } }
+        public string Email2Address { get { return Data.Email2Address ?? ""; } }
+        public string Email2AddressType { get { return AddressType(Data.Email2Address, Data.Email2AddressType); } }
+        public string Email3Address { get { return Data.Email3Address ?? ""; } }
+        public string Email3AddressType { get { return AddressType(Data.Email3Address, Data.Email3AddressType); } }
+        public string MobileTelephoneNumber { get { return Data.MobileTelephoneNumber ?? ""; } }
+        public string HomeTelephoneNumber { get { return Data.HomeTelephoneNumber ?? ""; } }
+        public string BusinessTelephoneNumber { get { return Data.BusinessTelephoneNumber ?? ""; } }
+        public string HomeAddressPostalCode { get { return Data.HomeAddressPostalCode ?? ""; } }
+        public string BusinessAddressPostalCode { get { return Data.BusinessAddressPostalCode ?? ""; } }
+        public string OtherAddressPostalCode { get { return Data.OtherAddressPostalCode ?? ""; } }
+        public DateTime CreationTime { get { return Mailbox.ParseDate(Data.CreationTime, Mailbox.DefaultCreationTime); } }
+        public DateTime LastModificationTime { get { return Mailbox.ParseDate(Data.LastModificationTime, CreationTime); } }
+
+        static string AddressType(string address, string type)
+        {
+            if (!string.IsNullOrEmpty(type)) return type;
+            if (string.IsNullOrEmpty(address)) return "";
+            return address.IndexOf('/') >= 0 ? "EX" : "SMTP";
+        }
+
+        internal bool HasAddress(string address)
+        {
+            return Mailbox.Same(Data.Email1Address, address) || Mailbox.Same(Data.Email2Address, address) || Mailbox.Same(Data.Email3Address, address);
+        }
+
+        /// <summary>Writes the whole mailbox file; LastModificationTime becomes now.</summary>
+        public void Save()
+        {
+            var mailbox = Folder.Mailbox;
+            lock (mailbox.SyncRoot)
+            {
+                Data.LastModificationTime = Mailbox.FormatDate(DateTime.Now);
+                mailbox.Save();
+            }
+        }
+
+        public override string ToString() { return FullName; }
+    }
+
+    public class ContactItem : _ContactItem
+    {
+        internal ContactItem(_NameSpace session, FolderNode folder, ContactData data) : base(session, folder, data) { }
+    }
+
+    public class Recipients : COMObject, IEnumerable<Recipient>
+    {
+        readonly List<Recipient> m_list;
+        internal Recipients(List<Recipient> list) { m_list = list; }
+
+        public int Count { get { return m_list.Count; } }
+        /// <summary>1-based.</summary>
+        public Recipient this[object Index] { get { return m_list[Convert.ToInt32(Index) - 1]; } }
+        public bool ResolveAll() { return m_list.All(r => r.Resolve()); }
+        public IEnumerator<Recipient> GetEnumerator() { return m_list.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class Recipient : COMObject
+    {
+        readonly _NameSpace m_session;
+        readonly string m_name, m_address;
+        AddressEntry m_entry;
+        bool m_looked;
+
+        internal Recipient(_NameSpace session, string name, string address)
+        {
+            m_session = session;
+            m_name = name;
+            m_address = address;
+        }
+
+        public _NameSpace Session { get { return m_session; } }
+        public string Name { get { return m_name ?? m_address ?? ""; } }
+        public int Type { get { return (int)OlMailRecipientType.olTo; } }
+
+        public string Address
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(m_address)) return m_address;
+                var entry = AddressEntry;
+                return entry == null ? "" : entry.Address;
+            }
+        }
+
+        /// <summary>Null when the name resolves to nothing (no address, no contact, no directory entry, no shared mailbox).</summary>
+        public AddressEntry AddressEntry
+        {
+            get
+            {
+                if (!m_looked)
+                {
+                    m_entry = AddressEntry.Resolve(m_session, m_name, m_address);
+                    m_looked = true;
+                }
+                return m_entry;
+            }
+        }
+
+        public bool Resolved { get { return AddressEntry != null; } }
+        public bool Resolve() { return AddressEntry != null; }
+    }
+
+    public class AddressEntry : COMObject
+    {
+        internal readonly _NameSpace SessionObject;
+
+        internal AddressEntry(_NameSpace session, string id, string name, string address, string type)
+        {
+            SessionObject = session;
+            ID = id;
+            Name = name;
+            Address = address;
+            Type = type;
+        }
+
+        public _NameSpace Session { get { return SessionObject; } }
+        public string ID { get; private set; }
+        public string Name { get; private set; }
+        public string Address { get; private set; }
+        /// <summary>"SMTP" or "EX".</summary>
+        public string Type { get; private set; }
+
+        /// <summary>A contact of the user's own contact folders that has this address as one of its e-mails, else null.</summary>
+        public virtual _ContactItem GetContact()
+        {
+            foreach (var pair in SessionObject.MailboxObject.AllContacts(false))
+            {
+                var contact = new ContactItem(SessionObject, pair.Key, pair.Value);
+                if (contact.HasAddress(Address)) return contact;
+            }
+            return null;
+        }
+
+        /// <summary>The directory entry when this is an Exchange user, else null.</summary>
+        public virtual ExchangeUser GetExchangeUser() { return null; }
+
+        /// <summary>
+        /// What a name/address resolves to: a directory (Exchange) user, an address as given, a
+        /// shared mailbox's owner, or a contact found by name; null when nothing.
+        /// </summary>
+        internal static AddressEntry Resolve(_NameSpace session, string name, string address)
+        {
+            var mailbox = session.MailboxObject;
+            var user = mailbox.FindDirectoryEntry(address) ?? mailbox.FindDirectoryEntry(name);
+            if (user != null) return new ExchangeUser(session, user);
+
+            if (string.IsNullOrEmpty(address))
+            {
+                FolderNode root;
+                var shared = mailbox.FindShared(name, out root);
+                if (shared != null && !string.IsNullOrEmpty(shared.Address)) address = shared.Address;
+                else if (!string.IsNullOrEmpty(name) && name.IndexOf('@') > 0) address = name.Trim();
+                else
+                {
+                    foreach (var pair in mailbox.AllContacts(false))
+                    {
+                        var c = new ContactItem(session, pair.Key, pair.Value);
+                        if (Mailbox.Same(c.FullName, name))
+                        {
+                            address = new[] { c.Email1Address, c.Email2Address, c.Email3Address }.FirstOrDefault(a => a.Length > 0);
+                            break;
+                        }
+                    }
+                }
+            }
+            if (string.IsNullOrEmpty(address)) return null;
+            var type = address.IndexOf('/') >= 0 ? "EX" : "SMTP";
+            return new AddressEntry(session, type + ":" + address.Trim().ToLowerInvariant(), string.IsNullOrEmpty(name) ? address : name, address.Trim(), type);
+        }
+    }
+
+    public class ExchangeUser : AddressEntry
+    {
+        readonly ExchangeUserData m_data;
+
+        internal ExchangeUser(_NameSpace session, ExchangeUserData data)
+            : base(session,
+                   !string.IsNullOrEmpty(data.Id) ? data.Id : "EX:" + (data.Address ?? data.PrimarySmtpAddress ?? data.Name ?? "").ToLowerInvariant(),
+                   data.Name ?? "", data.Address ?? data.PrimarySmtpAddress ?? "", "EX")
+        {
+            m_data = data;
+        }
+
+        public string PrimarySmtpAddress { get { return m_data.PrimarySmtpAddress ?? ""; } }
+        public string MobileTelephoneNumber { get { return m_data.MobileTelephoneNumber ?? ""; } }
+        public string BusinessTelephoneNumber { get { return m_data.BusinessTelephoneNumber ?? ""; } }
+        public string JobTitle { get { return m_data.JobTitle ?? ""; } }
+        public string CompanyName { get { return m_data.CompanyName ?? ""; } }
+
+        public override _ContactItem GetContact()
+        {
+            foreach (var pair in SessionObject.MailboxObject.AllContacts(false))
+            {
+                var contact = new ContactItem(SessionObject, pair.Key, pair.Value);
+                if (contact.HasAddress(Address) || contact.HasAddress(m_data.PrimarySmtpAddress)) return contact;
+            }
+            return null;
+        }
+
+        public override ExchangeUser GetExchangeUser() { return this; }
+    }
+
+    public class Links : COMObject, IEnumerable<Link>
+    {
+        readonly List<Link> m_list;
+        internal Links(List<Link> list) { m_list = list; }
+
+        public int Count { get { return m_list.Count; } }
+        /// <summary>1-based.</summary>
+        public Link this[object Index] { get { return m_list[Convert.ToInt32(Index) - 1]; } }
+        public IEnumerator<Link> GetEnumerator() { return m_list.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class Link : COMObject
+    {
+        readonly _NameSpace m_session;
+        readonly string m_entryId;
+
+        internal Link(_NameSpace session, string entryId)
+        {
+            m_session = session;
+            m_entryId = entryId;
+        }
+
+        /// <summary>The linked ContactItem (found by EntryID in any contact folder), or null.</summary>
+        public object Item
+        {
+            get
+            {
+                foreach (var pair in m_session.MailboxObject.AllContacts(true))
+                    if (string.Equals(pair.Value.EntryId, m_entryId, StringComparison.OrdinalIgnoreCase))
+                        return new ContactItem(m_session, pair.Key, pair.Value);
+                return null;
+            }
+        }
+
+        public string Name
+        {
+            get
+            {
+                var contact = Item as ContactItem;
+                return contact != null ? contact.FullName : m_entryId;
+            }
+        }
+
+        public OlItemType Type { get { return OlItemType.olContactItem; } }
+    }
+}
+
+namespace OutlookStandIn
+{
+    /// <summary>Expands a recurrence of the file into occurrences: (occurrence number, start).</summary>
+    internal static class Recurrences
+    {
+        const int MaxOccurrences = 1000;
+        static readonly TimeSpan MaxSpan = TimeSpan.FromDays(5 * 366);
+
+        public static IEnumerable<KeyValuePair<int, DateTime>> Occurrences(AppointmentData data)
+        {
+            var r = data.Recurrence;
+            var first = Mailbox.ParseDate(data.Start, DateTime.Today);
+            int interval = Math.Max(1, r.Interval ?? 1);
+            DateTime? until = string.IsNullOrWhiteSpace(r.Until) ? (DateTime?)null : Mailbox.ParseDate(r.Until, first).Date.AddDays(1);
+            int count = r.Count ?? MaxOccurrences;
+            string type = (r.Type ?? "weekly").Trim().ToLowerInvariant();
+            for (int i = 0; i < Math.Min(count, MaxOccurrences); i++)
+            {
+                DateTime start;
+                switch (type)
+                {
+                    case "daily": start = first.AddDays(i * interval); break;
+                    case "monthly": start = first.AddMonths(i * interval); break;
+                    case "yearly": start = first.AddYears(i * interval); break;
+                    default: start = first.AddDays(7 * i * interval); break;
+                }
+                if (until != null && start >= until.Value) yield break;
+                if (start - first > MaxSpan) yield break;
+                yield return new KeyValuePair<int, DateTime>(i, start);
+            }
+        }
+    }
+}
