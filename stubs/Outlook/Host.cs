@@ -113,10 +113,7 @@ namespace OutlookStandIn
         {
             var full = Path.GetFullPath(addinDllPath);
             if (!File.Exists(full)) throw new FileNotFoundException("No add-in at " + full, full);
-            // The add-in refers to this assembly (the object model); give it this very one.
-            var self = typeof(Host).Assembly;
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
-                new AssemblyName(e.Name).Name == self.GetName().Name ? self : null;
+            HandOutThisAssembly();
             var assembly = Assembly.LoadFrom(full);
             Type[] types;
             try { types = assembly.GetExportedTypes(); }
@@ -127,6 +124,17 @@ namespace OutlookStandIn
                 throw new InvalidOperationException(full + " has no public class implementing Extensibility.IDTExtensibility2");
             var chosen = candidates.FirstOrDefault(t => t.Name == "Addin" || t.Name == "Connect") ?? candidates[0];
             return Activator.CreateInstance(chosen);
+        }
+
+        static int s_resolverAdded;
+
+        /// <summary>The add-in refers to this assembly (the object model): give it this very one, wherever the DLL lies.</summary>
+        static void HandOutThisAssembly()
+        {
+            if (Interlocked.Exchange(ref s_resolverAdded, 1) == 1) return;
+            var self = typeof(Host).Assembly;
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+                new AssemblyName(e.Name).Name == self.GetName().Name ? self : null;
         }
 
         public NetOffice.OutlookApi.Application Application { get; private set; }
@@ -206,7 +214,7 @@ namespace OutlookStandIn
                     Label = Attr(button, "label") ?? "",
                     GroupId = group == null ? null : (Attr(group, "id") ?? Attr(group, "idMso")),
                     GroupLabel = group == null ? null : (Attr(group, "label") ?? Attr(group, "id")),
-                    TabLabel = tab == null ? null : (Attr(tab, "label") ?? (Attr(tab, "idMso") == "TabAddIns" ? "Add-Ins" : Attr(tab, "idMso") ?? Attr(tab, "id"))),
+                    TabLabel = tab == null ? null : (Attr(tab, "label") ?? TabName(Attr(tab, "idMso") ?? Attr(tab, "id"))),
                     OnAction = Attr(button, "onAction"),
                     GetVisible = Attr(button, "getVisible"),
                     GetEnabled = Attr(button, "getEnabled"),
@@ -217,6 +225,17 @@ namespace OutlookStandIn
             }
             var onLoad = Attr(doc.Root, "onLoad");
             if (onLoad != null) Callback(onLoad, m_ribbonUI);
+        }
+
+        static string TabName(string idMso)
+        {
+            switch (idMso)
+            {
+                case "TabMail": return "Home";
+                case "TabAddIns": return "Add-Ins";
+                case "TabCalendar": return "Home";
+                default: return idMso;
+            }
         }
 
         static string Attr(XElement e, string name)
@@ -375,9 +394,22 @@ namespace OutlookStandIn
 
         public Thread Thread { get { return m_thread; } }
 
-        public void Invoke(Action action) { m_marshal.Invoke(action); }
+        /// <summary>Runs action on the UI thread and waits; its exception is rethrown here as it was.</summary>
+        public void Invoke(Action action) { Invoke<object>(() => { action(); return null; }); }
 
-        public T Invoke<T>(Func<T> func) { return (T)m_marshal.Invoke(func); }
+        public T Invoke<T>(Func<T> func)
+        {
+            if (Thread.CurrentThread == m_thread) return func();
+            T result = default(T);
+            Exception error = null;
+            m_marshal.Invoke(new Action(() =>
+            {
+                try { result = func(); }
+                catch (Exception e) { error = e; }
+            }));
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
+        }
 
         public void BeginInvoke(Action action) { m_marshal.BeginInvoke(action); }
 

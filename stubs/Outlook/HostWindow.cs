@@ -30,7 +30,7 @@ namespace OutlookStandIn
 
             m_menu = new MenuStrip { Name = "menuBar", Dock = DockStyle.Top };
             m_ribbon = new TabControl { Name = "ribbon", Dock = DockStyle.Top, Height = 96 };
-            var split = new SplitContainer { Name = "mailboxView", Dock = DockStyle.Fill, SplitterDistance = 260 };
+            var split = new SplitContainer { Name = "mailboxView", Dock = DockStyle.Fill };
             m_folders = new TreeView { Name = "folderTree", Dock = DockStyle.Fill, HideSelection = false };
             m_items = new ListView { Name = "itemList", Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
             split.Panel1.Controls.Add(m_folders);
@@ -54,6 +54,7 @@ namespace OutlookStandIn
             host.MenuBar.Changed += (s, e) => Queue(MenuChanged);
             host.Application.Mailbox.Saved += (s, e) => Queue(MailboxChanged);
 
+            Load += (s, e) => split.SplitterDistance = 260;
             Shown += OnShown;
             FormClosing += OnClosing;
             FormClosed += (s, e) => System.Windows.Forms.Application.Exit();
@@ -130,8 +131,8 @@ namespace OutlookStandIn
                 var groups = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
                 foreach (var group in tabGroup.GroupBy(b => b.GroupId ?? ""))
                 {
-                    var box = new GroupBox { Name = string.IsNullOrEmpty(group.Key) ? "group" : group.Key, Text = group.First().GroupLabel ?? "", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
-                    var row = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false, Location = new Point(4, 16) };
+                    var box = new GroupBox { Name = string.IsNullOrEmpty(group.Key) ? "group" : group.Key, Text = group.First().GroupLabel ?? "" };
+                    var row = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Location = new Point(6, 18) };
                     foreach (var b in group)
                     {
                         var id = b.Id;
@@ -167,6 +168,23 @@ namespace OutlookStandIn
                     button.Enabled = m_host.IsRibbonButtonEnabled(b.Id);
                 }
                 catch (Exception ex) { Status("Ribbon callback for " + b.Id + ": " + ex.Message); }
+            }
+            // Fit each group box around its visible buttons.
+            foreach (var box in AllControls(m_ribbon).OfType<GroupBox>().ToList())
+            {
+                var row = box.Controls.OfType<FlowLayoutPanel>().FirstOrDefault();
+                if (row == null) continue;
+                var size = row.GetPreferredSize(Size.Empty);
+                box.Size = new Size(Math.Max(size.Width + 12, 80), size.Height + 26);
+            }
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> AllControls(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (var d in AllControls(c)) yield return d;
             }
         }
 
