@@ -481,10 +481,10 @@ namespace Zalnenia.Views
             var calendar = (CalendarStateContainer)item;
 
             // Enabled check box
-            m_cbCalendarEnabled.DataBindings.Add("checked", calendar, "SyncEnabled");
+            m_cbCalendarEnabled.DataBindings.Add("Checked", calendar, "SyncEnabled");
             // OnPropertyChanged pushes every keystroke into the container, so the name is current
             // even if focus never leaves the box.
-            m_txtCalendarName.DataBindings.Add("text", calendar, "ZalneniaCalendarName", false, DataSourceUpdateMode.OnPropertyChanged);
+            m_txtCalendarName.DataBindings.Add("Text", calendar, "ZalneniaCalendarName", false, DataSourceUpdateMode.OnPropertyChanged);
             // Shows only the tail of the path, e.g. "Calendar: ..." plus its last 20 characters.
             m_calendarDetail.Text = "Calendar: ..." + lastNChars(calendar.MAPIFolderPath, 20);
             m_calendarDetail.Enabled = true;
@@ -564,8 +564,8 @@ namespace Zalnenia.Views
             var address_book = (AddressBookStateContainer)item;
 
             // Enabled check box
-            m_cbAddressBookEnabled.DataBindings.Add("checked", address_book, "SyncEnabled");
-            m_txtAddressBookName.DataBindings.Add("text", address_book, "ZalneniaAddressBookName", false, DataSourceUpdateMode.OnPropertyChanged);
+            m_cbAddressBookEnabled.DataBindings.Add("Checked", address_book, "SyncEnabled");
+            m_txtAddressBookName.DataBindings.Add("Text", address_book, "ZalneniaAddressBookName", false, DataSourceUpdateMode.OnPropertyChanged);
             m_addressBookDetail.Text = "Folder Detail: ..." + lastNChars(address_book.MAPIFolderPath, 20);
             m_addressBookDetail.Enabled = true;
 
@@ -739,6 +739,7 @@ namespace Zalnenia.Views
             // m_listCalendars
             // 
             this.m_listCalendars.FormattingEnabled = true;
+            this.m_listCalendars.DisplayMember = "MAPIFolderPath";
             this.m_listCalendars.Location = new System.Drawing.Point(6, 20);
             this.m_listCalendars.Name = "m_listCalendars";
             this.m_listCalendars.Size = new System.Drawing.Size(590, 139);
@@ -946,6 +947,7 @@ namespace Zalnenia.Views
             // m_listAddressBooks
             // 
             this.m_listAddressBooks.FormattingEnabled = true;
+            this.m_listAddressBooks.DisplayMember = "MAPIFolderPath";
             this.m_listAddressBooks.Location = new System.Drawing.Point(6, 20);
             this.m_listAddressBooks.Name = "m_listAddressBooks";
             this.m_listAddressBooks.Size = new System.Drawing.Size(590, 154);
