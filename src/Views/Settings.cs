@@ -463,8 +463,8 @@ namespace Zalnenia.Views
         {
             // Old bindings must be removed first, or the controls would keep writing into the
             // previously selected container.
-            m_cbCalendarEnabled.DataBindings.Clear();
-            m_txtCalendarName.DataBindings.Clear();
+            clearBindings(m_cbCalendarEnabled);
+            clearBindings(m_txtCalendarName);
 
             object item = m_listCalendars.SelectedItem;
 
@@ -528,6 +528,19 @@ namespace Zalnenia.Views
         }
 
         /// <summary>
+        /// Removes the control's bindings. Under Mono a removed binding goes on writing into its
+        /// old container, so each one is first set to write nothing.
+        /// </summary>
+        private static void clearBindings(Control control)
+        {
+            foreach (Binding binding in control.DataBindings)
+            {
+                binding.DataSourceUpdateMode = DataSourceUpdateMode.Never;
+            }
+            control.DataBindings.Clear();
+        }
+
+        /// <summary>
         /// Returns at most the last num characters; s must not be null. Example: a 25-character
         /// path with num 20 gives index 5 and the last 20 characters; an 8-character path gives
         /// index -12, clamped to 0, so the whole string is returned.
@@ -548,8 +561,8 @@ namespace Zalnenia.Views
         {
             // Same rebinding sequence as the calendar list, applied to the address book detail
             // controls.
-            m_cbAddressBookEnabled.DataBindings.Clear();
-            m_txtAddressBookName.DataBindings.Clear();
+            clearBindings(m_cbAddressBookEnabled);
+            clearBindings(m_txtAddressBookName);
 
             object item = m_listAddressBooks.SelectedItem;
 

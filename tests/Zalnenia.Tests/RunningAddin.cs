@@ -14,7 +14,13 @@ namespace Zalnenia.Tests
     /// </summary>
     sealed class RunningAddin : IDisposable
     {
-        public UiThread Ui { get; private set; }
+        /// <summary>
+        /// One UI thread for the whole test run, as Outlook has one: under Mono the Windows Forms
+        /// synchronization context posts to the first thread that used it.
+        /// </summary>
+        public static readonly UiThread SharedUi = new UiThread();
+
+        public UiThread Ui { get { return SharedUi; } }
         public Host Host { get; private set; }
         public Addin Addin { get; private set; }
         public string MailboxPath { get; private set; }
@@ -27,7 +33,6 @@ namespace Zalnenia.Tests
             TestState.SetStatic(typeof(StateContainer), "_current", null);
             TestState.SetStatic(typeof(StateContainer), "_profileName", null);
 
-            Ui = new UiThread();
             Addin = new Addin();
             Host = Ui.Invoke(() => new Host(NetOffice.OutlookApi.Application.Load(MailboxPath), Addin));
             Ui.Invoke(() => Host.Start());
@@ -60,13 +65,15 @@ namespace Zalnenia.Tests
             return found;
         }
 
-        /// <summary>Waits for a message box (any form with the text) and presses its button.</summary>
+        /// <summary>Waits for a message box, presses its button and returns its caption and text.</summary>
         public string AnswerMessageBox(string buttonText, int seconds = 30)
         {
             Form box = WaitForForm<Form>(f => f.GetType().Name.Contains("MessageBox"), seconds);
             return Ui.Invoke(() =>
             {
-                string text = string.Join(" ", Descendants(box).Select(c => c.Text));
+                // Mono's message box draws its text itself and keeps it in a field.
+                System.Reflection.FieldInfo message = box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                string text = box.Text + ": " + (message == null ? "" : message.GetValue(box));
                 Descendants(box).OfType<Button>().First(b => b.Text.Replace("&", "") == buttonText).PerformClick();
                 return text;
             });
@@ -101,21 +108,14 @@ namespace Zalnenia.Tests
 
         public void Dispose()
         {
-            try
+            Ui.Invoke(() =>
             {
-                Ui.Invoke(() =>
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        form.Close();
-                    }
-                });
-                Ui.Invoke(() => Host.Shutdown());
-            }
-            finally
-            {
-                Ui.Dispose();
-            }
+                    form.Close();
+                }
+            });
+            Ui.Invoke(() => Host.Shutdown());
         }
     }
 }

@@ -26,6 +26,17 @@ namespace Zalnenia.Tests
             return home;
         }
 
+        /// <summary>Stores the seeded account as a login would, so that the next start logs in by itself.</summary>
+        public static void StoreAccount()
+        {
+            Reset("Outlook");
+            StateContainer.Instance.Username = "demo@example.com";
+            StateContainer.Instance.ApiKey = "demo-password";
+            StateContainer.Instance.UserId = 1;
+            StateContainer.Instance.State = "AUTHENTICATED";
+            StateContainer.Instance.Save();
+        }
+
         /// <summary>Drops the loaded state so that the next StateContainer.Instance reads the file.</summary>
         public static void Forget()
         {
