@@ -16,6 +16,8 @@ namespace Zalnenia.Tests
         public void SettingsSaveProvisionsLinksAndAddsSharedFolders()
         {
             TestState.StoreAccount();
+            StateContainer.Instance.Calendars.Add("\\\\Gone\\Calendar", new CalendarStateContainer { MAPIFolderPath = "\\\\Gone\\Calendar", SyncEnabled = true });
+            StateContainer.Instance.Save();
             using (StandInServer server = new StandInServer())
             using (RunningAddin outlook = new RunningAddin())
             {
@@ -68,6 +70,7 @@ namespace Zalnenia.Tests
                 JObject state = JObject.Parse(System.IO.File.ReadAllText(TestState.StateFile()));
                 Assert.False((bool)state["auto_sync"]);
                 Assert.True((bool)state["calendars"]["shared:\\\\Sam Shared"]["sync_enabled"]);
+                Assert.Null(state["calendars"]["\\\\Gone\\Calendar"]);
             }
         }
 
