@@ -397,8 +397,8 @@ namespace Zalnenia.Services
                     try
                     {
                         String config_blob_key = (String)data["config_blob_key"];
-                        m_mainController.ReplaceConfigFromBlob(config_blob_key);
                         m_channel.Trigger("client-SAVE_CONFIG_ACK", new RemoteControlGenericResponse(data));
+                        m_mainController.ReplaceConfigFromBlob(config_blob_key);
                     }
                     catch (Exception e)
                     {
