@@ -19,6 +19,12 @@ namespace Zalnenia.Tests
         public Addin Addin { get; private set; }
         public string MailboxPath { get; private set; }
 
+        /// <summary>
+        /// One UI thread for the whole run: Mono's WindowsFormsSynchronizationContext posts to a
+        /// control made on the first UI thread, so on a later one no completion handler would run.
+        /// </summary>
+        static readonly Lazy<UiThread> s_ui = new Lazy<UiThread>(() => new UiThread());
+
         public RunningAddin(string mailboxPath = null)
         {
             MailboxPath = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "mailbox.json");
@@ -27,7 +33,7 @@ namespace Zalnenia.Tests
             TestState.SetStatic(typeof(StateContainer), "_current", null);
             TestState.SetStatic(typeof(StateContainer), "_profileName", null);
 
-            Ui = new UiThread();
+            Ui = s_ui.Value;
             Addin = new Addin();
             Host = Ui.Invoke(() => new Host(NetOffice.OutlookApi.Application.Load(MailboxPath), Addin));
             Ui.Invoke(() => Host.Start());
@@ -60,13 +66,15 @@ namespace Zalnenia.Tests
             return found;
         }
 
-        /// <summary>Waits for a message box (any form with the text) and presses its button.</summary>
+        /// <summary>Waits for a message box, presses its button and returns its message and button texts.</summary>
         public string AnswerMessageBox(string buttonText, int seconds = 30)
         {
             Form box = WaitForForm<Form>(f => f.GetType().Name.Contains("MessageBox"), seconds);
             return Ui.Invoke(() =>
             {
-                string text = string.Join(" ", Descendants(box).Select(c => c.Text));
+                // Mono's message box draws its message itself and keeps it in msgbox_text.
+                string text = box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box)
+                    + " " + string.Join(" ", Descendants(box).Select(c => c.Text));
                 Descendants(box).OfType<Button>().First(b => b.Text.Replace("&", "") == buttonText).PerformClick();
                 return text;
             });
@@ -101,21 +109,14 @@ namespace Zalnenia.Tests
 
         public void Dispose()
         {
-            try
+            Ui.Invoke(() =>
             {
-                Ui.Invoke(() =>
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        form.Close();
-                    }
-                });
-                Ui.Invoke(() => Host.Shutdown());
-            }
-            finally
-            {
-                Ui.Dispose();
-            }
+                    form.Close();
+                }
+            });
+            Ui.Invoke(() => Host.Shutdown());
         }
     }
 }
