@@ -647,7 +647,7 @@ namespace Zalnenia.Models
             // Enumerate entries and gather chunks
             foreach( AppointmentItem item in iterateItems( start, end ) )
             {
-                if( chunk.Entries.Count > chunkSize
+                if( chunk.Entries.Count >= chunkSize
                     && Utilities.DateToMSString( lastAppointmentItem.Start ) != Utilities.DateToMSString( item.Start ) ) // Assumption: we must finish enumerate all entries at a given start even if it's a super event
                 {
 

@@ -14,6 +14,10 @@ namespace Zalnenia.Tests
     /// </summary>
     sealed class RunningAddin : IDisposable
     {
+        // One UI thread for the whole run: under Mono every WindowsFormsSynchronizationContext
+        // posts through one control made on the first UI thread, so a later thread never gets them.
+        static readonly Lazy<UiThread> s_ui = new Lazy<UiThread>(() => new UiThread());
+
         public UiThread Ui { get; private set; }
         public Host Host { get; private set; }
         public Addin Addin { get; private set; }
@@ -27,7 +31,7 @@ namespace Zalnenia.Tests
             TestState.SetStatic(typeof(StateContainer), "_current", null);
             TestState.SetStatic(typeof(StateContainer), "_profileName", null);
 
-            Ui = new UiThread();
+            Ui = s_ui.Value;
             Addin = new Addin();
             Host = Ui.Invoke(() => new Host(NetOffice.OutlookApi.Application.Load(MailboxPath), Addin));
             Ui.Invoke(() => Host.Start());
@@ -101,21 +105,14 @@ namespace Zalnenia.Tests
 
         public void Dispose()
         {
-            try
+            Ui.Invoke(() =>
             {
-                Ui.Invoke(() =>
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        form.Close();
-                    }
-                });
-                Ui.Invoke(() => Host.Shutdown());
-            }
-            finally
-            {
-                Ui.Dispose();
-            }
+                    form.Close();
+                }
+            });
+            Ui.Invoke(() => Host.Shutdown());
         }
     }
 }
