@@ -51,8 +51,7 @@ namespace Zalnenia.Tests
 
                 addShared(outlook, settings, "btnAddSharedCalendar", "Sam Shared");
                 addShared(outlook, settings, "btnAddSharedAddressBook", "sam@example.com");
-                addShared(outlook, settings, "btnAddSharedCalendar", "Nobody Known");
-                Assert.Contains("unable to find that shared calendar", outlook.AnswerMessageBox("OK"));
+                Assert.Contains("unable to find that shared calendar", addShared(outlook, settings, "btnAddSharedCalendar", "Nobody Known", true));
                 Assert.Equal(4, outlook.Ui.Invoke(() => calendars.Items.Count));
 
                 outlook.PressButton(settings, "m_btnSave");
@@ -183,15 +182,24 @@ namespace Zalnenia.Tests
             settings.ValidateChildren();
         }
 
-        private static void addShared(RunningAddin outlook, Settings settings, string button, string name)
+        /// <summary>Adds a shared folder by name through the prompt; returns the error shown, if any.</summary>
+        private static string addShared(RunningAddin outlook, Settings settings, string button, string name, bool fails = false)
         {
-            outlook.PressButton(settings, button);
+            bool returned = false;
+            outlook.Ui.BeginInvoke(() =>
+            {
+                ((Button)RunningAddin.Find(settings, button)).PerformClick();
+                returned = true;
+            });
             Form prompt = outlook.WaitForForm<Form>(f => f.Text.StartsWith("Zalnenia: Add Shared"));
             outlook.Ui.Invoke(() =>
             {
                 RunningAddin.Descendants(prompt).OfType<TextBox>().Single().Text = name;
                 RunningAddin.Descendants(prompt).OfType<Button>().Single().PerformClick();
             });
+            string error = fails ? outlook.AnswerMessageBox("OK") : null;
+            Assert.True(StandInServer.WaitFor(() => returned));
+            return error;
         }
     }
 }
