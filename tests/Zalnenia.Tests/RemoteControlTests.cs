@@ -235,7 +235,10 @@ namespace Zalnenia.Tests
             using (RunningAddin outlook = new RunningAddin())
             {
                 Func<string, bool> uploaded = text => server.Dump()["log_lines"].Any(l => (string)l["text"] == text);
-                Assert.True(StandInServer.WaitFor(() => uploaded("MainController::Start")));
+                // A line of this add-in's, not one still queued from an earlier test.
+                string before = "before the server said stop " + Guid.NewGuid();
+                Log.debug(before);
+                Assert.True(StandInServer.WaitFor(() => uploaded(before)));
                 Log.debug("after the server said stop");
                 Assert.False(StandInServer.WaitFor(() => uploaded("after the server said stop"), 12));
             }
