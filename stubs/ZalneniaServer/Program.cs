@@ -201,7 +201,9 @@ async Task<IResult> SyncSignal(HttpContext c, bool calendar, string kind)
         object item = calendar
             ? store.Calendar(Acct(c), id) is { } cal ? CalendarItem(cal) : null
             : store.AddressBook(Acct(c), id) is { } book ? AddressBookItem(book) : null;
-        if (item == null) return J(new { error = $"unknown {idField} '{f[idField]}'" });
+        if (id == null) return J(new { error = $"unknown {idField} '{f[idField]}'" });
+        // An id it does not know is recorded too; its preflight then answers 412.
+        item ??= new { id };
         store.SyncSignals.Add(new SyncSignal
         {
             Time = DateTime.UtcNow, Kind = kind, Id = id.Value, DeviceGuid = f["device_guid"], DeviceName = f["device_name"],

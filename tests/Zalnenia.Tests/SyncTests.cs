@@ -118,25 +118,24 @@ namespace Zalnenia.Tests
             using (RunningAddin outlook = StartLoggedIn(server, false, null,
                 "address_book folder-suppliers Suppliers", "calendar folder-team-calendar Team", "calendar folder-archive-calendar Archive"))
             {
-                // The first folder of each kind has an id the server never gave, and the server
-                // disabled the archive calendar.
+                // The first folder of each kind has an id the server never gave (its preflight
+                // answers 412), the Team calendar's Outlook folder is gone, and the server disabled
+                // the archive calendar.
                 AddressBook addressBook = Field<List<AddressBook>>(outlook.Controller, "m_addressBooks")[0];
-                Calendar calendar = Field<List<Calendar>>(outlook.Controller, "m_calendars")[0];
-                addressBook.Storage.SyncEnabled = calendar.Storage.SyncEnabled = true;
-                addressBook.Storage.ZalneniaAddressBookId = calendar.Storage.ZalneniaCalendarId = 99;
+                List<Calendar> calendars = Field<List<Calendar>>(outlook.Controller, "m_calendars");
+                addressBook.Storage.SyncEnabled = calendars[0].Storage.SyncEnabled = true;
+                addressBook.Storage.ZalneniaAddressBookId = calendars[0].Storage.ZalneniaCalendarId = 99;
+                typeof(Calendar).GetField("m_folderId", NonPublic).SetValue(calendars[1], "gone");
                 server.PostForm("/v1/update_calendar_details", "id=3&enabled=false");
 
-                JToken dump = SyncNow(outlook, server, 6);
-                Assert.Equal(new[] { "address_book_sync_start 1 ", "address_book_sync_end 1 COMPLETE", "calendar_sync_start 2 ", "calendar_sync_end 2 COMPLETE", "calendar_sync_start 3 ", "calendar_sync_end 3 ABORTED_BY_SERVER" },
-                    dump["sync_signals"].Select(s => s["kind"] + " " + s["id"] + " " + s["sync_result"]));
-
-                // The preflight of an unknown id (412) provisions the folder again and goes on.
-                typeof(Calendar).GetMethod("syncHelper", NonPublic).Invoke(calendar, new object[] { DateTime.Now, DateTime.Now.AddDays(7), 30 });
-                typeof(AddressBook).GetMethod("syncHelper", NonPublic).Invoke(addressBook, new object[] { "a", "c" });
-                dump = server.Dump();
-                Assert.Contains(dump["events"], e => (string)e["id"] == "appt-dentist" && (int?)e["container_id"] == calendar.Storage.ZalneniaCalendarId);
-                Assert.Contains(dump["contacts"], c => (string)c["id"] == "contact-anna" && (int?)c["container_id"] == addressBook.Storage.ZalneniaAddressBookId);
-                Assert.Equal(new[] { @"\\Mailbox - Alex Doe\Calendar" }, dump["calendars"].Where(c => (int)c["id"] == calendar.Storage.ZalneniaCalendarId).Select(c => (string)c["title"]));
+                JToken dump = SyncNow(outlook, server, 10);
+                Assert.Equal(new[] { "address_book_sync_start 99 ", "address_book_sync_end 4 COMPLETE", "address_book_sync_start 1 ", "address_book_sync_end 1 COMPLETE",
+                        "calendar_sync_start 99 ", "calendar_sync_end 5 COMPLETE", "calendar_sync_start 2 ", "calendar_sync_end 2 ERROR", "calendar_sync_start 3 ", "calendar_sync_end 3 ABORTED_BY_SERVER" },
+                    dump["sync_signals"].Select(s => (s["kind"] + " " + s["id"] + " " + s["sync_result"]).Split(':')[0]));
+                Assert.Equal(5, calendars[0].Storage.ZalneniaCalendarId);
+                Assert.Contains(dump["events"], e => (string)e["id"] == "appt-dentist" && (int?)e["container_id"] == 5);
+                Assert.Contains(dump["contacts"], c => (string)c["id"] == "contact-anna" && (int?)c["container_id"] == 4);
+                Assert.Equal(new[] { @"\\Mailbox - Alex Doe\Calendar" }, dump["calendars"].Where(c => (int)c["id"] == 5).Select(c => (string)c["title"]));
             }
         }
 
