@@ -18,19 +18,16 @@ namespace Zalnenia.Tests
         // Stored credentials with the default calendar and contacts enabled, plus stale entries.
         static RunningAddin StartLoggedIn(StandInServer server, int staleCalendars = 0)
         {
-            TestState.Reset("Outlook");
-            StateContainer state = StateContainer.Instance;
-            state.Username = "demo@example.com";
-            state.UserId = 1;
-            state.ApiKey = "demo-password";
-            state.AutoSync = state.V1_1_Ready = false;
-            state.Calendars[CALENDAR] = new CalendarStateContainer { SyncEnabled = true, MAPIEntryId = "folder-calendar", MAPIFolderPath = CALENDAR };
-            state.AddressBooks[CONTACTS] = new AddressBookStateContainer { SyncEnabled = true, MAPIEntryId = "folder-contacts", MAPIFolderPath = CONTACTS };
-            for (int i = 0; i < staleCalendars; i++)
+            TestState.StoreAccount(state =>
             {
-                state.Calendars[@"\\Old\" + i] = new CalendarStateContainer { MAPIEntryId = "old" + i, MAPIFolderPath = @"\\Old\" + i };
-            }
-            state.Save();
+                state.AutoSync = state.V1_1_Ready = false;
+                state.Calendars[CALENDAR] = new CalendarStateContainer { SyncEnabled = true, MAPIEntryId = "folder-calendar", MAPIFolderPath = CALENDAR };
+                state.AddressBooks[CONTACTS] = new AddressBookStateContainer { SyncEnabled = true, MAPIEntryId = "folder-contacts", MAPIFolderPath = CONTACTS };
+                for (int i = 0; i < staleCalendars; i++)
+                {
+                    state.Calendars[@"\\Old\" + i] = new CalendarStateContainer { MAPIEntryId = "old" + i, MAPIFolderPath = @"\\Old\" + i };
+                }
+            });
             RunningAddin outlook = new RunningAddin();
             Assert.True(StandInServer.WaitFor(() => Answers(server, "client-STARTUP").Count == 1 && State(outlook) == "RUNNING"));
             return outlook;

@@ -177,18 +177,15 @@ namespace Zalnenia.Tests
         /// <summary>Saves the seeded account (auto sync off) as the add-in's "Outlook" profile state.</summary>
         static void StoreAccount(Action<StateContainer> change = null)
         {
-            TestState.Reset("Outlook");
-            StateContainer state = StateContainer.Instance;
-            state.Username = "demo@example.com";
-            state.ApiKey = "demo-password";
-            state.UserId = 1;
-            state.ApiUrl = "http://127.0.0.1:9/old";
-            state.AutoSync = false;
-            if (change != null)
+            TestState.StoreAccount(state =>
             {
-                change(state);
-            }
-            state.Save();
+                state.ApiUrl = "http://127.0.0.1:9/old";
+                state.AutoSync = false;
+                if (change != null)
+                {
+                    change(state);
+                }
+            });
             TestState.Forget();
         }
 

@@ -65,7 +65,6 @@ namespace Zalnenia.Tests
         [Fact]
         public void TheMinuteTimerSyncsOnceTheServersIntervalHasPassed()
         {
-            TestState.Reset("Outlook");
             using (StandInServer server = new StandInServer("--auto_sync_every_minutes", "5"))
             using (RunningAddin outlook = StartLoggedIn(server, true, null, "address_book folder-suppliers Suppliers"))
             {
@@ -82,7 +81,6 @@ namespace Zalnenia.Tests
         [Fact]
         public void DoAutoSyncHonoursForceTheSettingAndTheInterval()
         {
-            TestState.Reset("Outlook");
             using (StandInServer server = new StandInServer())
             using (RunningAddin outlook = StartLoggedIn(server, false, null))
             {
@@ -113,7 +111,6 @@ namespace Zalnenia.Tests
         [Fact]
         public void AFailingFolderDoesNotStopTheOthersAndUnknownOrDisabledOnesAreHandled()
         {
-            TestState.Reset("Outlook");
             using (StandInServer server = new StandInServer())
             using (RunningAddin outlook = StartLoggedIn(server, false, null,
                 "address_book folder-suppliers Suppliers", "calendar folder-team-calendar Team", "calendar folder-archive-calendar Archive"))
@@ -160,14 +157,12 @@ namespace Zalnenia.Tests
         /// </summary>
         static RunningAddin StartLoggedIn(StandInServer server, bool autoSync, string mailbox, params string[] folders)
         {
-            StateContainer state = StateContainer.Instance;
-            state.Username = "demo@example.com";
-            state.ApiKey = "demo-password";
-            state.UserId = 1;
-            state.AutoSync = autoSync;
-            state.LastAutoSync = DateTime.Now;
-            state.AssignDeviceInfoIfNeeded();
-            state.Save();
+            StateContainer state = TestState.StoreAccount(s =>
+            {
+                s.AutoSync = autoSync;
+                s.LastAutoSync = DateTime.Now;
+                s.AssignDeviceInfoIfNeeded();
+            });
             foreach (string[] f in folders.Select(f => f.Split(' ')))
             {
                 server.PostForm("/v1/create_" + f[0], "link=" + f[2] + "&title=" + f[2] + "&name=" + f[2] + "&external_id=" + f[1] + "&device_guid=" + state.DeviceGuid);

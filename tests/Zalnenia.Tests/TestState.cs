@@ -26,15 +26,23 @@ namespace Zalnenia.Tests
             return home;
         }
 
-        /// <summary>Stores the seeded account as a login would, so that the next start logs in by itself.</summary>
-        public static void StoreAccount()
+        /// <summary>
+        /// Stores the seeded account as a login would, with the given changes, so that the next
+        /// start logs in by itself.
+        /// </summary>
+        public static StateContainer StoreAccount(Action<StateContainer> change = null)
         {
             Reset("Outlook");
-            StateContainer.Instance.Username = "demo@example.com";
-            StateContainer.Instance.ApiKey = "demo-password";
-            StateContainer.Instance.UserId = 1;
-            StateContainer.Instance.State = "AUTHENTICATED";
-            StateContainer.Instance.Save();
+            StateContainer state = StateContainer.Instance;
+            state.Username = "demo@example.com";
+            state.ApiKey = "demo-password";
+            state.UserId = 1;
+            if (change != null)
+            {
+                change(state);
+            }
+            state.Save();
+            return state;
         }
 
         /// <summary>Drops the loaded state so that the next StateContainer.Instance reads the file.</summary>
