@@ -57,23 +57,17 @@ namespace OutlookStandIn
         public string GroupId { get; internal set; }
         public string GroupLabel { get; internal set; }
         public string TabLabel { get; internal set; }
-        /// <summary>Callback names as written in the XML (null when absent).</summary>
+        /// <summary>Callback names as written in the XML.</summary>
         public string OnAction { get; internal set; }
         public string GetVisible { get; internal set; }
         public string GetEnabled { get; internal set; }
-        public string GetLabel { get; internal set; }
-        /// <summary>The static visible / enabled attributes (default true).</summary>
-        public bool StaticVisible { get; internal set; }
-        public bool StaticEnabled { get; internal set; }
     }
 
     /// <summary>The IRibbonControl the host hands to the callbacks.</summary>
     public class RibbonControl : IRibbonControl
     {
-        public RibbonControl(string id, string tag = null) { Id = id; Tag = tag; }
+        public RibbonControl(string id) { Id = id; }
         public string Id { get; private set; }
-        public object Context { get { return null; } }
-        public string Tag { get; private set; }
     }
 
     /// <summary>
@@ -143,16 +137,10 @@ namespace OutlookStandIn
         public bool Connected { get; private set; }
         public bool ShutDown { get; private set; }
 
-        /// <summary>The ribbon XML the add-in gave (null before Connect or when it gives none).</summary>
-        public string RibbonXml { get; private set; }
         public IList<RibbonButton> RibbonButtons { get { return m_buttons.AsReadOnly(); } }
-        /// <summary>The IRibbonUI handed to the XML's onLoad callback.</summary>
-        public IRibbonUI RibbonUI { get { return m_ribbonUI; } }
 
-        /// <summary>Raised when the add-in calls IRibbonUI.Invalidate / InvalidateControl, on its thread.</summary>
+        /// <summary>Raised when the add-in calls IRibbonUI.Invalidate, on its thread.</summary>
         public event EventHandler RibbonInvalidated;
-        /// <summary>How many times the add-in invalidated the ribbon.</summary>
-        public int RibbonInvalidations { get { return m_ribbonUI.Count; } }
 
         /// <summary>The menu bar the add-in adds its menu to (Explorer.CommandBars.ActiveMenuBar).</summary>
         public CommandBar MenuBar { get { return ((_Application)Application).ActiveExplorer().CommandBars.ActiveMenuBar; } }
@@ -191,16 +179,7 @@ namespace OutlookStandIn
         void LoadRibbon()
         {
             m_buttons.Clear();
-            var ext = Addin as IRibbonExtensibility;
-            string xml;
-            if (ext != null) xml = ext.GetCustomUI(RibbonId);
-            else
-            {
-                var m = Addin.GetType().GetMethod("GetCustomUI", new[] { typeof(string) });
-                if (m == null) return;
-                xml = (string)Invoke(m, new object[] { RibbonId });
-            }
-            RibbonXml = xml;
+            var xml = ((IRibbonExtensibility)Addin).GetCustomUI(RibbonId);
             if (string.IsNullOrWhiteSpace(xml)) return;
 
             var doc = XDocument.Parse(xml);
@@ -210,17 +189,14 @@ namespace OutlookStandIn
                 var tab = button.Ancestors().FirstOrDefault(e => e.Name.LocalName == "tab");
                 m_buttons.Add(new RibbonButton
                 {
-                    Id = Attr(button, "id") ?? Attr(button, "idMso") ?? Attr(button, "idQ"),
+                    Id = Attr(button, "id"),
                     Label = Attr(button, "label") ?? "",
-                    GroupId = group == null ? null : (Attr(group, "id") ?? Attr(group, "idMso")),
-                    GroupLabel = group == null ? null : (Attr(group, "label") ?? Attr(group, "id")),
-                    TabLabel = tab == null ? null : (Attr(tab, "label") ?? TabName(Attr(tab, "idMso") ?? Attr(tab, "id"))),
+                    GroupId = group == null ? null : Attr(group, "id"),
+                    GroupLabel = group == null ? null : Attr(group, "label"),
+                    TabLabel = tab == null ? null : TabName(Attr(tab, "idMso")),
                     OnAction = Attr(button, "onAction"),
                     GetVisible = Attr(button, "getVisible"),
                     GetEnabled = Attr(button, "getEnabled"),
-                    GetLabel = Attr(button, "getLabel"),
-                    StaticVisible = !string.Equals(Attr(button, "visible"), "false", StringComparison.OrdinalIgnoreCase),
-                    StaticEnabled = !string.Equals(Attr(button, "enabled"), "false", StringComparison.OrdinalIgnoreCase),
                 });
             }
             var onLoad = Attr(doc.Root, "onLoad");
@@ -229,13 +205,7 @@ namespace OutlookStandIn
 
         static string TabName(string idMso)
         {
-            switch (idMso)
-            {
-                case "TabMail": return "Home";
-                case "TabAddIns": return "Add-Ins";
-                case "TabCalendar": return "Home";
-                default: return idMso;
-            }
+            return idMso == "TabMail" ? "Home" : idMso;
         }
 
         static string Attr(XElement e, string name)
@@ -251,30 +221,18 @@ namespace OutlookStandIn
             return b;
         }
 
-        /// <summary>Asks the add-in now (getVisible callback, else the static attribute).</summary>
+        /// <summary>Asks the add-in now (getVisible callback).</summary>
         public bool IsRibbonButtonVisible(string id)
         {
             var b = GetRibbonButton(id);
-            return b.GetVisible != null ? Convert.ToBoolean(Callback(b.GetVisible, new RibbonControl(b.Id))) : b.StaticVisible;
+            return Convert.ToBoolean(Callback(b.GetVisible, new RibbonControl(b.Id)));
         }
 
-        /// <summary>Asks the add-in now (getEnabled callback, else the static attribute).</summary>
+        /// <summary>Asks the add-in now (getEnabled callback).</summary>
         public bool IsRibbonButtonEnabled(string id)
         {
             var b = GetRibbonButton(id);
-            return b.GetEnabled != null ? Convert.ToBoolean(Callback(b.GetEnabled, new RibbonControl(b.Id))) : b.StaticEnabled;
-        }
-
-        public string GetRibbonButtonLabel(string id)
-        {
-            var b = GetRibbonButton(id);
-            return b.GetLabel != null ? Convert.ToString(Callback(b.GetLabel, new RibbonControl(b.Id))) : b.Label;
-        }
-
-        /// <summary>The ids of the buttons a person sees now (visible).</summary>
-        public IList<string> VisibleRibbonButtons()
-        {
-            return m_buttons.Where(b => IsRibbonButtonVisible(b.Id)).Select(b => b.Id).ToList();
+            return Convert.ToBoolean(Callback(b.GetEnabled, new RibbonControl(b.Id)));
         }
 
         /// <summary>Clicks a ribbon button: calls its onAction. Throws if it is hidden or disabled, as nobody could click it.</summary>
@@ -283,38 +241,22 @@ namespace OutlookStandIn
             var b = GetRibbonButton(id);
             if (!IsRibbonButtonVisible(id)) throw new InvalidOperationException("The ribbon button " + id + " is not visible.");
             if (!IsRibbonButtonEnabled(id)) throw new InvalidOperationException("The ribbon button " + id + " is disabled.");
-            if (b.OnAction != null) Callback(b.OnAction, new RibbonControl(b.Id));
+            Callback(b.OnAction, new RibbonControl(b.Id));
         }
 
-        /// <summary>The buttons of the menu bar's popups (and any top-level buttons), in order.</summary>
+        /// <summary>The buttons of the menu bar's popups, in order.</summary>
         public IList<CommandBarButton> MenuItems()
         {
             var result = new List<CommandBarButton>();
-            foreach (var control in MenuBar.Controls)
-            {
-                var popup = control as CommandBarPopup;
-                if (popup != null) result.AddRange(popup.Controls.OfType<CommandBarButton>());
-                else if (control is CommandBarButton) result.Add((CommandBarButton)control);
-            }
+            foreach (var popup in MenuBar.Controls.OfType<CommandBarPopup>())
+                result.AddRange(popup.Controls.OfType<CommandBarButton>());
             return result;
-        }
-
-        /// <summary>The menu bar's popups' captions (the add-in's menu is one of them).</summary>
-        public IList<string> MenuCaptions()
-        {
-            return MenuBar.Controls.OfType<CommandBarPopup>().Select(p => p.Caption).ToList();
-        }
-
-        /// <summary>The menu item with this caption, or null.</summary>
-        public CommandBarButton FindMenuItem(string caption)
-        {
-            return MenuItems().FirstOrDefault(b => b.Caption == caption);
         }
 
         /// <summary>Clicks a menu item by caption: raises its ClickEvent. Throws if there is none, or it is hidden or disabled.</summary>
         public void ClickMenuItem(string caption)
         {
-            var b = FindMenuItem(caption);
+            var b = MenuItems().FirstOrDefault(x => x.Caption == caption);
             if (b == null) throw new ArgumentException("The menu has no item \"" + caption + "\" (it has: " + string.Join(", ", MenuItems().Select(x => x.Caption)) + ")");
             var popup = b.Parent as CommandBarPopup;
             if (!b.Visible || (popup != null && !popup.Visible)) throw new InvalidOperationException("The menu item " + caption + " is not visible.");
@@ -323,7 +265,7 @@ namespace OutlookStandIn
         }
 
         /// <summary>Calls a ribbon callback by name on the add-in object, as Office does through IDispatch.</summary>
-        public object Callback(string name, object argument)
+        object Callback(string name, object argument)
         {
             var methods = Addin.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .Where(m => m.Name == name && m.GetParameters().Length == 1).ToList();
@@ -345,20 +287,13 @@ namespace OutlookStandIn
         class RibbonUIObject : IRibbonUI
         {
             readonly Host m_host;
-            int m_count;
             public RibbonUIObject(Host host) { m_host = host; }
-            public int Count { get { return m_count; } }
 
             public void Invalidate()
             {
-                Interlocked.Increment(ref m_count);
                 var handler = m_host.RibbonInvalidated;
                 if (handler != null) handler(m_host, EventArgs.Empty);
             }
-
-            public void InvalidateControl(string ControlID) { Invalidate(); }
-            public void InvalidateControlMso(string ControlID) { Invalidate(); }
-            public void ActivateTab(string ControlID) { }
         }
     }
 
@@ -391,8 +326,6 @@ namespace OutlookStandIn
             m_thread.Start();
             m_ready.Wait();
         }
-
-        public Thread Thread { get { return m_thread; } }
 
         /// <summary>Runs action on the UI thread and waits; its exception is rethrown here as it was.</summary>
         public void Invoke(Action action) { Invoke<object>(() => { action(); return null; }); }

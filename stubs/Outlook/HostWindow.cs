@@ -60,8 +60,6 @@ namespace OutlookStandIn
             FormClosed += (s, e) => System.Windows.Forms.Application.Exit();
         }
 
-        public Host Host { get { return m_host; } }
-
         const int RibbonChanged = 1, MenuChanged = 2, MailboxChanged = 4;
         int m_pending;
 
@@ -154,7 +152,7 @@ namespace OutlookStandIn
             catch (Exception ex) { Status("Ribbon " + id + ": " + ex.Message); Console.Error.WriteLine(ex); }
         }
 
-        /// <summary>Re-reads label, visible and enabled of every ribbon button from the add-in.</summary>
+        /// <summary>Re-reads visible and enabled of every ribbon button from the add-in.</summary>
         void RefreshRibbon()
         {
             foreach (var b in m_host.RibbonButtons)
@@ -163,7 +161,6 @@ namespace OutlookStandIn
                 if (button == null) continue;
                 try
                 {
-                    button.Text = m_host.GetRibbonButtonLabel(b.Id);
                     button.Visible = m_host.IsRibbonButtonVisible(b.Id);
                     button.Enabled = m_host.IsRibbonButtonEnabled(b.Id);
                 }

@@ -20,7 +20,6 @@ namespace OutlookStandIn
     // Dates are local times, either absolute ISO ("2025-03-01T09:30", seconds optional) or
     // relative to today ("today 09:00", "today+2 09:30", "today-1 14:00"; a date without a time
     // is midnight). Dates are kept as written; only what Save changes is rewritten (absolute).
-    // Fields the stand-in does not know are kept as they are.
     // ---------------------------------------------------------------------------------------
 
     /// <summary>The whole file.</summary>
@@ -29,17 +28,12 @@ namespace OutlookStandIn
         [JsonProperty("_comment")] public string Comment { get; set; }
         /// <summary>Namespace.CurrentProfileName (default "Outlook").</summary>
         public string ProfileName { get; set; }
-        /// <summary>Application.Version (default "16.0.0.0").</summary>
-        public string Version { get; set; }
-        /// <summary>The mailbox owner (Namespace.CurrentUser).</summary>
-        public PersonData CurrentUser { get; set; }
-        /// <summary>The stores, in order; the first (or the one with "default": true) is the default store.</summary>
+        /// <summary>The stores, in order; the first is the default store.</summary>
         public List<StoreData> Stores { get; set; }
         /// <summary>Other people's folders, reached with CreateRecipient + GetSharedDefaultFolder.</summary>
         public List<SharedData> Shared { get; set; }
         /// <summary>The Exchange directory (the global address list): what GetExchangeUser finds.</summary>
         public List<ExchangeUserData> Directory { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class PersonData
@@ -47,7 +41,6 @@ namespace OutlookStandIn
         public string Name { get; set; }
         /// <summary>An SMTP address, or an Exchange (X500) address such as "/o=Org/cn=pat".</summary>
         public string Address { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class StoreData
@@ -56,23 +49,18 @@ namespace OutlookStandIn
         public string Name { get; set; }
         /// <summary>StoreID, and the EntryID of the store's root folder.</summary>
         public string EntryId { get; set; }
-        public bool? Default { get; set; }
         public List<FolderData> Folders { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class FolderData
     {
         public string Name { get; set; }
         public string EntryId { get; set; }
-        /// <summary>"calendar", "contacts", "mail" (default), "tasks", "notes" or "journal": the DefaultItemType.</summary>
+        /// <summary>"calendar", "contacts" or anything else (default "mail"): the DefaultItemType.</summary>
         public string Type { get; set; }
-        /// <summary>Marks the default folder of its type in the store (otherwise the first top-level one is).</summary>
-        public bool? Default { get; set; }
         public List<AppointmentData> Appointments { get; set; }
         public List<ContactData> Contacts { get; set; }
         public List<FolderData> Folders { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class AppointmentData
@@ -98,7 +86,6 @@ namespace OutlookStandIn
         /// <summary>EntryIDs of linked contacts (Links).</summary>
         public List<string> Links { get; set; }
         public RecurrenceData Recurrence { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     /// <summary>Start/End of the appointment are those of the first occurrence.</summary>
@@ -114,34 +101,24 @@ namespace OutlookStandIn
         public string Until { get; set; }
         /// <summary>Changed occurrences, keyed by occurrence number (0 = the first); written by Save on an occurrence.</summary>
         public SortedDictionary<string, OccurrenceData> Exceptions { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class OccurrenceData
     {
         public string Subject { get; set; }
-        public string Body { get; set; }
-        public string Location { get; set; }
         public string LastModificationTime { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class ContactData
     {
         public string EntryId { get; set; }
-        /// <summary>Default: FirstName and LastName.</summary>
         public string FullName { get; set; }
         public string FirstName { get; set; }
-        public string LastName { get; set; }
-        public string CompanyName { get; set; }
         public string Body { get; set; }
+        /// <summary>E-mail addresses; their type is "EX" when the address is an X500 one (has a '/'), else "SMTP".</summary>
         public string Email1Address { get; set; }
-        /// <summary>Default "SMTP", or "EX" when the address is an X500 one (has a '/').</summary>
-        public string Email1AddressType { get; set; }
         public string Email2Address { get; set; }
-        public string Email2AddressType { get; set; }
         public string Email3Address { get; set; }
-        public string Email3AddressType { get; set; }
         public string MobileTelephoneNumber { get; set; }
         public string HomeTelephoneNumber { get; set; }
         public string BusinessTelephoneNumber { get; set; }
@@ -150,7 +127,6 @@ namespace OutlookStandIn
         public string OtherAddressPostalCode { get; set; }
         public string CreationTime { get; set; }
         public string LastModificationTime { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     /// <summary>Another person whose default calendar and contacts this user may open.</summary>
@@ -161,7 +137,6 @@ namespace OutlookStandIn
         public string Address { get; set; }
         public FolderData Calendar { get; set; }
         public FolderData Contacts { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     public class ExchangeUserData
@@ -174,9 +149,6 @@ namespace OutlookStandIn
         public string PrimarySmtpAddress { get; set; }
         public string MobileTelephoneNumber { get; set; }
         public string BusinessTelephoneNumber { get; set; }
-        public string JobTitle { get; set; }
-        public string CompanyName { get; set; }
-        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 
     /// <summary>
@@ -224,30 +196,23 @@ namespace OutlookStandIn
                 if (store.Folders == null) store.Folders = new List<FolderData>();
                 if (string.IsNullOrEmpty(store.EntryId)) store.EntryId = MakeId("store", store.Name);
                 var rootData = new FolderData { Name = store.Name, EntryId = store.EntryId, Type = "mail", Folders = store.Folders };
-                m_storeRoots.Add(BuildTree(rootData, null, store.Name, "\\\\" + store.Name));
+                m_storeRoots.Add(BuildTree(rootData, null, "\\\\" + store.Name));
             }
             foreach (var shared in Data.Shared ?? new List<SharedData>())
             {
-                var children = new List<FolderData>();
                 var rootData = new FolderData { Name = shared.Name, EntryId = MakeId("shared", shared.Name), Type = "mail", Folders = new List<FolderData>() };
-                var root = BuildTree(rootData, null, shared.Name, "\\\\" + shared.Name);
-                if (shared.Calendar != null) root.Children.Add(BuildTree(shared.Calendar, root, shared.Name, root.Path + "\\" + (shared.Calendar.Name ?? "Calendar"), "calendar"));
-                if (shared.Contacts != null) root.Children.Add(BuildTree(shared.Contacts, root, shared.Name, root.Path + "\\" + (shared.Contacts.Name ?? "Contacts"), "contacts"));
+                var root = BuildTree(rootData, null, "\\\\" + shared.Name);
+                if (shared.Calendar != null) root.Children.Add(BuildTree(shared.Calendar, root, root.Path + "\\" + shared.Calendar.Name, "calendar"));
+                if (shared.Contacts != null) root.Children.Add(BuildTree(shared.Contacts, root, root.Path + "\\" + shared.Contacts.Name, "contacts"));
                 m_sharedRoots.Add(root);
             }
         }
 
-        FolderNode BuildTree(FolderData data, FolderNode parent, string storeName, string path, string defaultType = "mail")
+        FolderNode BuildTree(FolderData data, FolderNode parent, string path, string defaultType = "mail")
         {
-            if (string.IsNullOrEmpty(data.EntryId)) data.EntryId = MakeId("folder", path);
-            var node = new FolderNode(this, data, parent, storeName, path, defaultType);
-            int i = 0;
-            foreach (var a in data.Appointments ?? new List<AppointmentData>())
-                if (string.IsNullOrEmpty(a.EntryId)) a.EntryId = MakeId("item", path + "/" + (i++) + "/" + a.Subject);
-            foreach (var c in data.Contacts ?? new List<ContactData>())
-                if (string.IsNullOrEmpty(c.EntryId)) c.EntryId = MakeId("item", path + "/" + (i++) + "/" + c.FullName + c.Email1Address);
+            var node = new FolderNode(this, data, parent, path, defaultType);
             foreach (var child in data.Folders ?? new List<FolderData>())
-                node.Children.Add(BuildTree(child, node, storeName, path + "\\" + (string.IsNullOrEmpty(child.Name) ? "Folder" : child.Name)));
+                node.Children.Add(BuildTree(child, node, path + "\\" + child.Name));
             return node;
         }
 
@@ -262,27 +227,10 @@ namespace OutlookStandIn
         }
 
         public string ProfileName { get { return string.IsNullOrEmpty(Data.ProfileName) ? "Outlook" : Data.ProfileName; } }
-        public string Version { get { return string.IsNullOrEmpty(Data.Version) ? "16.0.0.0" : Data.Version; } }
 
         internal IList<FolderNode> StoreRoots { get { return m_storeRoots; } }
-        internal IList<FolderNode> SharedRoots { get { return m_sharedRoots; } }
 
-        internal FolderNode DefaultStoreRoot
-        {
-            get
-            {
-                if (m_storeRoots.Count == 0) throw OutlookErrors.NotFound("The mailbox file has no store.");
-                for (int i = 0; i < Data.Stores.Count; i++)
-                    if (Data.Stores[i].Default == true) return m_storeRoots[i];
-                return m_storeRoots[0];
-            }
-        }
-
-        internal StoreData StoreOf(FolderNode root)
-        {
-            int i = m_storeRoots.IndexOf(root);
-            return i < 0 ? null : Data.Stores[i];
-        }
+        internal FolderNode DefaultStoreRoot { get { return m_storeRoots[0]; } }
 
         internal IEnumerable<FolderNode> AllFolders(bool includeShared)
         {
@@ -297,12 +245,10 @@ namespace OutlookStandIn
             return AllFolders(true).FirstOrDefault(f => string.Equals(f.Data.EntryId, entryId, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>The default folder of a kind under a root: the top-level one marked default, else the first top-level one, else any.</summary>
+        /// <summary>The default folder of a kind under a root: the first top-level one, or null.</summary>
         internal static FolderNode DefaultFolder(FolderNode root, string type)
         {
-            var top = root.Children.Where(c => c.Type == type).ToList();
-            return top.FirstOrDefault(c => c.Data.Default == true) ?? top.FirstOrDefault()
-                ?? root.SelfAndDescendants().FirstOrDefault(c => c.Type == type);
+            return root.Children.FirstOrDefault(c => c.Type == type);
         }
 
         internal SharedData FindShared(string nameOrAddress, out FolderNode root)
@@ -357,8 +303,8 @@ namespace OutlookStandIn
 
         // ---- dates --------------------------------------------------------------------------
 
-        static readonly Regex Relative = new Regex(@"^\s*today\s*(?:([+-])\s*(\d+))?\s*(?:(\d{1,2}):(\d{2})(?::(\d{2}))?)?\s*$", RegexOptions.IgnoreCase);
-        static readonly string[] AbsoluteFormats = { "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd'T'HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFF" };
+        static readonly Regex Relative = new Regex(@"^\s*today\s*(?:([+-])\s*(\d+))?\s*(?:(\d{1,2}):(\d{2}))?\s*$", RegexOptions.IgnoreCase);
+        static readonly string[] AbsoluteFormats = { "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd'T'HH:mm" };
 
         /// <summary>Reads a date of the file (local time); null or empty gives the fallback.</summary>
         public static DateTime ParseDate(string text, DateTime fallback)
@@ -371,15 +317,11 @@ namespace OutlookStandIn
                 if (m.Groups[2].Success) day = day.AddDays((m.Groups[1].Value == "-" ? -1 : 1) * int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
                 if (m.Groups[3].Success)
                     day = day.AddHours(int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)).AddMinutes(int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture));
-                if (m.Groups[5].Success) day = day.AddSeconds(int.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture));
                 return DateTime.SpecifyKind(day, DateTimeKind.Local);
             }
             DateTime result;
             if (DateTime.TryParseExact(text.Trim(), AbsoluteFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
                 return DateTime.SpecifyKind(result, DateTimeKind.Local);
-            DateTimeOffset offset;
-            if (DateTimeOffset.TryParse(text.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out offset))
-                return DateTime.SpecifyKind(offset.LocalDateTime, DateTimeKind.Local);
             throw new InvalidDataException("Unreadable date in the mailbox file: \"" + text + "\" (use 2025-03-01T09:30 or today+2 09:30)");
         }
 
@@ -398,13 +340,12 @@ namespace OutlookStandIn
     {
         readonly string m_defaultType;
 
-        public FolderNode(Mailbox mailbox, FolderData data, FolderNode parent, string storeName, string path, string defaultType)
+        public FolderNode(Mailbox mailbox, FolderData data, FolderNode parent, string path, string defaultType)
         {
             m_defaultType = defaultType;
             Mailbox = mailbox;
             Data = data;
             Parent = parent;
-            StoreName = storeName;
             Path = path;
             Children = new List<FolderNode>();
         }
@@ -412,13 +353,10 @@ namespace OutlookStandIn
         public Mailbox Mailbox { get; private set; }
         public FolderData Data { get; private set; }
         public FolderNode Parent { get; private set; }
-        public string StoreName { get; private set; }
         public string Path { get; private set; }
         public List<FolderNode> Children { get; private set; }
-        public string Type { get { return string.IsNullOrEmpty(Data.Type) ? m_defaultType : Data.Type.Trim().ToLowerInvariant(); } }
-        public string Name { get { return string.IsNullOrEmpty(Data.Name) ? System.IO.Path.GetFileName(Path.Replace('\\', '/')) : Data.Name; } }
-
-        public FolderNode Root { get { var n = this; while (n.Parent != null) n = n.Parent; return n; } }
+        public string Type { get { return string.IsNullOrEmpty(Data.Type) ? m_defaultType : Data.Type; } }
+        public string Name { get { return Data.Name; } }
 
         public IEnumerable<FolderNode> SelfAndDescendants()
         {

@@ -10,8 +10,7 @@ namespace NetOffice
     /// <summary>Base of every stand-in object; Dispose releases nothing (there is no COM proxy).</summary>
     public class COMObject : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-        public virtual void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 }
 
@@ -19,27 +18,18 @@ namespace Extensibility
 {
     public enum ext_ConnectMode
     {
-        ext_cm_AfterStartup = 0,
         ext_cm_Startup = 1,
-        ext_cm_External = 2,
-        ext_cm_CommandLine = 3,
-        ext_cm_Solution = 4,
-        ext_cm_UISetup = 5,
     }
 
     public enum ext_DisconnectMode
     {
         ext_dm_HostShutdown = 0,
-        ext_dm_UserClosed = 1,
-        ext_dm_UISetupComplete = 2,
-        ext_dm_SolutionClosed = 3,
     }
 
     public interface IDTExtensibility2
     {
         void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
         void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
-        void OnAddInsUpdate(ref Array custom);
         void OnStartupComplete(ref Array custom);
         void OnBeginShutdown(ref Array custom);
     }
@@ -49,29 +39,13 @@ namespace NetOffice.OfficeApi.Enums
 {
     public enum MsoControlType
     {
-        msoControlCustom = 0,
         msoControlButton = 1,
-        msoControlEdit = 2,
-        msoControlDropdown = 3,
-        msoControlComboBox = 4,
-        msoControlButtonDropdown = 5,
-        msoControlSplitDropdown = 6,
-        msoControlOCXDropdown = 7,
-        msoControlGenericDropdown = 8,
-        msoControlGraphicDropdown = 9,
         msoControlPopup = 10,
     }
 
     public enum MsoButtonStyle
     {
-        msoButtonAutomatic = 0,
-        msoButtonIcon = 1,
-        msoButtonCaption = 2,
         msoButtonIconAndCaption = 3,
-        msoButtonIconAndWrapCaption = 7,
-        msoButtonIconAndCaptionBelow = 11,
-        msoButtonWrapCaption = 14,
-        msoButtonIconAndWrapCaptionBelow = 15,
     }
 }
 
@@ -87,40 +61,21 @@ namespace NetOffice.OfficeApi
     public interface IRibbonUI
     {
         void Invalidate();
-        void InvalidateControl(string ControlID);
-        void InvalidateControlMso(string ControlID);
-        void ActivateTab(string ControlID);
     }
 
     public interface IRibbonControl
     {
         string Id { get; }
-        object Context { get; }
-        string Tag { get; }
     }
 
     public delegate void CommandBarButton_ClickEventHandler(CommandBarButton Ctrl, ref bool CancelDefault);
 
     /// <summary>The command bars of an Explorer. Only the menu bar exists here.</summary>
-    public class CommandBars : COMObject, IEnumerable<CommandBar>
+    public class CommandBars : COMObject
     {
-        readonly CommandBar m_menuBar = new CommandBar("Menu Bar");
+        readonly CommandBar m_menuBar = new CommandBar();
 
         public CommandBar ActiveMenuBar { get { return m_menuBar; } }
-        public int Count { get { return 1; } }
-
-        public CommandBar this[object index]
-        {
-            get
-            {
-                if (index is int && (int)index == 1) return m_menuBar;
-                if (index is string && string.Equals((string)index, m_menuBar.Name, StringComparison.OrdinalIgnoreCase)) return m_menuBar;
-                throw new ArgumentException("no command bar " + index);
-            }
-        }
-
-        public IEnumerator<CommandBar> GetEnumerator() { yield return m_menuBar; }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     /// <summary>
@@ -132,14 +87,11 @@ namespace NetOffice.OfficeApi
         internal readonly object SyncRoot = new object();
         int m_nextId = 1;
 
-        public CommandBar(string name)
+        public CommandBar()
         {
-            Name = name;
             Controls = new CommandBarControls(this, this);
         }
 
-        public string Name { get; private set; }
-        public bool Visible { get { return true; } }
         public CommandBarControls Controls { get; private set; }
 
         /// <summary>Raised after any change below this bar, from the thread that made it.</summary>
@@ -157,14 +109,13 @@ namespace NetOffice.OfficeApi
         /// The first control (searching the whole tree, depth first) that matches every given
         /// criterion: type, numeric id and tag; a null criterion matches anything. Null if none.
         /// </summary>
-        public CommandBarControl FindControl(object Type = null, object Id = null, object Tag = null, object Visible = null, object Recursive = null)
+        public CommandBarControl FindControl(object Type = null, object Id = null, object Tag = null)
         {
             foreach (var control in Controls.AllDescendants())
             {
                 if (Type != null && control.Type != (MsoControlType)Convert.ToInt32(Type)) continue;
                 if (Id != null && control.Id != Convert.ToInt32(Id)) continue;
                 if (Tag != null && !string.Equals(control.Tag, Convert.ToString(Tag), StringComparison.Ordinal)) continue;
-                if (Visible != null && Convert.ToBoolean(Visible) && !control.Visible) continue;
                 return control;
             }
             return null;
@@ -183,26 +134,15 @@ namespace NetOffice.OfficeApi
             m_parent = parent;
         }
 
-        public int Count { get { lock (m_bar.SyncRoot) return m_list.Count; } }
-
-        /// <summary>1-based, as in Office.</summary>
-        public CommandBarControl this[int index] { get { lock (m_bar.SyncRoot) return m_list[index - 1]; } }
-
         /// <summary>Adds a CommandBarPopup (msoControlPopup) or a CommandBarButton (any other type).</summary>
-        public CommandBarControl Add(MsoControlType Type = MsoControlType.msoControlButton, object Id = null, object Parameter = null, object Before = null, object Temporary = null)
+        public CommandBarControl Add(MsoControlType Type)
         {
             CommandBarControl control;
             if (Type == MsoControlType.msoControlPopup)
                 control = new CommandBarPopup(m_bar, this, m_parent);
             else
                 control = new CommandBarButton(m_bar, this, m_parent, Type);
-            if (Parameter != null) control.Parameter = Convert.ToString(Parameter);
-            lock (m_bar.SyncRoot)
-            {
-                int before = Before == null ? 0 : Convert.ToInt32(Before);
-                if (before >= 1 && before <= m_list.Count) m_list.Insert(before - 1, control);
-                else m_list.Add(control);
-            }
+            lock (m_bar.SyncRoot) m_list.Add(control);
             m_bar.RaiseChanged();
             return control;
         }
@@ -237,8 +177,8 @@ namespace NetOffice.OfficeApi
     {
         readonly CommandBar m_bar;
         readonly CommandBarControls m_owner;
-        string m_caption = "", m_tag = "", m_tooltip = "", m_parameter = "";
-        bool m_visible = true, m_enabled = true, m_beginGroup;
+        string m_caption = "", m_tag = "";
+        bool m_visible = true, m_enabled = true;
 
         internal CommandBarControl(CommandBar bar, CommandBarControls owner, object parent, MsoControlType type)
         {
@@ -256,11 +196,8 @@ namespace NetOffice.OfficeApi
 
         public string Caption { get { return m_caption; } set { Set(ref m_caption, value ?? ""); } }
         public string Tag { get { return m_tag; } set { Set(ref m_tag, value ?? ""); } }
-        public string TooltipText { get { return m_tooltip; } set { Set(ref m_tooltip, value ?? ""); } }
-        public string Parameter { get { return m_parameter; } set { Set(ref m_parameter, value ?? ""); } }
         public bool Visible { get { return m_visible; } set { Set(ref m_visible, value); } }
         public bool Enabled { get { return m_enabled; } set { Set(ref m_enabled, value); } }
-        public bool BeginGroup { get { return m_beginGroup; } set { Set(ref m_beginGroup, value); } }
 
         protected void Set<T>(ref T field, T value)
         {
@@ -270,7 +207,7 @@ namespace NetOffice.OfficeApi
         }
 
         /// <summary>Removes the control (and, for a popup, everything in it) from its bar.</summary>
-        public void Delete(object Temporary = null)
+        public void Delete()
         {
             if (IsDeleted) return;
             IsDeleted = true;
@@ -292,15 +229,12 @@ namespace NetOffice.OfficeApi
 
     public class CommandBarButton : CommandBarControl
     {
-        MsoButtonStyle m_style = MsoButtonStyle.msoButtonAutomatic;
-
         internal CommandBarButton(CommandBar bar, CommandBarControls owner, object parent, MsoControlType type)
             : base(bar, owner, parent, type)
         {
         }
 
-        public MsoButtonStyle Style { get { return m_style; } set { Set(ref m_style, value); } }
-        public int FaceId { get; set; }
+        public MsoButtonStyle Style { get; set; }
 
         public event CommandBarButton_ClickEventHandler ClickEvent;
 

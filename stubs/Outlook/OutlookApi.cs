@@ -12,16 +12,8 @@ namespace NetOffice.OutlookApi.Enums
 {
     public enum OlDefaultFolders
     {
-        olFolderDeletedItems = 3,
-        olFolderOutbox = 4,
-        olFolderSentMail = 5,
-        olFolderInbox = 6,
         olFolderCalendar = 9,
         olFolderContacts = 10,
-        olFolderJournal = 11,
-        olFolderNotes = 12,
-        olFolderTasks = 13,
-        olFolderDrafts = 16,
     }
 
     public enum OlItemType
@@ -29,18 +21,12 @@ namespace NetOffice.OutlookApi.Enums
         olMailItem = 0,
         olAppointmentItem = 1,
         olContactItem = 2,
-        olTaskItem = 3,
-        olJournalItem = 4,
-        olNoteItem = 5,
-        olPostItem = 6,
-        olDistributionListItem = 7,
     }
 
     public enum OlMeetingStatus
     {
         olNonMeeting = 0,
         olMeeting = 1,
-        olMeetingReceived = 3,
         olMeetingCanceled = 5,
         olMeetingReceivedAndCanceled = 7,
     }
@@ -52,14 +38,6 @@ namespace NetOffice.OutlookApi.Enums
         olBusy = 2,
         olOutOfOffice = 3,
         olWorkingElsewhere = 4,
-    }
-
-    public enum OlMailRecipientType
-    {
-        olOriginator = 0,
-        olTo = 1,
-        olCC = 2,
-        olBCC = 3,
     }
 }
 
@@ -74,16 +52,13 @@ namespace NetOffice.OutlookApi
 
         internal _Application(Mailbox mailbox)
         {
-            if (mailbox == null) throw new ArgumentNullException("mailbox");
             Mailbox = mailbox;
-            m_session = new NameSpace(this, mailbox);
-            m_explorer = new Explorer(this);
+            m_session = new NameSpace(mailbox);
+            m_explorer = new Explorer();
         }
 
         /// <summary>The loaded mailbox file behind this Outlook (stand-in only).</summary>
         public Mailbox Mailbox { get; private set; }
-        public string Name { get { return "Outlook"; } }
-        public string Version { get { return Mailbox.Version; } }
         public _NameSpace Session { get { return m_session; } }
 
         /// <summary>Only "MAPI" exists, as in Outlook.</summary>
@@ -110,42 +85,22 @@ namespace NetOffice.OutlookApi
     {
         readonly CommandBars m_commandBars = new CommandBars();
 
-        internal Explorer(_Application application) { Application = application; }
-
-        public _Application Application { get; private set; }
         public CommandBars CommandBars { get { return m_commandBars; } }
-        public string Caption { get { return "Outlook (stand-in) - " + Application.Session.CurrentProfileName; } }
-        public MAPIFolder CurrentFolder { get { return Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar); } }
     }
 
     public class _NameSpace : COMObject
     {
         internal readonly Mailbox MailboxObject;
 
-        internal _NameSpace(_Application application, Mailbox mailbox)
+        internal _NameSpace(Mailbox mailbox)
         {
-            Application = application;
             MailboxObject = mailbox;
         }
 
-        public _Application Application { get; private set; }
-        public string Type { get { return "MAPI"; } }
         public string CurrentProfileName { get { return MailboxObject.ProfileName; } }
 
-        public Recipient CurrentUser
-        {
-            get
-            {
-                var me = MailboxObject.Data.CurrentUser ?? new PersonData { Name = MailboxObject.ProfileName };
-                return new Recipient(this, me.Name, me.Address);
-            }
-        }
-
-        public void Logon(object Profile = null, object Password = null, object ShowDialog = null, object NewSession = null) { }
-        public void Logoff() { }
-
         /// <summary>The stores' root folders.</summary>
-        public _Folders Folders { get { return new _Folders(this, MailboxObject.StoreRoots, this); } }
+        public _Folders Folders { get { return new _Folders(this, MailboxObject.StoreRoots); } }
 
         public Stores Stores { get { return new Stores(this); } }
 
@@ -162,19 +117,6 @@ namespace NetOffice.OutlookApi
             var node = MailboxObject.FindFolder(EntryIDFolder);
             if (node == null) throw OutlookErrors.NotFound("The operation failed. An object could not be found. (EntryID " + EntryIDFolder + ")");
             return new MAPIFolder(this, node);
-        }
-
-        /// <summary>An appointment or contact by its EntryID; an unknown id throws COMException.</summary>
-        public object GetItemFromID(string EntryIDItem, object EntryIDStore = null)
-        {
-            foreach (var folder in MailboxObject.AllFolders(true))
-            {
-                var a = (folder.Data.Appointments ?? new List<AppointmentData>()).FirstOrDefault(x => x.EntryId == EntryIDItem);
-                if (a != null) return new AppointmentItem(this, folder, a, null, DateTime.MinValue);
-                var c = (folder.Data.Contacts ?? new List<ContactData>()).FirstOrDefault(x => x.EntryId == EntryIDItem);
-                if (c != null) return new ContactItem(this, folder, c);
-            }
-            throw OutlookErrors.NotFound("The operation failed. An object could not be found. (EntryID " + EntryIDItem + ")");
         }
 
         public Recipient CreateRecipient(string RecipientName)
@@ -202,32 +144,15 @@ namespace NetOffice.OutlookApi
 
     public class NameSpace : _NameSpace
     {
-        internal NameSpace(_Application application, Mailbox mailbox) : base(application, mailbox) { }
+        internal NameSpace(Mailbox mailbox) : base(mailbox) { }
     }
 
-    public class Stores : COMObject, IEnumerable<Store>
+    public class Stores : COMObject
     {
         readonly _NameSpace m_session;
         internal Stores(_NameSpace session) { m_session = session; }
 
         public int Count { get { return m_session.MailboxObject.StoreRoots.Count; } }
-        public Store this[object Index]
-        {
-            get
-            {
-                var roots = m_session.MailboxObject.StoreRoots;
-                if (Index is int) return new Store(m_session, roots[(int)Index - 1]);
-                var root = roots.FirstOrDefault(r => Mailbox.Same(r.Name, Convert.ToString(Index)));
-                if (root == null) throw OutlookErrors.NotFound("No store " + Index);
-                return new Store(m_session, root);
-            }
-        }
-
-        public IEnumerator<Store> GetEnumerator()
-        {
-            return m_session.MailboxObject.StoreRoots.Select(r => new Store(m_session, r)).ToList().GetEnumerator();
-        }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class _Store : COMObject
@@ -241,12 +166,6 @@ namespace NetOffice.OutlookApi
             Root = root;
         }
 
-        public _NameSpace Session { get { return SessionObject; } }
-        public string DisplayName { get { return Root.Name; } }
-        public string StoreID { get { return Root.Data.EntryId; } }
-        public string FilePath { get { return SessionObject.MailboxObject.Path; } }
-        public MAPIFolder GetRootFolder() { return new MAPIFolder(SessionObject, Root); }
-
         public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType) { return DefaultFolderOf(SessionObject, Root, FolderType); }
 
         internal static MAPIFolder DefaultFolderOf(_NameSpace session, FolderNode root, OlDefaultFolders type)
@@ -258,15 +177,7 @@ namespace NetOffice.OutlookApi
 
         internal static string TypeOf(OlDefaultFolders type)
         {
-            switch (type)
-            {
-                case OlDefaultFolders.olFolderCalendar: return "calendar";
-                case OlDefaultFolders.olFolderContacts: return "contacts";
-                case OlDefaultFolders.olFolderTasks: return "tasks";
-                case OlDefaultFolders.olFolderNotes: return "notes";
-                case OlDefaultFolders.olFolderJournal: return "journal";
-                default: return "mail";
-            }
+            return type == OlDefaultFolders.olFolderCalendar ? "calendar" : "contacts";
         }
     }
 
@@ -286,15 +197,11 @@ namespace NetOffice.OutlookApi
             Node = node;
         }
 
-        public _Application Application { get { return m_session.Application; } }
         public _NameSpace Session { get { return m_session; } }
         public string EntryID { get { return Node.Data.EntryId; } }
-        public string StoreID { get { return Node.Root.Data.EntryId; } }
         public string Name { get { return Node.Name; } }
-        public string Description { get { return ""; } }
         /// <summary>\\Store\Folder\Subfolder</summary>
         public string FolderPath { get { return Node.Path; } }
-        public Store Store { get { return new Store(m_session, Node.Root); } }
 
         /// <summary>The parent folder; for a store's root folder the NameSpace, as in Outlook.</summary>
         public object Parent
@@ -314,18 +221,13 @@ namespace NetOffice.OutlookApi
                 {
                     case "calendar": return OlItemType.olAppointmentItem;
                     case "contacts": return OlItemType.olContactItem;
-                    case "tasks": return OlItemType.olTaskItem;
-                    case "notes": return OlItemType.olNoteItem;
-                    case "journal": return OlItemType.olJournalItem;
                     default: return OlItemType.olMailItem;
                 }
             }
         }
 
-        public _Folders Folders { get { return new _Folders(m_session, Node.Children, this); } }
-        public _Items Items { get { return new _Items(m_session, Node, this); } }
-
-        public override string ToString() { return FolderPath; }
+        public _Folders Folders { get { return new _Folders(m_session, Node.Children); } }
+        public _Items Items { get { return new _Items(m_session, Node); } }
     }
 
     public class _Folders : COMObject, IEnumerable<MAPIFolder>
@@ -333,27 +235,13 @@ namespace NetOffice.OutlookApi
         readonly _NameSpace m_session;
         readonly List<FolderNode> m_nodes;
 
-        internal _Folders(_NameSpace session, IEnumerable<FolderNode> nodes, object parent)
+        internal _Folders(_NameSpace session, IEnumerable<FolderNode> nodes)
         {
             m_session = session;
             m_nodes = nodes.ToList();
-            Parent = parent;
         }
 
-        public object Parent { get; private set; }
         public int Count { get { return m_nodes.Count; } }
-
-        /// <summary>1-based index or a folder name.</summary>
-        public MAPIFolder this[object Index]
-        {
-            get
-            {
-                if (Index is int) return new MAPIFolder(m_session, m_nodes[(int)Index - 1]);
-                var node = m_nodes.FirstOrDefault(n => Mailbox.Same(n.Name, Convert.ToString(Index)));
-                if (node == null) throw OutlookErrors.NotFound("The folder " + Index + " was not found.");
-                return new MAPIFolder(m_session, node);
-            }
-        }
 
         public IEnumerator<MAPIFolder> GetEnumerator()
         {
@@ -363,45 +251,31 @@ namespace NetOffice.OutlookApi
     }
 
     /// <summary>
-    /// A folder's items. Sort and IncludeRecurrences shape the view that Find/FindNext, GetFirst/GetNext
-    /// and enumeration walk; with IncludeRecurrences a recurring appointment is one item per occurrence.
+    /// A folder's items. Sort and IncludeRecurrences shape the view that Find/FindNext and enumeration
+    /// walk; with IncludeRecurrences a recurring appointment is one item per occurrence.
     /// </summary>
     public class _Items : COMObject, IEnumerable
     {
         readonly _NameSpace m_session;
         readonly FolderNode m_folder;
-        readonly Func<object, bool> m_restriction;
         string m_sort;
-        bool m_descending;
         List<object> m_found;
         int m_foundPos;
-        List<object> m_walk;
-        int m_walkPos;
 
-        internal _Items(_NameSpace session, FolderNode folder, object parent, Func<object, bool> restriction = null)
+        internal _Items(_NameSpace session, FolderNode folder)
         {
             m_session = session;
             m_folder = folder;
-            m_restriction = restriction;
-            Parent = parent;
         }
 
-        public object Parent { get; private set; }
-        public _NameSpace Session { get { return m_session; } }
         public bool IncludeRecurrences { get; set; }
 
-        public int Count { get { return View().Count; } }
-
-        /// <summary>1-based, in the current view.</summary>
-        public object this[object Index] { get { return View()[Convert.ToInt32(Index) - 1]; } }
-
-        /// <summary>Property like "[Start]" or "[FullName]".</summary>
+        /// <summary>Property like "[Start]" or "[FullName]"; ascending (the callers pass false).</summary>
         public void Sort(string Property, object Descending = null)
         {
             // Check the property now, as Outlook does.
             if (string.IsNullOrWhiteSpace(Property)) throw OutlookErrors.BadFilter("Sort needs a property.");
             m_sort = Property;
-            m_descending = Descending != null && Convert.ToBoolean(Descending);
         }
 
         public object Find(string Filter)
@@ -416,30 +290,6 @@ namespace NetOffice.OutlookApi
         {
             if (m_found == null || m_foundPos >= m_found.Count) return null;
             return m_found[m_foundPos++];
-        }
-
-        public _Items Restrict(string Filter)
-        {
-            var test = Restriction.Parse(Filter);
-            var outer = m_restriction;
-            var items = new _Items(m_session, m_folder, Parent, outer == null ? test : (o => outer(o) && test(o)));
-            items.IncludeRecurrences = IncludeRecurrences;
-            items.m_sort = m_sort;
-            items.m_descending = m_descending;
-            return items;
-        }
-
-        public object GetFirst()
-        {
-            m_walk = View();
-            m_walkPos = 0;
-            return GetNext();
-        }
-
-        public object GetNext()
-        {
-            if (m_walk == null || m_walkPos >= m_walk.Count) return null;
-            return m_walk[m_walkPos++];
         }
 
         public IEnumerator GetEnumerator() { return View().GetEnumerator(); }
@@ -461,12 +311,11 @@ namespace NetOffice.OutlookApi
                 foreach (var c in m_folder.Data.Contacts ?? new List<ContactData>())
                     list.Add(new ContactItem(m_session, m_folder, c));
             }
-            if (m_restriction != null) list = list.Where(m_restriction).ToList();
             if (m_sort != null)
             {
                 var order = Restriction.SortOrder(m_sort);
                 // a stable sort: OrderBy keeps the file order among equals
-                list = (m_descending ? list.OrderByDescending(x => x, Comparer<object>.Create(order)) : list.OrderBy(x => x, Comparer<object>.Create(order))).ToList();
+                list = list.OrderBy(x => x, Comparer<object>.Create(order)).ToList();
             }
             return list;
         }
@@ -476,8 +325,6 @@ namespace NetOffice.OutlookApi
     {
         internal TimeZone(string name) { Name = name; }
         public string Name { get; private set; }
-        public string ID { get { return Name; } }
-        public override string ToString() { return Name; }
     }
 
     public class _AppointmentItem : COMObject
@@ -487,7 +334,7 @@ namespace NetOffice.OutlookApi
         internal readonly AppointmentData Data;
         readonly int? m_occurrence;
         readonly DateTime m_occurrenceStart;
-        string m_subject, m_body, m_location;
+        string m_subject;
 
         internal _AppointmentItem(_NameSpace session, FolderNode folder, AppointmentData data, int? occurrence, DateTime occurrenceStart)
         {
@@ -509,10 +356,6 @@ namespace NetOffice.OutlookApi
             }
         }
 
-        public _Application Application { get { return SessionObject.Application; } }
-        public _NameSpace Session { get { return SessionObject; } }
-        public object Parent { get { return new MAPIFolder(SessionObject, Folder); } }
-
         public string EntryID { get { return Data.EntryId; } }
 
         public string Subject
@@ -521,17 +364,8 @@ namespace NetOffice.OutlookApi
             set { m_subject = value ?? ""; }
         }
 
-        public string Body
-        {
-            get { var e = Override; return m_body ?? (e != null && e.Body != null ? e.Body : Data.Body) ?? ""; }
-            set { m_body = value ?? ""; }
-        }
-
-        public string Location
-        {
-            get { var e = Override; return m_location ?? (e != null && e.Location != null ? e.Location : Data.Location) ?? ""; }
-            set { m_location = value ?? ""; }
-        }
+        public string Body { get { return Data.Body ?? ""; } }
+        public string Location { get { return Data.Location ?? ""; } }
 
         internal DateTime SeriesStart { get { return Mailbox.ParseDate(Data.Start, DateTime.Today); } }
 
@@ -547,16 +381,12 @@ namespace NetOffice.OutlookApi
             }
         }
 
-        public int Duration { get { return (int)(End - Start).TotalMinutes; } }
         public DateTime StartUTC { get { return Start.ToUniversalTime(); } }
-        public DateTime EndUTC { get { return End.ToUniversalTime(); } }
 
         public TimeZone StartTimeZone
         {
             get { return new TimeZone(string.IsNullOrEmpty(Data.StartTimeZone) ? TimeZoneInfo.Local.DisplayName : Data.StartTimeZone); }
         }
-
-        public TimeZone EndTimeZone { get { return StartTimeZone; } }
 
         public DateTime CreationTime { get { return Mailbox.ParseDate(Data.CreationTime, Mailbox.DefaultCreationTime); } }
 
@@ -574,16 +404,12 @@ namespace NetOffice.OutlookApi
         public OlBusyStatus BusyStatus { get { return ParseEnum(Data.BusyStatus, OlBusyStatus.olBusy); } }
         public string Categories { get { return Data.Categories ?? ""; } }
         public bool IsRecurring { get { return Data.Recurrence != null; } }
-        public bool AllDayEvent { get { return false; } }
-        public string Organizer { get { return Data.Organizer == null ? "" : (Data.Organizer.Name ?? Data.Organizer.Address ?? ""); } }
 
         /// <summary>The recipients' names joined with "; ".</summary>
         public string RequiredAttendees
         {
             get { return string.Join("; ", (Data.Recipients ?? new List<PersonData>()).Select(r => r.Name ?? r.Address ?? "")); }
         }
-
-        public string OptionalAttendees { get { return ""; } }
 
         public Recipients Recipients
         {
@@ -618,18 +444,14 @@ namespace NetOffice.OutlookApi
                     var e = Override;
                     if (e == null) Data.Recurrence.Exceptions[m_occurrence.Value.ToString()] = e = new OccurrenceData();
                     if (m_subject != null) e.Subject = m_subject;
-                    if (m_body != null) e.Body = m_body;
-                    if (m_location != null) e.Location = m_location;
                     e.LastModificationTime = now;
                 }
                 else
                 {
                     if (m_subject != null) Data.Subject = m_subject;
-                    if (m_body != null) Data.Body = m_body;
-                    if (m_location != null) Data.Location = m_location;
                     Data.LastModificationTime = now;
                 }
-                m_subject = m_body = m_location = null;
+                m_subject = null;
                 mailbox.Save();
             }
         }
@@ -642,8 +464,6 @@ namespace NetOffice.OutlookApi
             if (Enum.TryParse(t, true, out value) || Enum.TryParse("ol" + t, true, out value)) return value;
             return fallback;
         }
-
-        public override string ToString() { return Subject + " @ " + Start; }
     }
 
     public class AppointmentItem : _AppointmentItem
@@ -665,31 +485,18 @@ namespace NetOffice.OutlookApi
             Data = data;
         }
 
-        public _Application Application { get { return SessionObject.Application; } }
-        public _NameSpace Session { get { return SessionObject; } }
-        public object Parent { get { return new MAPIFolder(SessionObject, Folder); } }
-
         public string EntryID { get { return Data.EntryId; } }
 
-        public string FullName
-        {
-            get
-            {
-                if (!string.IsNullOrEmpty(Data.FullName)) return Data.FullName;
-                return string.Join(" ", new[] { Data.FirstName, Data.LastName }.Where(s => !string.IsNullOrEmpty(s)));
-            }
-        }
+        public string FullName { get { return Data.FullName ?? ""; } }
 
         public string FirstName { get { return Data.FirstName ?? ""; } }
-        public string LastName { get { return Data.LastName ?? ""; } }
-        public string CompanyName { get { return Data.CompanyName ?? ""; } }
         public string Body { get { return Data.Body ?? ""; } }
         public string Email1Address { get { return Data.Email1Address ?? ""; } }
-        public string Email1AddressType { get { return AddressType(Data.Email1Address, Data.Email1AddressType); } }
+        public string Email1AddressType { get { return AddressType(Data.Email1Address); } }
         public string Email2Address { get { return Data.Email2Address ?? ""; } }
-        public string Email2AddressType { get { return AddressType(Data.Email2Address, Data.Email2AddressType); } }
+        public string Email2AddressType { get { return AddressType(Data.Email2Address); } }
         public string Email3Address { get { return Data.Email3Address ?? ""; } }
-        public string Email3AddressType { get { return AddressType(Data.Email3Address, Data.Email3AddressType); } }
+        public string Email3AddressType { get { return AddressType(Data.Email3Address); } }
         public string MobileTelephoneNumber { get { return Data.MobileTelephoneNumber ?? ""; } }
         public string HomeTelephoneNumber { get { return Data.HomeTelephoneNumber ?? ""; } }
         public string BusinessTelephoneNumber { get { return Data.BusinessTelephoneNumber ?? ""; } }
@@ -699,9 +506,8 @@ namespace NetOffice.OutlookApi
         public DateTime CreationTime { get { return Mailbox.ParseDate(Data.CreationTime, Mailbox.DefaultCreationTime); } }
         public DateTime LastModificationTime { get { return Mailbox.ParseDate(Data.LastModificationTime, CreationTime); } }
 
-        static string AddressType(string address, string type)
+        static string AddressType(string address)
         {
-            if (!string.IsNullOrEmpty(type)) return type;
             if (string.IsNullOrEmpty(address)) return "";
             return address.IndexOf('/') >= 0 ? "EX" : "SMTP";
         }
@@ -711,18 +517,6 @@ namespace NetOffice.OutlookApi
             return Mailbox.Same(Data.Email1Address, address) || Mailbox.Same(Data.Email2Address, address) || Mailbox.Same(Data.Email3Address, address);
         }
 
-        /// <summary>Writes the whole mailbox file; LastModificationTime becomes now.</summary>
-        public void Save()
-        {
-            var mailbox = Folder.Mailbox;
-            lock (mailbox.SyncRoot)
-            {
-                Data.LastModificationTime = Mailbox.FormatDate(DateTime.Now);
-                mailbox.Save();
-            }
-        }
-
-        public override string ToString() { return FullName; }
     }
 
     public class ContactItem : _ContactItem
@@ -736,9 +530,6 @@ namespace NetOffice.OutlookApi
         internal Recipients(List<Recipient> list) { m_list = list; }
 
         public int Count { get { return m_list.Count; } }
-        /// <summary>1-based.</summary>
-        public Recipient this[object Index] { get { return m_list[Convert.ToInt32(Index) - 1]; } }
-        public bool ResolveAll() { return m_list.All(r => r.Resolve()); }
         public IEnumerator<Recipient> GetEnumerator() { return m_list.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
@@ -757,9 +548,7 @@ namespace NetOffice.OutlookApi
             m_address = address;
         }
 
-        public _NameSpace Session { get { return m_session; } }
         public string Name { get { return m_name ?? m_address ?? ""; } }
-        public int Type { get { return (int)OlMailRecipientType.olTo; } }
 
         public string Address
         {
@@ -785,7 +574,6 @@ namespace NetOffice.OutlookApi
             }
         }
 
-        public bool Resolved { get { return AddressEntry != null; } }
         public bool Resolve() { return AddressEntry != null; }
     }
 
@@ -793,21 +581,17 @@ namespace NetOffice.OutlookApi
     {
         internal readonly _NameSpace SessionObject;
 
-        internal AddressEntry(_NameSpace session, string id, string name, string address, string type)
+        internal AddressEntry(_NameSpace session, string id, string name, string address)
         {
             SessionObject = session;
             ID = id;
             Name = name;
             Address = address;
-            Type = type;
         }
 
-        public _NameSpace Session { get { return SessionObject; } }
         public string ID { get; private set; }
         public string Name { get; private set; }
         public string Address { get; private set; }
-        /// <summary>"SMTP" or "EX".</summary>
-        public string Type { get; private set; }
 
         /// <summary>A contact of the user's own contact folders that has this address as one of its e-mails, else null.</summary>
         public virtual _ContactItem GetContact()
@@ -854,7 +638,7 @@ namespace NetOffice.OutlookApi
             }
             if (string.IsNullOrEmpty(address)) return null;
             var type = address.IndexOf('/') >= 0 ? "EX" : "SMTP";
-            return new AddressEntry(session, type + ":" + address.Trim().ToLowerInvariant(), string.IsNullOrEmpty(name) ? address : name, address.Trim(), type);
+            return new AddressEntry(session, type + ":" + address.Trim().ToLowerInvariant(), string.IsNullOrEmpty(name) ? address : name, address.Trim());
         }
     }
 
@@ -865,7 +649,7 @@ namespace NetOffice.OutlookApi
         internal ExchangeUser(_NameSpace session, ExchangeUserData data)
             : base(session,
                    !string.IsNullOrEmpty(data.Id) ? data.Id : "EX:" + (data.Address ?? data.PrimarySmtpAddress ?? data.Name ?? "").ToLowerInvariant(),
-                   data.Name ?? "", data.Address ?? data.PrimarySmtpAddress ?? "", "EX")
+                   data.Name ?? "", data.Address ?? data.PrimarySmtpAddress ?? "")
         {
             m_data = data;
         }
@@ -873,8 +657,6 @@ namespace NetOffice.OutlookApi
         public string PrimarySmtpAddress { get { return m_data.PrimarySmtpAddress ?? ""; } }
         public string MobileTelephoneNumber { get { return m_data.MobileTelephoneNumber ?? ""; } }
         public string BusinessTelephoneNumber { get { return m_data.BusinessTelephoneNumber ?? ""; } }
-        public string JobTitle { get { return m_data.JobTitle ?? ""; } }
-        public string CompanyName { get { return m_data.CompanyName ?? ""; } }
 
         public override _ContactItem GetContact()
         {
@@ -895,8 +677,6 @@ namespace NetOffice.OutlookApi
         internal Links(List<Link> list) { m_list = list; }
 
         public int Count { get { return m_list.Count; } }
-        /// <summary>1-based.</summary>
-        public Link this[object Index] { get { return m_list[Convert.ToInt32(Index) - 1]; } }
         public IEnumerator<Link> GetEnumerator() { return m_list.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
@@ -923,17 +703,6 @@ namespace NetOffice.OutlookApi
                 return null;
             }
         }
-
-        public string Name
-        {
-            get
-            {
-                var contact = Item as ContactItem;
-                return contact != null ? contact.FullName : m_entryId;
-            }
-        }
-
-        public OlItemType Type { get { return OlItemType.olContactItem; } }
     }
 }
 
