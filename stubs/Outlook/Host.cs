@@ -22,11 +22,9 @@ namespace OutlookStandIn
         [STAThread]
         public static int Main(string[] args)
         {
-            if (args.Length < 1 || args.Length > 2 || args[0] == "-h" || args[0] == "--help")
+            if (args.Length < 1 || args.Length > 2)
             {
                 Console.Error.WriteLine("usage: Outlook.exe <mailbox.json> [path/to/Zalnenia.dll]");
-                Console.Error.WriteLine("  The stand-in Outlook: loads the mailbox file (Save on an item writes it back)");
-                Console.Error.WriteLine("  and the add-in (default: Zalnenia.dll beside Outlook.exe).");
                 return 2;
             }
             var addinPath = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zalnenia.dll");
@@ -101,22 +99,15 @@ namespace OutlookStandIn
 
         /// <summary>
         /// Creates the add-in object as Outlook does from its registration: the public class of the DLL
-        /// that implements Extensibility.IDTExtensibility2 (the one named Addin or Connect if several).
+        /// that implements Extensibility.IDTExtensibility2.
         /// </summary>
-        public static object CreateAddin(string addinDllPath)
+        static object CreateAddin(string addinDllPath)
         {
             var full = Path.GetFullPath(addinDllPath);
-            if (!File.Exists(full)) throw new FileNotFoundException("No add-in at " + full, full);
             HandOutThisAssembly();
-            var assembly = Assembly.LoadFrom(full);
-            Type[] types;
-            try { types = assembly.GetExportedTypes(); }
-            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null && t.IsPublic).ToArray(); }
-            var candidates = types.Where(t => t.IsClass && !t.IsAbstract && typeof(IDTExtensibility2).IsAssignableFrom(t)
-                                              && t.GetConstructor(Type.EmptyTypes) != null).ToList();
-            if (candidates.Count == 0)
+            var chosen = Assembly.LoadFrom(full).GetExportedTypes().FirstOrDefault(t => t.IsClass && !t.IsAbstract && typeof(IDTExtensibility2).IsAssignableFrom(t));
+            if (chosen == null)
                 throw new InvalidOperationException(full + " has no public class implementing Extensibility.IDTExtensibility2");
-            var chosen = candidates.FirstOrDefault(t => t.Name == "Addin" || t.Name == "Connect") ?? candidates[0];
             return Activator.CreateInstance(chosen);
         }
 

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -91,9 +89,9 @@ namespace OutlookStandIn
     /// <summary>Start/End of the appointment are those of the first occurrence.</summary>
     public class RecurrenceData
     {
-        /// <summary>"daily", "weekly", "monthly" or "yearly".</summary>
+        /// <summary>"daily" or "weekly" (default).</summary>
         public string Type { get; set; }
-        /// <summary>Every Interval days/weeks/months/years (default 1).</summary>
+        /// <summary>Every Interval days/weeks (default 1).</summary>
         public int? Interval { get; set; }
         /// <summary>Number of occurrences; or</summary>
         public int? Count { get; set; }
@@ -190,17 +188,14 @@ namespace OutlookStandIn
         {
             Path = path;
             Data = data;
-            if (Data.Stores == null) Data.Stores = new List<StoreData>();
             foreach (var store in Data.Stores)
             {
-                if (store.Folders == null) store.Folders = new List<FolderData>();
-                if (string.IsNullOrEmpty(store.EntryId)) store.EntryId = MakeId("store", store.Name);
                 var rootData = new FolderData { Name = store.Name, EntryId = store.EntryId, Type = "mail", Folders = store.Folders };
                 m_storeRoots.Add(BuildTree(rootData, null, "\\\\" + store.Name));
             }
             foreach (var shared in Data.Shared ?? new List<SharedData>())
             {
-                var rootData = new FolderData { Name = shared.Name, EntryId = MakeId("shared", shared.Name), Type = "mail", Folders = new List<FolderData>() };
+                var rootData = new FolderData { Name = shared.Name, Type = "mail" };
                 var root = BuildTree(rootData, null, "\\\\" + shared.Name);
                 if (shared.Calendar != null) root.Children.Add(BuildTree(shared.Calendar, root, root.Path + "\\" + shared.Calendar.Name, "calendar"));
                 if (shared.Contacts != null) root.Children.Add(BuildTree(shared.Contacts, root, root.Path + "\\" + shared.Contacts.Name, "contacts"));
@@ -214,16 +209,6 @@ namespace OutlookStandIn
             foreach (var child in data.Folders ?? new List<FolderData>())
                 node.Children.Add(BuildTree(child, node, path + "\\" + child.Name));
             return node;
-        }
-
-        /// <summary>A stable id for something the file gives none (written back on Save).</summary>
-        static string MakeId(string kind, string key)
-        {
-            using (var md5 = MD5.Create())
-            {
-                var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(kind + ":" + key));
-                return "00000000" + BitConverter.ToString(hash).Replace("-", "");
-            }
         }
 
         public string ProfileName { get { return string.IsNullOrEmpty(Data.ProfileName) ? "Outlook" : Data.ProfileName; } }

@@ -712,7 +712,6 @@ namespace OutlookStandIn
     internal static class Recurrences
     {
         const int MaxOccurrences = 1000;
-        static readonly TimeSpan MaxSpan = TimeSpan.FromDays(5 * 366);
 
         public static IEnumerable<KeyValuePair<int, DateTime>> Occurrences(AppointmentData data)
         {
@@ -721,19 +720,15 @@ namespace OutlookStandIn
             int interval = Math.Max(1, r.Interval ?? 1);
             DateTime? until = string.IsNullOrWhiteSpace(r.Until) ? (DateTime?)null : Mailbox.ParseDate(r.Until, first).Date.AddDays(1);
             int count = r.Count ?? MaxOccurrences;
-            string type = (r.Type ?? "weekly").Trim().ToLowerInvariant();
-            for (int i = 0; i < Math.Min(count, MaxOccurrences); i++)
+            for (int i = 0; i < count; i++)
             {
                 DateTime start;
-                switch (type)
+                switch (r.Type)
                 {
                     case "daily": start = first.AddDays(i * interval); break;
-                    case "monthly": start = first.AddMonths(i * interval); break;
-                    case "yearly": start = first.AddYears(i * interval); break;
                     default: start = first.AddDays(7 * i * interval); break;
                 }
                 if (until != null && start >= until.Value) yield break;
-                if (start - first > MaxSpan) yield break;
                 yield return new KeyValuePair<int, DateTime>(i, start);
             }
         }

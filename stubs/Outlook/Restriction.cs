@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
-using System.Text;
 
 namespace OutlookStandIn
 {
@@ -60,20 +59,10 @@ namespace OutlookStandIn
                 }
                 else if (c == '\'')
                 {
-                    var sb = new StringBuilder();
-                    i++;
-                    while (true)
-                    {
-                        if (i >= s.Length) throw Bad(s);
-                        if (s[i] == c)
-                        {
-                            if (i + 1 < s.Length && s[i + 1] == c) { sb.Append(c); i += 2; continue; }
-                            i++;
-                            break;
-                        }
-                        sb.Append(s[i++]);
-                    }
-                    list.Add(new Token { Kind = Kind.Text, Text = sb.ToString() });
+                    int end = s.IndexOf('\'', i + 1);
+                    if (end < 0) throw Bad(s);
+                    list.Add(new Token { Kind = Kind.Text, Text = s.Substring(i + 1, end - i - 1) });
+                    i = end + 1;
                 }
                 else if (c == '<' || c == '>')
                 {
