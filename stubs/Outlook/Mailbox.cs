@@ -139,7 +139,7 @@ namespace OutlookStandIn
 
     public class ExchangeUserData
     {
-        /// <summary>AddressEntry.ID (default "EX:" + Address).</summary>
+        /// <summary>AddressEntry.ID.</summary>
         public string Id { get; set; }
         public string Name { get; set; }
         /// <summary>The Exchange (X500) address.</summary>

@@ -126,15 +126,14 @@ namespace NetOffice.OutlookApi
 
         /// <summary>
         /// The default calendar or contacts folder of a person of the file's "shared" section, found by
-        /// the recipient's name or address; anyone else (or a folder they do not share) throws COMException.
+        /// the recipient's name (their name or address); anyone else (or a folder they do not share) throws COMException.
         /// </summary>
         public MAPIFolder GetSharedDefaultFolder(Recipient Recipient, OlDefaultFolders FolderType)
         {
-            FolderNode root = null;
-            var shared = Recipient == null ? null
-                : (MailboxObject.FindShared(Recipient.Name, out root) ?? MailboxObject.FindShared(Recipient.Address, out root));
+            FolderNode root;
+            var shared = MailboxObject.FindShared(Recipient.Name, out root);
             if (shared == null)
-                throw OutlookErrors.NotFound("Outlook does not recognize one or more names. (" + (Recipient == null ? "" : Recipient.Name) + ")");
+                throw OutlookErrors.NotFound("Outlook does not recognize one or more names. (" + Recipient.Name + ")");
             var node = Mailbox.DefaultFolder(root, Store.TypeOf(FolderType));
             if (node == null)
                 throw OutlookErrors.NotFound("Cannot open the shared folder " + FolderType + " of " + shared.Name + ".");
@@ -560,7 +559,7 @@ namespace NetOffice.OutlookApi
             }
         }
 
-        /// <summary>Null when the name resolves to nothing (no address, no contact, no directory entry, no shared mailbox).</summary>
+        /// <summary>Null when there is no address and no directory entry of that name.</summary>
         public AddressEntry AddressEntry
         {
             get
@@ -608,34 +607,14 @@ namespace NetOffice.OutlookApi
         public virtual ExchangeUser GetExchangeUser() { return null; }
 
         /// <summary>
-        /// What a name/address resolves to: a directory (Exchange) user, an address as given, a
-        /// shared mailbox's owner, or a contact found by name; null when nothing.
+        /// What a name/address resolves to: a directory (Exchange) user, or the address as given;
+        /// null when nothing.
         /// </summary>
         internal static AddressEntry Resolve(_NameSpace session, string name, string address)
         {
             var mailbox = session.MailboxObject;
             var user = mailbox.FindDirectoryEntry(address) ?? mailbox.FindDirectoryEntry(name);
             if (user != null) return new ExchangeUser(session, user);
-
-            if (string.IsNullOrEmpty(address))
-            {
-                FolderNode root;
-                var shared = mailbox.FindShared(name, out root);
-                if (shared != null && !string.IsNullOrEmpty(shared.Address)) address = shared.Address;
-                else if (!string.IsNullOrEmpty(name) && name.IndexOf('@') > 0) address = name.Trim();
-                else
-                {
-                    foreach (var pair in mailbox.AllContacts(false))
-                    {
-                        var c = new ContactItem(session, pair.Key, pair.Value);
-                        if (Mailbox.Same(c.FullName, name))
-                        {
-                            address = new[] { c.Email1Address, c.Email2Address, c.Email3Address }.FirstOrDefault(a => a.Length > 0);
-                            break;
-                        }
-                    }
-                }
-            }
             if (string.IsNullOrEmpty(address)) return null;
             var type = address.IndexOf('/') >= 0 ? "EX" : "SMTP";
             return new AddressEntry(session, type + ":" + address.Trim().ToLowerInvariant(), string.IsNullOrEmpty(name) ? address : name, address.Trim());
@@ -647,9 +626,7 @@ namespace NetOffice.OutlookApi
         readonly ExchangeUserData m_data;
 
         internal ExchangeUser(_NameSpace session, ExchangeUserData data)
-            : base(session,
-                   !string.IsNullOrEmpty(data.Id) ? data.Id : "EX:" + (data.Address ?? data.PrimarySmtpAddress ?? data.Name ?? "").ToLowerInvariant(),
-                   data.Name ?? "", data.Address ?? data.PrimarySmtpAddress ?? "")
+            : base(session, data.Id, data.Name, data.Address)
         {
             m_data = data;
         }
