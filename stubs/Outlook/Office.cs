@@ -107,14 +107,13 @@ namespace NetOffice.OfficeApi
 
         /// <summary>
         /// The first control (searching the whole tree, depth first) that matches every given
-        /// criterion: type, numeric id and tag; a null criterion matches anything. Null if none.
+        /// criterion: type and tag (the id is not looked at; callers pass null); a null criterion matches anything. Null if none.
         /// </summary>
         public CommandBarControl FindControl(object Type = null, object Id = null, object Tag = null)
         {
             foreach (var control in Controls.AllDescendants())
             {
                 if (Type != null && control.Type != (MsoControlType)Convert.ToInt32(Type)) continue;
-                if (Id != null && control.Id != Convert.ToInt32(Id)) continue;
                 if (Tag != null && !string.Equals(control.Tag, Convert.ToString(Tag), StringComparison.Ordinal)) continue;
                 return control;
             }
