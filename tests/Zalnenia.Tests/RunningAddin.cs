@@ -29,6 +29,10 @@ namespace Zalnenia.Tests
         {
             MailboxPath = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "mailbox.json");
             File.Copy(mailboxPath ?? Path.Combine(StandInServer.RepoRoot(), "stubs", "Outlook", "mailbox.sample.json"), MailboxPath, true);
+            // An upload still running for an earlier test would make a StateContainer before
+            // the new controller sets the profile name.
+            Log.Api = null;
+            StandInServer.WaitFor(() => (int)typeof(Log).GetField("s_uploading", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null) == 0);
             TestState.SetStatic(typeof(ControlChannelService), "s_pusher", null);
             TestState.SetStatic(typeof(StateContainer), "_current", null);
             TestState.SetStatic(typeof(StateContainer), "_profileName", null);
