@@ -24,6 +24,7 @@ namespace Zalnenia
         private static List<API.LogLine> s_pendingLines = new List<API.LogLine>();
         private static readonly Timer s_uploadTimer = new Timer(uploadPendingLines, null, UPLOAD_PERIOD_MS, UPLOAD_PERIOD_MS);
         private static int s_uploading = 0;
+        [ThreadStatic] private static bool t_inUpload;
 
         /// <summary>
         /// The API object that uploads the queued lines; nothing is uploaded until it is set.
@@ -49,6 +50,11 @@ namespace Zalnenia
                 channel.addLogLine(text);
             }
 
+            // A line that the upload itself logs (its own request) is not queued for upload again.
+            if (t_inUpload)
+            {
+                return;
+            }
             lock (s_pendingLock)
             {
                 s_pendingLines.Add(new API.LogLine() { Level = "debug", Text = text, Time = DateTime.Now });
@@ -93,6 +99,7 @@ namespace Zalnenia
                 }
                 if (lines.Count > 0)
                 {
+                    t_inUpload = true;
                     api.PostLogLines(lines);
                 }
             }
@@ -102,6 +109,7 @@ namespace Zalnenia
             }
             finally
             {
+                t_inUpload = false;
                 Interlocked.Exchange(ref s_uploading, 0);
             }
         }

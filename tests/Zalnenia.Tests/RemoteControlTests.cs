@@ -241,6 +241,25 @@ namespace Zalnenia.Tests
             }
         }
 
+        // An upload's own request line is not uploaded in turn: left idle, the add-in stops posting.
+        [Fact]
+        public void UploadsComeToAnEndWhenNothingIsLogged()
+        {
+            TestState.Reset();
+            using (StandInServer server = new StandInServer())
+            using (RunningAddin outlook = new RunningAddin())
+            {
+                Func<JToken[]> lines = () => server.Dump()["log_lines"].ToArray();
+                string own = "idle from here " + Guid.NewGuid();
+                Log.debug(own);
+                Assert.True(StandInServer.WaitFor(() => lines().Any(l => (string)l["text"] == own)));
+                System.Threading.Thread.Sleep(6000);
+                int count = lines().Length;
+                Assert.False(StandInServer.WaitFor(() => lines().Length > count, 12));
+                Assert.DoesNotContain(lines(), l => ((string)l["text"]).Contains("/v1/log_upload"));
+            }
+        }
+
         // A failed post (401) stops uploads for good, a later login included, until Logout.
         [Fact]
         public void PostLogLinesStopsForGoodAfterARefusal()
