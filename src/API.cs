@@ -593,9 +593,7 @@ namespace Zalnenia
         public Int32? FetchAddressBookId(String name)
         {
             Zalnenia.Log.debug("API::FetchAddressBookId: " + name);
-            // EscapeUriString leaves characters such as & and # unescaped, so a name containing
-            // them can split or cut off the query string.
-            AddressBookResponse response = GetAndParse<AddressBookResponse>("/v1/find_address_book?name=" + Uri.EscapeUriString(name));
+            AddressBookResponse response = GetAndParse<AddressBookResponse>("/v1/find_address_book?name=" + Uri.EscapeDataString(name));
             if (response == null)
             {
                 return null;
@@ -858,7 +856,7 @@ namespace Zalnenia
         {
             Zalnenia.Log.debug("API::FetchCalendarId: " + link);
             // GET: /v1/find_calendar?link=<link>
-            CalendarResponse response = GetAndParse<CalendarResponse>("/v1/find_calendar?link=" + Uri.EscapeUriString(link));
+            CalendarResponse response = GetAndParse<CalendarResponse>("/v1/find_calendar?link=" + Uri.EscapeDataString(link));
             if (response == null)
             {
                 return null;
@@ -1313,15 +1311,15 @@ namespace Zalnenia
             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(dataToSendSB.ToString());
             request.ContentLength = byteArray.Length;
 
-            // get request stream
-            using (Stream requestStream = request.GetRequestStream())
-            {
-                requestStream.Write(byteArray, 0, byteArray.Length);
-            }
-
-            // parse response
             try
             {
+                // get request stream
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(byteArray, 0, byteArray.Length);
+                }
+
+                // parse response
                 using (WebResponse response = request.GetResponse())
                 {
                     StateContainer.Instance.ZalneniaConnectionState = "CONNECTED";

@@ -206,14 +206,15 @@ namespace Zalnenia
             string key = _current.ApiKey;
             Utilities.WriteFile(_profileStateFileName, strJson);
 
-            _current = load();
+            StateContainer loaded = load();
 
-            if (_current == null)
+            if (loaded == null)
             {
                 return false;
             }
             else
             {
+                _current = loaded;
                 _current.ApiKey = key;
                 _current.Save();
 
@@ -253,6 +254,7 @@ namespace Zalnenia
             catch (Exception e)
             {
                 Log.debug("State::Load: Caught Exception: " + e.Message);
+                return null;
             }
 
             return newstate;
@@ -301,7 +303,7 @@ namespace Zalnenia
             {
                 if (_current == null)
                 {
-                    _current = StateContainer.load();
+                    _current = StateContainer.load() ?? new StateContainer();
                 }
 
                 return _current;

@@ -133,7 +133,7 @@ namespace Zalnenia
             {
                 string appdirectory = Utilities.GetZalneniaPath();
                 string path = Path.Combine(appdirectory, fileName);
-                using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open)))
+                using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
                 {
                     return reader.ReadToEnd();
                 }

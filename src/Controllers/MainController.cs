@@ -438,7 +438,7 @@ namespace Zalnenia.Controllers
                         }
 
                         Log.debug("MainController::start: checking result of login");
-                        if ((bool)e.Result != true)
+                        if (e.Error != null || (bool)e.Result != true)
                         {
                             Log.debug("MainController: Initial login failed");
 

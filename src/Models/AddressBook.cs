@@ -382,7 +382,8 @@ namespace Zalnenia.Models
                         return;
                     }
 
-                    syncHelper("a", "c");
+                    syncHelper(null, null);
+                    syncHelper("", "c");
                     syncHelper("c", "f");
                     syncHelper("f", "m");
                     syncHelper("m", "t");

@@ -45,20 +45,20 @@ namespace Zalnenia.Services
             Log.debug("ControlChannelService::Stop");
             if (null != s_pusher)
             {
-                if (s_pusher.State == ConnectionState.Connected)
+                if (s_pusher.State != ConnectionState.Disconnected)
                 {
                     try
                     {
                         // reset the logging
                         m_loggingEnabledLast = DateTime.MinValue;
                         s_pusher.Disconnect();
-                        s_pusher = null;
                     }
                     catch (Exception)
                     {
                         Log.debug("ControlChannelService::Stop: unable to disconnect");
                     }
                 }
+                s_pusher = null;
             }
         }
 

@@ -73,7 +73,7 @@ namespace Zalnenia.Views
                 case "syncingButton":
                     return false;
                 case "settingsButton":
-                    return SyncButtonEnabled;
+                    return SettingsButtonEnabled;
                 case "aboutButton":
                     return true;
             }

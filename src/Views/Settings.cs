@@ -143,7 +143,9 @@ namespace Zalnenia.Views
                 prompt.Controls.Add(textLabel);
                 prompt.Controls.Add(textBox);
                 prompt.ShowDialog();
-                return textBox.Text;
+                string input = textBox.Text;
+                prompt.Dispose();
+                return input;
             }
         }
 
@@ -446,10 +448,11 @@ namespace Zalnenia.Views
                 var scratch = m_addressBooksScratch[i];
                 var addressbook = m_addressBooks[i];
 
-                // Only the enabled flag and name are passed back for address books; the id chosen
-                // in the dropdown stays in the scratch container.
+                // The id chosen in the dropdown (null for a new address book) is written after the
+                // name, whose change clears the id.
                 addressbook.Storage.SyncEnabled = scratch.SyncEnabled;
                 addressbook.SetZalneniaAddressBookName(scratch.ZalneniaAddressBookName);
+                addressbook.Storage.ZalneniaAddressBookId = scratch.ZalneniaAddressBookId;
             }
 
             this.AutoSync = m_cbAutoSync.Checked;

@@ -108,7 +108,10 @@ namespace OutlookStandIn
             string literal = t[pos++].Text;
             return item =>
             {
-                int cmp = Compare(Read(item, property), literal, property);
+                // An empty text is no value to Outlook ("Is Null" above), and no comparison matches it.
+                object value = Read(item, property);
+                if (value as string == "") return false;
+                int cmp = Compare(value, literal, property);
                 switch (op)
                 {
                     case "<": return cmp < 0;

@@ -77,7 +77,9 @@ v1.MapPost("/register_device", async (HttpContext c) =>
     if (string.IsNullOrEmpty(guid)) return J(new { error = "device.guid is missing" });
     lock (store)
     {
-        if (!store.Devices.TryGetValue(guid, out var dev))
+        if (!store.Devices.TryGetValue(guid, out var dev) && store.Devices.Values.Count(x => x.UserId == a.UserId) >= settings.MaxDevices)
+            return J(new { error = "device limit reached" });
+        if (dev == null)
             store.Devices[guid] = dev = new Device { Guid = guid, RegisteredAt = DateTime.UtcNow };
         dev.Name = Str(d["name"]); dev.DeviceType = Str(d["device_type"]); dev.Version = Str(d["version"]);
         dev.UserId = a.UserId; dev.LastRegisteredAt = DateTime.UtcNow;

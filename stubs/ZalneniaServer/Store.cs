@@ -21,7 +21,7 @@ public class Settings
 {
     public List<Account> Accounts { get; } = new();
     public string MinVersion, LatestVersion, UpdateUrl, PusherKey, PusherSecret;
-    public int AutoSyncEveryMinutes, SyncUpTo, SyncBackTo, SyncIncrement, SyncChunkSize;
+    public int AutoSyncEveryMinutes, MaxDevices, SyncUpTo, SyncBackTo, SyncIncrement, SyncChunkSize;
     public bool LogUploadsContinue;
 
     public static Settings From(IConfiguration c)
@@ -33,6 +33,7 @@ public class Settings
             LatestVersion = Need("latest_version"),
             UpdateUrl = Need("update_url"),
             AutoSyncEveryMinutes = int.Parse(Need("auto_sync_every_minutes")),
+            MaxDevices = int.Parse(Need("max_devices")),
             LogUploadsContinue = bool.Parse(Need("log_uploads_continue")),
             PusherKey = Need("pusher_key"),
             PusherSecret = Need("pusher_secret"),

@@ -62,6 +62,9 @@ namespace Zalnenia.Tests
                 Assert.Throws<CalendarProvisioningNeededException>(() => api.SyncPreflight(999, System.DateTime.Now, System.DateTime.Now.AddDays(7), new System.Collections.Generic.List<System.Collections.Generic.List<string>>()));
                 Assert.Throws<AddressBookProvisioningNeededException>(() => api.AddressBookSyncPreflight(999, "a", "c", new System.Collections.Generic.List<System.Collections.Generic.List<string>>()));
             }
+
+            // A form post to a server that is gone answers null as the other requests do.
+            Assert.Null(new API().CreateAddressBook("Contacts", "guid", "folder-contacts"));
         }
     }
 }

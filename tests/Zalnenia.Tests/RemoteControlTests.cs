@@ -170,6 +170,13 @@ namespace Zalnenia.Tests
                 JToken single = Answer(server, "client-FETCH_CONFIG_ACK", "f2");
                 Assert.Equal(new[] { 0, 1 }, new[] { (int)single["chunk"], (int)single["chunk_count"] });
                 Assert.Equal("blob-device", (string)JObject.Parse((string)single["data"])["result"]["device_name"]);
+
+                // A blob that is no state logs the device out.
+                server.Post("/stub/blob", new { key = "config-2", content = "not a state" });
+                Send(server, "client-SAVE_CONFIG", new { request_id = "s2", config_blob_key = "config-2" });
+                Answer(server, "client-SAVE_CONFIG_ACK", "s2");
+                Assert.True(StandInServer.WaitFor(() => outlook.Visible("loginButton")));
+                Assert.Equal(JTokenType.Null, JObject.Parse(File.ReadAllText(TestState.StateFile()))["api_key"].Type);
             }
         }
 

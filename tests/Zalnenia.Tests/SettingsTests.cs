@@ -130,6 +130,27 @@ namespace Zalnenia.Tests
         }
 
         [Fact]
+        public void SaveLinksTheAddressBookChosenInTheDropDown()
+        {
+            TestState.Reset();
+            UiThread ui = RunningAddin.SharedUi;
+            NetOffice.OutlookApi.Application outlook = NetOffice.OutlookApi.Application.Load(System.IO.Path.Combine(StandInServer.RepoRoot(), "stubs", "Outlook", "mailbox.sample.json"));
+            AddressBook book = new AddressBook(outlook.Session.GetFolderFromID("folder-contacts"), new API());
+            List<API.AddressBookItem> onServer = new List<API.AddressBookItem> { new API.AddressBookItem { id = 4, Name = "Contacts" }, new API.AddressBookItem { id = 6, Name = "Contacts" } };
+            Settings settings = ui.Invoke(() => new Settings(null, new List<Calendar>(), new List<AddressBook> { book }, new List<API.CalendarItem>(), onServer));
+            ui.Invoke(() =>
+            {
+                settings.Show();
+                ((CheckedListBox)RunningAddin.Find(settings, "m_listAddressBooks")).SelectedIndex = 0;
+                ((ComboBox)RunningAddin.Find(settings, "m_cbAddressBooksOnServer")).SelectedItem = onServer[1];
+                ((Button)RunningAddin.Find(settings, "m_btnSave")).PerformClick();
+            });
+
+            Assert.Equal(6, book.Storage.ZalneniaAddressBookId);
+            Assert.Equal("Contacts", book.Storage.ZalneniaAddressBookName);
+        }
+
+        [Fact]
         public void ANewServerIdResetsTheCalendarsSyncState()
         {
             TestState.Reset();

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalnenia.Controllers;
+using Zalnenia.Services;
 using Zalnenia.Views;
 
 namespace Zalnenia.Tests
@@ -130,6 +131,45 @@ namespace Zalnenia.Tests
                 Assert.Equal(JTokenType.Null, state["username"].Type);
                 Assert.Equal(JTokenType.Null, state["api_key"].Type);
                 Assert.True(StandInServer.WaitFor(() => Channels(server).Length == 0));
+            }
+        }
+
+        [Fact]
+        public void ARefusedRegistrationStillEndsTheStart()
+        {
+            StoreAccount();
+            using (StandInServer server = new StandInServer("--max_devices", "0"))
+            using (RunningAddin outlook = new RunningAddin())
+            {
+                Assert.True(StandInServer.WaitFor(() => outlook.Visible("logoutButton")));
+                Assert.Empty(server.Dump()["devices"]);
+            }
+        }
+
+        [Fact]
+        public void AfterAnOutageLogoutAndLoginConnectTheChannelAgain()
+        {
+            StoreAccount();
+            StandInServer gone = new StandInServer();
+            using (RunningAddin outlook = new RunningAddin())
+            {
+                Assert.True(StandInServer.WaitFor(() => Running(outlook) && Channels(gone).Length == 2));
+                gone.Dispose();
+                FieldInfo pusher = typeof(ControlChannelService).GetField("s_pusher", BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.True(StandInServer.WaitFor(() => ((PusherClient.Pusher)pusher.GetValue(null)).State == PusherClient.ConnectionState.Disconnected));
+
+                using (StandInServer server = new StandInServer())
+                {
+                    outlook.Click("logoutButton");
+                    outlook.AnswerMessageBox("Yes");
+                    Assert.True(StandInServer.WaitFor(() => outlook.Visible("loginButton")));
+                    outlook.Click("loginButton");
+                    LoginForm form = outlook.WaitForForm<LoginForm>();
+                    outlook.SetText(form, "m_txtUsername", "demo@example.com");
+                    outlook.SetText(form, "m_txtPassword", "demo-password");
+                    outlook.PressButton(form, "m_btnLogin");
+                    Assert.True(StandInServer.WaitFor(() => Channels(server).Length == 2));
+                }
             }
         }
 

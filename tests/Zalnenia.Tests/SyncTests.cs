@@ -16,13 +16,16 @@ namespace Zalnenia.Tests
         [Fact]
         public void SyncNowSendsTheEnabledFoldersAndTakesTheServersChangesBack()
         {
-            // The sample mailbox plus two contacts for the e-mail and zip rules.
+            // The sample mailbox plus two contacts for the e-mail and zip rules and two whose names
+            // sort before "a".
             TestState.Reset("Outlook");
             string mailbox = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "test-mailbox.json");
             JObject data = JObject.Parse(File.ReadAllText(Path.Combine(StandInServer.RepoRoot(), "stubs", "Outlook", "mailbox.sample.json")));
             JArray contacts = (JArray)data.SelectToken("stores[0].folders[?(@.entryId=='folder-contacts')].contacts");
             contacts.Add(JObject.Parse("{entryId:'contact-quinn',fullName:'Quinn Zip',email1Address:'/o=Example/cn=quinn',email3Address:'quinn@example.com',businessAddressPostalCode:'B1',otherAddressPostalCode:'O1'}"));
             contacts.Add(JObject.Parse("{entryId:'contact-hugo',fullName:'Hugo Home',homeAddressPostalCode:'H1',businessAddressPostalCode:'B2'}"));
+            contacts.Add(JObject.Parse("{entryId:'contact-3m',fullName:'3M Support'}"));
+            contacts.Add(JObject.Parse("{entryId:'contact-nameless',email1Address:'desk@example.net'}"));
             File.WriteAllText(mailbox, data.ToString());
 
             using (StandInServer server = new StandInServer())
@@ -48,6 +51,8 @@ namespace Zalnenia.Tests
                 Assert.Equal("80331 +49 30 5550123 work False carl.chen@example.com True", contact("contact-carl"));
                 Assert.Equal("B1 quinn@example.com True", contact("contact-quinn"));
                 Assert.Equal("H1", contact("contact-hugo"));
+                Assert.Contains("desk@example.net True", contact("contact-nameless"));
+                Assert.Equal("", contact("contact-3m"));
 
                 // A title edited on the server reaches the mailbox file; the etags sent back with
                 // the next preflight keep everything else from being uploaded again.
