@@ -107,7 +107,8 @@ namespace NetOffice.OfficeApi
 
         /// <summary>
         /// The first control (searching the whole tree, depth first) that matches every given
-        /// criterion: type and tag (the id is not looked at; callers pass null); a null criterion matches anything. Null if none.
+        /// criterion: type and tag (the id is not looked at; callers pass null); a null criterion
+        /// matches anything. Null if none.
         /// </summary>
         public CommandBarControl FindControl(object Type = null, object Id = null, object Tag = null)
         {

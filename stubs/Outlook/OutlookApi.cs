@@ -126,7 +126,8 @@ namespace NetOffice.OutlookApi
 
         /// <summary>
         /// The default calendar or contacts folder of a person of the file's "shared" section, found by
-        /// the recipient's name (their name or address); anyone else (or a folder they do not share) throws COMException.
+        /// the recipient's name (their name or address); anyone else (or a folder they do not share)
+        /// throws COMException.
         /// </summary>
         public MAPIFolder GetSharedDefaultFolder(Recipient Recipient, OlDefaultFolders FolderType)
         {

@@ -22,12 +22,7 @@ namespace Zalnenia.Tests
             using (StandInServer server = new StandInServer())
             using (RunningAddin outlook = new RunningAddin())
             {
-                Assert.True(StandInServer.WaitFor(() => outlook.Visible("loginButton")));
-                outlook.Click("loginButton");
-                LoginForm form = outlook.WaitForForm<LoginForm>();
-                outlook.SetText(form, "m_txtUsername", "demo@example.com");
-                outlook.SetText(form, "m_txtPassword", "wrong");
-                outlook.PressButton(form, "m_btnLogin");
+                LoginForm form = LogIn(outlook, "wrong");
                 Assert.True(StandInServer.WaitFor(() => outlook.Ui.Invoke(() => RunningAddin.Find(form, "m_lblMessage").Text).Contains("Invalid username or password")));
                 outlook.SetText(form, "m_txtPassword", "demo-password");
                 outlook.PressButton(form, "m_btnLogin");
@@ -162,12 +157,7 @@ namespace Zalnenia.Tests
                 {
                     outlook.Click("logoutButton");
                     outlook.AnswerMessageBox("Yes");
-                    Assert.True(StandInServer.WaitFor(() => outlook.Visible("loginButton")));
-                    outlook.Click("loginButton");
-                    LoginForm form = outlook.WaitForForm<LoginForm>();
-                    outlook.SetText(form, "m_txtUsername", "demo@example.com");
-                    outlook.SetText(form, "m_txtPassword", "demo-password");
-                    outlook.PressButton(form, "m_btnLogin");
+                    LogIn(outlook, "demo-password");
                     Assert.True(StandInServer.WaitFor(() => Channels(server).Length == 2));
                 }
             }
@@ -227,6 +217,18 @@ namespace Zalnenia.Tests
                 }
             });
             TestState.Forget();
+        }
+
+        /// <summary>Waits for the Login button, then logs in as the seeded user with the password.</summary>
+        static LoginForm LogIn(RunningAddin outlook, string password)
+        {
+            Assert.True(StandInServer.WaitFor(() => outlook.Visible("loginButton")));
+            outlook.Click("loginButton");
+            LoginForm form = outlook.WaitForForm<LoginForm>();
+            outlook.SetText(form, "m_txtUsername", "demo@example.com");
+            outlook.SetText(form, "m_txtPassword", password);
+            outlook.PressButton(form, "m_btnLogin");
+            return form;
         }
 
         static bool Running(RunningAddin outlook)
