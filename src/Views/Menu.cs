@@ -55,7 +55,7 @@ namespace Zalnenia.Views
             RemoveMenu();
             try
             {
-                m_menuBar = ((NetOffice.OutlookApi._Application)m_application).ActiveExplorer().CommandBars.ActiveMenuBar;
+                m_menuBar = m_application.ActiveExplorer().CommandBars.ActiveMenuBar;
                 m_myMenuBar = (CommandBarPopup)m_menuBar.Controls.Add(MsoControlType.msoControlPopup);
                 if (m_myMenuBar != null)
                 {
@@ -179,23 +179,23 @@ namespace Zalnenia.Views
                     Log.debug("Menu::RemoveMenu: Looking for old menu", false);
 
                        // still here. make sure we did not miss an old menu this should never happen
-                       Explorer s = ((NetOffice.OutlookApi._Application)m_application).ActiveExplorer();
-                       if (s != null)
+                       Explorer explorer = m_application.ActiveExplorer();
+                       if (explorer != null)
                     {
                         Log.debug("Menu::RemoveMenu: Looking for old menu... found explorer", false);
 
-                        CommandBar ab = s.CommandBars.ActiveMenuBar;
-                        if (ab != null)
+                        CommandBar activeMenuBar = explorer.CommandBars.ActiveMenuBar;
+                        if (activeMenuBar != null)
                         {
                             Log.debug("Menu::RemoveMenu: Looking for old menu... found activeMenuBar", false);
 
-                            CommandBarPopup by = (CommandBarPopup)ab.FindControl(
+                            CommandBarPopup oldMenu = (CommandBarPopup)activeMenuBar.FindControl(
                                             MsoControlType.msoControlPopup, null, "zalnenia_menu");
-                            if (by != null)
+                            if (oldMenu != null)
                             {
                                 Log.debug("Menu::RemoveMenu: Looking for old menu... found old menu... removing", false);
 
-                                by.Delete();
+                                oldMenu.Delete();
                             }
                         }
                     }
