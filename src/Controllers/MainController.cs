@@ -35,7 +35,7 @@ namespace Zalnenia.Controllers
         protected System.Threading.Timer m_syncTimer = null;
         bool m_loggingWasEnabled = false;
         List<string> m_previousLogs = null;
-        private int MINUTES = 60;
+        private int DEFAULT_AUTO_SYNC_EVERY_MINUTES = 60;
 
         /// <summary>
         /// Runs on Outlook's UI thread. The hidden form is shown only so that its Loaded event
@@ -61,8 +61,8 @@ namespace Zalnenia.Controllers
             m_zalneniaApi.Url = StateContainer.Instance.ApiUrl;
             Log.Api = m_zalneniaApi;
 
-            m_ribbon.OnButtonClicked += OnRibbonOrButtonButtonClicked;
-            m_menu.OnButtonClicked += OnRibbonOrButtonButtonClicked;
+            m_ribbon.OnButtonClicked += OnRibbonOrMenuButtonClicked;
+            m_menu.OnButtonClicked += OnRibbonOrMenuButtonClicked;
 
             // The form stays invisible; it exists to capture the UI context.
             m_hiddenForm = new Zalnenia.Views.Hidden();
@@ -101,7 +101,7 @@ namespace Zalnenia.Controllers
             updateUI();
         }
 
-        void OnRibbonOrButtonButtonClicked(object sender, Zalnenia.Utilities.EventArgs<string> e)
+        void OnRibbonOrMenuButtonClicked(object sender, Zalnenia.Utilities.EventArgs<string> e)
         {
            
             if (e.Parameter == "loginButton")
@@ -412,9 +412,9 @@ namespace Zalnenia.Controllers
                             this.onLoginConfirmed();
                         }
                     }
-                    catch (ClientUpdateNeeded amp)
+                    catch (ClientUpdateNeeded ex)
                     {
-                        Log.debug("MainController::start:  ClientUpdateNeeded: " + amp.Url);
+                        Log.debug("MainController::start:  ClientUpdateNeeded: " + ex.Url);
                     }
                     
                 }, (s,e) =>
@@ -501,14 +501,14 @@ namespace Zalnenia.Controllers
         {
             // let's look to see if user deleted calendar and dont' want to sync any more
             List<string> deleteFromStateContainer = new List<string>();
-            HashSet<string> modelFolderPathHasMap = new HashSet<string>();
+            HashSet<string> modelFolderPaths = new HashSet<string>();
             foreach (Calendar model in m_calendars)
             {
-                modelFolderPathHasMap.Add(model.Storage.MAPIFolderPath);
+                modelFolderPaths.Add(model.Storage.MAPIFolderPath);
             }
             foreach (KeyValuePair<string, CalendarStateContainer> kvp in StateContainer.Instance.Calendars)
             {
-                if (false == modelFolderPathHasMap.Contains(kvp.Value.MAPIFolderPath))
+                if (false == modelFolderPaths.Contains(kvp.Value.MAPIFolderPath))
                 {
                     deleteFromStateContainer.Add(kvp.Key);
                 }
@@ -1158,8 +1158,8 @@ namespace Zalnenia.Controllers
                 {                    
                     return false;
                 }
-                // When the server sent no interval, the default of MINUTES (60) is used.
-                int autoSyncEveryMinutes = StateContainer.Instance.AutoSyncEveryMinutes ?? MINUTES;
+                // When the server sent no interval, the default of 60 minutes is used.
+                int autoSyncEveryMinutes = StateContainer.Instance.AutoSyncEveryMinutes ?? DEFAULT_AUTO_SYNC_EVERY_MINUTES;
                 // Skips while the last start is newer than now minus the interval. With a
                 // 60-minute interval and a last run at 10:00, a tick at 10:45 compares 10:00 >
                 // 9:45 and skips; a tick at 11:01 runs.
@@ -1307,9 +1307,9 @@ namespace Zalnenia.Controllers
                                         addressBook.Sync();
                                     }
                                 }
-                                catch (System.Exception ex_1)
+                                catch (System.Exception ex)
                                 {
-                                    Log.debug("Exception caught while syncing address book: " + ex_1.ToString());
+                                    Log.debug("Exception caught while syncing address book: " + ex.ToString());
                                 }
                             }
 
@@ -1337,12 +1337,12 @@ namespace Zalnenia.Controllers
                                         calendar.Sync();
                                     }
                                 }
-                                catch (System.Exception ex_2)
+                                catch (System.Exception ex)
                                 {
-                                    Log.debug("Exception caught while syncing calendar: " + ex_2.ToString());
-                                    if (ex_2.InnerException != null)
+                                    Log.debug("Exception caught while syncing calendar: " + ex.ToString());
+                                    if (ex.InnerException != null)
                                     {
-                                        Log.debug("  InnerException: " + ex_2.InnerException.ToString());
+                                        Log.debug("  InnerException: " + ex.InnerException.ToString());
                                     }
                                 }
                             }
@@ -1351,9 +1351,9 @@ namespace Zalnenia.Controllers
                             // result false.
                             result = true;
                         }
-                        catch (ClientUpdateNeeded amp)
+                        catch (ClientUpdateNeeded ex)
                         {
-                            Log.debug("MainController::syncNow:  ClientUpdateNeeded: " + amp.Url);
+                            Log.debug("MainController::syncNow:  ClientUpdateNeeded: " + ex.Url);
                         }
                         catch (System.Exception ex)
                         {
@@ -1420,10 +1420,9 @@ namespace Zalnenia.Controllers
             var nameSpace = m_addin.OutlookApplication.Session;
             List<NetOffice.OutlookApi.MAPIFolder> result = new List<NetOffice.OutlookApi.MAPIFolder>();
 
-            Object folderObj = (nameSpace.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderContacts)).Parent;
-            NetOffice.OutlookApi.MAPIFolder folder2 = (NetOffice.OutlookApi.MAPIFolder)folderObj;
+            NetOffice.OutlookApi.MAPIFolder parentFolder = (NetOffice.OutlookApi.MAPIFolder)nameSpace.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderContacts).Parent;
 
-            FindAllAddressBookFoldersHelper(folder2.Folders, result);
+            FindAllAddressBookFoldersHelper(parentFolder.Folders, result);
 
             Log.debug("MainController::FindUsersAddressBookFolders: stopping");
             return result;
@@ -1440,7 +1439,7 @@ namespace Zalnenia.Controllers
             foreach (NetOffice.OutlookApi.MAPIFolder folder in folders)
             {
                 try { 
-                if (((long)folder.DefaultItemType) == (long)((int)NetOffice.OutlookApi.Enums.OlItemType.olContactItem))
+                if (folder.DefaultItemType == NetOffice.OutlookApi.Enums.OlItemType.olContactItem)
                 {                    
                         result.Add(folder);
                     }
@@ -1480,10 +1479,9 @@ namespace Zalnenia.Controllers
             var nameSpace = m_addin.OutlookApplication.Session;
             List<NetOffice.OutlookApi.MAPIFolder> result = new List<NetOffice.OutlookApi.MAPIFolder>();
 
-            Object folderObj = (nameSpace.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderCalendar)).Parent;
-            NetOffice.OutlookApi.MAPIFolder folder2 = (NetOffice.OutlookApi.MAPIFolder)folderObj;
+            NetOffice.OutlookApi.MAPIFolder parentFolder = (NetOffice.OutlookApi.MAPIFolder)nameSpace.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderCalendar).Parent;
 
-            FindAllCalendarFoldersHelper(folder2.Folders, result);
+            FindAllCalendarFoldersHelper(parentFolder.Folders, result);
             
             Log.debug("MainController::FindUsersCalendarFolders: stopping");
             return result;
@@ -1498,7 +1496,7 @@ namespace Zalnenia.Controllers
             foreach (NetOffice.OutlookApi.MAPIFolder folder in folders)
             {
                 try {
-                    if (((long)folder.DefaultItemType) == (long)((int)NetOffice.OutlookApi.Enums.OlItemType.olAppointmentItem))
+                    if (folder.DefaultItemType == NetOffice.OutlookApi.Enums.OlItemType.olAppointmentItem)
                     {
                         result.Add(folder);
                     }
@@ -1590,21 +1588,20 @@ namespace Zalnenia.Controllers
             DateTime SearchBegin = DateTime.Today;
             // The "g" format gives the short date and time in the current culture, which the
             // Outlook restriction string expects.
-            string rev1 = SearchBegin.ToString("g");
+            string searchBeginText = SearchBegin.ToString("g");
 
 
             DateTime SearchEnd = SearchBegin.AddDays(30);
             
-            string rev2 = SearchEnd.ToString("g");
+            string searchEndText = SearchEnd.ToString("g");
             NetOffice.OutlookApi._NameSpace nameSpace = m_addin.OutlookApplication.Session;
-            
-            int storeCount = nameSpace.Stores.Count;
+
             NetOffice.OutlookApi.MAPIFolder folder = nameSpace.DefaultStore.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderCalendar);
             NetOffice.OutlookApi._Items folderItems = folder.Items;
 
             folderItems.IncludeRecurrences = true;
             folderItems.Sort("[Start]", false);
-            Object Item = folderItems.Find("[Start] <= '" + rev2 + "' AND [Start] >= '" + rev1 + "'");
+            Object Item = folderItems.Find("[Start] <= '" + searchEndText + "' AND [Start] >= '" + searchBeginText + "'");
 
             while (Item != null)
             {

@@ -102,8 +102,6 @@ namespace NetOffice.OutlookApi
         /// <summary>The stores' root folders.</summary>
         public _Folders Folders { get { return new _Folders(this, MailboxObject.StoreRoots); } }
 
-        public Stores Stores { get { return new Stores(this); } }
-
         public Store DefaultStore { get { return new Store(this, MailboxObject.DefaultStoreRoot); } }
 
         public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType)
@@ -145,14 +143,6 @@ namespace NetOffice.OutlookApi
     public class NameSpace : _NameSpace
     {
         internal NameSpace(Mailbox mailbox) : base(mailbox) { }
-    }
-
-    public class Stores : COMObject
-    {
-        readonly _NameSpace m_session;
-        internal Stores(_NameSpace session) { m_session = session; }
-
-        public int Count { get { return m_session.MailboxObject.StoreRoots.Count; } }
     }
 
     public class _Store : COMObject
