@@ -328,12 +328,12 @@ namespace Zalnenia
 
         public bool IsSharedCalendar()
         {
-            return this.MAPIFolderPath.StartsWith(@"shared:\\");
+            return this.MAPIFolderPath.StartsWith(StateContainer.SHARED_CALENDAR_PREFIX);
         }
 
         public string SharedUsername()
         {
-            return this.MAPIFolderPath.Replace(@"shared:\\", "");
+            return this.MAPIFolderPath.Replace(StateContainer.SHARED_CALENDAR_PREFIX, "");
         }
 
         [JsonProperty("alias")]
@@ -379,12 +379,12 @@ namespace Zalnenia
 
         public bool IsSharedAddressBook()
         {
-            return this.MAPIFolderPath.StartsWith(@"shared_ab:\\");
+            return this.MAPIFolderPath.StartsWith(StateContainer.SHARED_ADDRESS_BOOK_PREFIX);
         }
 
         public string SharedUsername()
         {
-            return this.MAPIFolderPath.Replace(@"shared_ab:\\", "");
+            return this.MAPIFolderPath.Replace(StateContainer.SHARED_ADDRESS_BOOK_PREFIX, "");
         }
 
         [JsonProperty("alias")]

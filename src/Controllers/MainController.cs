@@ -947,9 +947,9 @@ namespace Zalnenia.Controllers
 
                     if (serverCalendar.Enabled == true)
                     {
-                        if (serverCalendar.ExternalId.StartsWith(@"shared:\\"))
+                        if (serverCalendar.ExternalId.StartsWith(StateContainer.SHARED_CALENDAR_PREFIX))
                         {
-                            var userName = serverCalendar.ExternalId.Replace(@"shared:\\", "");
+                            var userName = serverCalendar.ExternalId.Replace(StateContainer.SHARED_CALENDAR_PREFIX, "");
                             calendarModel = this.addSharedFolder(userName);
                             Log.debug("MainController::instantiateCalendarModels: Found Shared " + serverCalendar.Name + ", " + serverCalendar.Id);
                         }
