@@ -92,7 +92,7 @@ namespace Zalnenia.Services
 
         private void m_presenceChannel_Subscribed(object sender)
         {
-            Log.debug("Pusher::Presence: Subscribed " + ((Dictionary<string, dynamic>)m_presenceChannel.Members).Count.ToString() + " online");
+            Log.debug("Pusher::Presence: Subscribed " + m_presenceChannel.Members.Count.ToString() + " online");
         }
 
         void m_channel_Event(string ev, dynamic data)
@@ -223,8 +223,8 @@ namespace Zalnenia.Services
                 {
                     try
                     {
-                        bool founded = m_mainController.SyncNow();
-                        if (founded)
+                        bool started = m_mainController.SyncNow();
+                        if (started)
                         {
                             trigger("client-FULL_SYNC_ACK", new RemoteControlGenericResponse(data) {
                                 { "result", "full_sync_complete" }
@@ -255,7 +255,7 @@ namespace Zalnenia.Services
                     {
                         int calendarId = (int)data["zalnenia_calendar_id"].Value;
 
-                        bool founded = m_mainController.SyncCalendarNow(calendarId, delegate(bool result) {
+                        bool started = m_mainController.SyncCalendarNow(calendarId, delegate(bool result) {
                             if (result)
                             {
                                 trigger("client-CALENDAR_SYNC_ACK", new RemoteControlGenericResponse(data) {
@@ -271,7 +271,7 @@ namespace Zalnenia.Services
                             }
                         });
 
-                        if (!founded)
+                        if (!started)
                         {
                             trigger("client-CALENDAR_SYNC_ACK", new RemoteControlGenericResponse(data) {
                                 { "error", true },
@@ -296,7 +296,7 @@ namespace Zalnenia.Services
                     {
                         int addressBookId = (int)data["zalnenia_address_book_id"].Value;
 
-                        bool founded = m_mainController.SyncAddressBookNow(addressBookId, delegate(bool result) {
+                        bool started = m_mainController.SyncAddressBookNow(addressBookId, delegate(bool result) {
                             if (result)
                             {
                                 trigger("client-ADDRESS_BOOK_SYNC_ACK", new RemoteControlGenericResponse(data) {
@@ -312,7 +312,7 @@ namespace Zalnenia.Services
                             }
                         });
 
-                        if (!founded)
+                        if (!started)
                         {
                             trigger("client-ADDRESS_BOOK_SYNC_ACK", new RemoteControlGenericResponse(data) {
                                 { "error", true },
@@ -371,10 +371,10 @@ namespace Zalnenia.Services
                     {
                         StateContainer.Instance.PrepForTransfer();
 
-                        Dictionary<string, dynamic> x = new Dictionary<string, dynamic>() {
+                        Dictionary<string, dynamic> config = new Dictionary<string, dynamic>() {
                             { "result", StateContainer.Instance }
                         };
-                        sendLargeBlob(data, "client-FETCH_CONFIG_ACK", x); 
+                        sendLargeBlob(data, "client-FETCH_CONFIG_ACK", config); 
 
                     }
                     catch (Exception e)
@@ -424,9 +424,6 @@ namespace Zalnenia.Services
                     {
                         trigger("client-FETCH_CALENDAR_INFO_ACK", generateErrorResponse(e, data));
                     }
-                    finally
-                    {
-                    }
                 }
             );
         }
@@ -446,9 +443,6 @@ namespace Zalnenia.Services
                     catch (Exception e)
                     {
                         trigger("client-FETCH_ADDRESS_BOOK_INFO_ACK", generateErrorResponse(e, data));
-                    }
-                    finally
-                    {
                     }
                 }
             );
