@@ -300,15 +300,15 @@ namespace Zalnenia.Views
             {
                 // Choosing an existing server address book copies its name into the bound text
                 // box, and so into the container.
-                var cal = (API.AddressBookItem)m_cbAddressBooksOnServer.SelectedItem;
-                m_txtAddressBookName.Text = cal.Name;
+                var addressBook = (API.AddressBookItem)m_cbAddressBooksOnServer.SelectedItem;
+                m_txtAddressBookName.Text = addressBook.Name;
 
                 m_lblABName.Visible = false;
                 m_txtAddressBookName.Visible = false;
 
                 if (local_address_book != null)
                 {
-                    local_address_book.ZalneniaAddressBookId = cal.id;
+                    local_address_book.ZalneniaAddressBookId = addressBook.id;
                 }
             }
         }
@@ -398,7 +398,7 @@ namespace Zalnenia.Views
         }
 
         // Save-Logic
-        private void button1_Click(object sender, EventArgs e)
+        private void m_btnSave_Click(object sender, EventArgs e)
         {
             // Reset the state for each calendar as disabled, then update from our scratch
             foreach (var cal in m_calendars)
@@ -435,9 +435,9 @@ namespace Zalnenia.Views
                 // Walks from the end so RemoveAt does not shift entries that have not been visited
                 // yet. It runs after the copy loop, so SyncEnabled already reflects the user's
                 // choice.
-                var ab = m_calendars[i];
-                if (ab.Storage.IsSharedCalendar() &&
-                    !ab.Storage.SyncEnabled)
+                var calendar = m_calendars[i];
+                if (calendar.Storage.IsSharedCalendar() &&
+                    !calendar.Storage.SyncEnabled)
                 {
                     m_calendars.RemoveAt(i);
                 }
@@ -781,7 +781,7 @@ namespace Zalnenia.Views
             this.m_btnSave.TabIndex = 4;
             this.m_btnSave.Text = "Save";
             this.m_btnSave.UseVisualStyleBackColor = true;
-            this.m_btnSave.Click += new System.EventHandler(this.button1_Click);
+            this.m_btnSave.Click += new System.EventHandler(this.m_btnSave_Click);
             // 
             // m_cbAutoSync
             // 
