@@ -122,7 +122,7 @@ namespace Zalnenia.Models
 
         protected MAPIFolder getNewInstanceOfFolder()
         {
-            return (NetOffice.OutlookApi.MAPIFolder)m_session.GetFolderFromID(m_folderId);
+            return m_session.GetFolderFromID(m_folderId);
         }
 
         protected IEnumerable<ContactItem> iterateItems(string startCharacter, string endCharacter)
@@ -264,7 +264,6 @@ namespace Zalnenia.Models
 
         protected List<API.ContactEntry> gatherEntries(string startCharacter, string endCharacter, List<string> entriesNeeded)
         {
-            HashSet<string> zalneniaNeededSet = new HashSet<string>(entriesNeeded);
             List<API.ContactEntry> entriesToSend = new List<API.ContactEntry>();
 
             foreach (ContactItem item in iterateItems(startCharacter, endCharacter))
@@ -339,7 +338,7 @@ namespace Zalnenia.Models
             if (entriesNeededFromZalnenia.Count > 0)
             {
                 List<API.ContactEntry> entriesToSend = gatherEntries(startCharacter, endCharacter, entriesNeededFromZalnenia);
-                API.AddressBookSyncUploadResponse syncUploadResponse = m_zalneniaApi.AddressBookSyncUpload((int)m_storage.ZalneniaAddressBookId, entriesToSend);
+                m_zalneniaApi.AddressBookSyncUpload((int)m_storage.ZalneniaAddressBookId, entriesToSend);
             }
         }
 

@@ -465,7 +465,6 @@ namespace Zalnenia.Models
 
         protected List<API.EventEntry> gatherEntries( DateTime start, DateTime end, List<string> entriesNeeded )
         {
-            HashSet<string> missingEntries = new HashSet<string>( entriesNeeded );
             List<API.EventEntry> entries = new List<API.EventEntry>();
 
             foreach( AppointmentItem item in iterateItems( start, end ) )
@@ -583,11 +582,11 @@ namespace Zalnenia.Models
         /// </summary>
         protected class Chunk
         {
-            private Calendar m_c;
+            private Calendar m_calendar;
 
-            public Chunk(Calendar c, DateTime start, DateTime end)
+            public Chunk(Calendar calendar, DateTime start, DateTime end)
             {
-                m_c = c;
+                m_calendar = calendar;
                 Entries = new List<List<string>>();
                 Start = start;
                 End = end;
@@ -608,7 +607,7 @@ namespace Zalnenia.Models
 
                 try
                 {
-                    id = m_c.determineId( item );
+                    id = m_calendar.determineId( item );
                 }
                 catch( System.Runtime.InteropServices.COMException e )
                 {
@@ -618,7 +617,7 @@ namespace Zalnenia.Models
                 entry.Add( id );
                 entry.Add( Utilities.DateToMSString( item.LastModificationTime ) );
 
-                string eTag = ETags.GetETag( m_c.getZalneniaCalendarId(), id );
+                string eTag = ETags.GetETag( m_calendar.getZalneniaCalendarId(), id );
                 if( eTag != null )
                 {
                     entry.Add( eTag );
@@ -792,7 +791,7 @@ namespace Zalnenia.Models
                 DateTime end = start.AddDays(syncUpTo);
                 start = start.AddDays( 0 - syncBackTo );
 
-                DateTime cmpStart = start;
+                DateTime rangeStart = start;
                 while(start < end)
                 {
                     if(m_stopped)
@@ -806,7 +805,7 @@ namespace Zalnenia.Models
 
                     start = start.AddDays( syncIncrement );
                 }
-                m_zalneniaApi.SignalCalendarSyncEnd( m_storage.ZalneniaCalendarId.Value, StateContainer.Instance.DeviceGuid, StateContainer.Instance.DeviceName, true, "COMPLETE", cmpStart, end );
+                m_zalneniaApi.SignalCalendarSyncEnd( m_storage.ZalneniaCalendarId.Value, StateContainer.Instance.DeviceGuid, StateContainer.Instance.DeviceName, true, "COMPLETE", rangeStart, end );
             }
             catch( Exception e )
             {
