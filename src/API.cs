@@ -541,8 +541,6 @@ namespace Zalnenia
 
             if (invalidUsernameOrPassword)
             {
-                // Redundant with the ref result, which is already true at this point.
-                invalidUsernameOrPassword = true;
                 return false;
             }
 
